@@ -1,5 +1,5 @@
-using DalveNia.Sevices;
-using DalveNia.Shared;
+using CantinaRoyale_ControlPanel.Sevices;
+using CantinaRoyale_ControlPanel.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;

@@ -1,0 +1,26 @@
+// Stand-in for the control panel's backend: builds the one process that serves the app, the
+// sign-in and every route that the pages call.
+namespace ControlPanelBackend;
+
+public static class StandIn
+{
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ApplicationName = typeof(StandIn).Assembly.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
+        builder.WebHost.UseStaticWebAssets();
+        builder.Services.AddSingleton(new Store(Path.Combine(AppContext.BaseDirectory, "data.json")));
+
+        var app = builder.Build();
+        app.UseBlazorFrameworkFiles();
+        app.UseStaticFiles();
+        app.MapSignIn();
+        app.MapDashboard();
+        app.MapFallbackToFile("index.html");
+        return app;
+    }
+}
