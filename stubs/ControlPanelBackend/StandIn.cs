@@ -4,6 +4,8 @@ namespace ControlPanelBackend;
 
 public static class StandIn
 {
+    public static void Main(string[] args) => Create(args).Run();
+
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions

@@ -1,0 +1,55 @@
+using System.Security.Claims;
+using Bunit;
+using Bunit.TestDoubles;
+using Common;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Radzen;
+
+namespace ControlPanel.Tests;
+
+/// <summary>
+/// Renders pages with the services that Program.cs registers and the app's own settings, pointed at
+/// the stand-in backend; the signed-in user and the stored id token are bUnit's fakes.
+/// </summary>
+[Collection("backend")]
+public abstract class PageTest : BunitContext
+{
+    protected const string IdToken = "test-id-token";
+    protected const ControlPanelPermission Everything = (ControlPanelPermission)33554431;
+
+    protected Backend Backend { get; }
+    protected IConfiguration Configuration { get; }
+    protected BunitAuthorizationContext Auth { get; }
+
+    protected PageTest(Backend backend)
+    {
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+        Backend = backend;
+        Configuration = new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "app.appsettings.json"))
+            .AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["Domains:Control_Panel_Backend_Url"] = backend.Url,
+                ["Domains:Identity"] = backend.Url,
+                ["Domains:Game_Server_Url"] = backend.Url + "/game",
+            })
+            .Build();
+        Services.AddSingleton(Configuration);
+        Program.AddServices(Services, Configuration);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        JSInterop.Setup<Radzen.Blazor.Rendering.Rect>("Radzen.createChart", _ => true).SetResult(new() { Width = 800, Height = 400 });
+        JSInterop.Setup<string>("sessionStorage.getItem", $"oidc.user:{Configuration["Oidc:Authority"]}:{Configuration["control_panel_clientId"]}")
+            .SetResult($"{{\"id_token\":\"{IdToken}\"}}");
+        Auth = AddAuthorization();
+    }
+
+    protected void SignIn(ControlPanelPermission permissions, params Claim[] claims)
+    {
+        Auth.SetAuthorized("admin");
+        Auth.SetRoles("GameDev");
+        Auth.SetClaims(claims.Append(new Claim("permissions", ((long)permissions).ToString())).ToArray());
+    }
+
+    protected IEnumerable<NotificationMessage> Notifications => Services.GetRequiredService<NotificationService>().Messages;
+}
