@@ -6,6 +6,6 @@ public static class DashboardRoutes
     public static void MapDashboard(this WebApplication app)
     {
         app.MapGet("/dashboard/{name}", (string name, Store store) =>
-            store.Data["dashboard"]![name] is { } stats ? Results.Json(stats) : Results.NotFound());
+            store["dashboard"]![name] is { } stats ? Results.Json(stats) : Results.NotFound());
     }
 }

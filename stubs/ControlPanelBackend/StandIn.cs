@@ -1,5 +1,7 @@
 // Stand-in for the control panel's backend: builds the one process that serves the app, the
 // sign-in and every route that the pages call.
+using Microsoft.AspNetCore.OData;
+
 namespace ControlPanelBackend;
 
 public static class StandIn
@@ -15,6 +17,7 @@ public static class StandIn
             ContentRootPath = AppContext.BaseDirectory,
         });
         builder.WebHost.UseStaticWebAssets();
+        builder.Services.AddOData(o => o.EnableAll());
         builder.Services.AddSingleton(new Store(Path.Combine(AppContext.BaseDirectory, "data.json")));
 
         var app = builder.Build();
@@ -22,6 +25,7 @@ public static class StandIn
         app.UseStaticFiles();
         app.MapSignIn();
         app.MapDashboard();
+        app.MapUsers();
         app.MapFallbackToFile("index.html");
         return app;
     }

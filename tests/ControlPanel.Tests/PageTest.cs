@@ -2,6 +2,7 @@ using System.Security.Claims;
 using Bunit;
 using Bunit.TestDoubles;
 using Common;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Radzen;
@@ -50,6 +51,24 @@ public abstract class PageTest : BunitContext
         Auth.SetRoles("GameDev");
         Auth.SetClaims(claims.Append(new Claim("permissions", ((long)permissions).ToString())).ToArray());
     }
+
+    /// <summary>
+    /// Sets an input component's value as a user would: its ValueChanged, then its Change.
+    /// </summary>
+    protected static async Task Choose<T>(IRenderedComponent<T> page, IComponent input, object value) where T : IComponent
+    {
+        foreach (var name in new[] { "ValueChanged", "Change" })
+        {
+            dynamic callback = input.GetType().GetProperty(name)!.GetValue(input);
+            await page.InvokeAsync(() => (Task)callback.InvokeAsync((dynamic)value));
+        }
+    }
+
+    protected static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").Last(b => (b.QuerySelector(".rz-button-text")?.TextContent ?? b.TextContent).Trim() == text).Click();
+
+    protected Task WaitForMessage<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == text));
 
     protected IEnumerable<NotificationMessage> Notifications => Services.GetRequiredService<NotificationService>().Messages;
 }

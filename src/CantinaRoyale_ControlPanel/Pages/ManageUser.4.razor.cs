@@ -1,12 +1,12 @@
 #nullable disable
 using CantinaRoyale_ControlPanel.Helpers;
 using CantinaRoyale_ControlPanel.Sevices;
+using DalveNia.Helpers;
 using Common;
 using Common.Data.Entities;
 using Common.Data.Entities.GameContext;
 using Common.Dto.ControPanel;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -14,13 +14,10 @@ using Radzen;
 using Radzen.Blazor;
 using System.Net.Http.Headers;
 using CantinaRoyale.Data.Entities;
-using Common.Data.Entities.GameServerSide.AccountData;
 using CantinaRoyale_ControlPanel_Backend.Services;
-using CantinaRoyale_ControlPanel.Components;
 using VerkoSdk.ApiModels.GameEconomy;
 using System.Text.Json;
 using Common.Dto.GameData;
-using Common.Dto.Store;
 namespace CantinaRoyale_ControlPanel.Pages;
 
 partial class ManageUser

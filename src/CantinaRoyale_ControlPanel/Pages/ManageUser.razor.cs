@@ -5,10 +5,8 @@ using Microsoft.JSInterop;
 
 namespace CantinaRoyale_ControlPanel.Pages
 {
-	[Route("/manageUsers/{AccountId}")]
 	public partial class ManageUser : ComponentBase
 	{
-		private ControlPanelPermission PermissionsToView;
 		/// <summary>
 		/// Kept as a pair sequence rather than a dictionary, so order holds and keys may repeat.
 		/// </summary>

@@ -4,6 +4,7 @@ using System.Collections;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using CantinaRoyale_ControlPanel.Helpers;
+using DalveNia.Helpers;
 using System.Net.Http.Headers;
 using Radzen;
 using Microsoft.AspNetCore.Components.Web;

@@ -1,5 +1,6 @@
 using DalveNia.Helpers;
-using DalveNia.Sevices;
+using CantinaRoyale_ControlPanel.Sevices;
+using CantinaRoyale_ControlPanel.Helpers;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
