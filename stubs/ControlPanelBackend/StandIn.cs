@@ -26,6 +26,7 @@ public static class StandIn
         app.MapSignIn();
         app.MapDashboard();
         app.MapUsers();
+        app.MapGameData();
         app.MapFallbackToFile("index.html");
         return app;
     }

@@ -9,7 +9,7 @@ public class Store
 {
     private static readonly JsonSerializerOptions json = new(JsonSerializerDefaults.Web);
     private readonly JsonObject seed;
-    private readonly Dictionary<string, object> lists = new();
+    private readonly Dictionary<string, object> values = new();
 
     public Store(string seedFile)
     {
@@ -19,18 +19,20 @@ public class Store
     public JsonNode this[string name] => seed[name];
 
     /// <summary>
-    /// The seed's list of that name, read once as T; later calls hand out the same list.
+    /// The seed's value of that name, read once as T; later calls hand out the same object.
     /// </summary>
-    public List<T> List<T>(string name)
+    public T Get<T>(string name) where T : class, new()
     {
-        lock (lists)
+        lock (values)
         {
-            if (!lists.TryGetValue(name, out var list))
+            if (!values.TryGetValue(name, out var value))
             {
-                lists[name] = list = seed[name]?.Deserialize<List<T>>(json) ?? new List<T>();
+                values[name] = value = seed[name]?.Deserialize<T>(json) ?? new T();
             }
 
-            return (List<T>)list;
+            return (T)value;
         }
     }
+
+    public List<T> List<T>(string name) => Get<List<T>>(name);
 }

@@ -66,7 +66,7 @@ public class ShellTests : PageTest
         Assert.NotNull(layout.Find(".sidebar"));
 
         layout.FindAll("button").Single(b => b.TextContent.Contains("Logout")).Click();
-        Assert.EndsWith("/authentication/logout", Services.GetRequiredService<NavigationManager>().Uri);
+        layout.WaitForAssertion(() => Assert.EndsWith("/authentication/logout", Services.GetRequiredService<NavigationManager>().Uri));
     }
 
     [Fact]

@@ -23,6 +23,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using VerkoSdk;
 using CantinaRoyale_ControlPanel.Helpers;
+using DalveNia.Helpers;
 using CantinaRoyale_ControlPanel.Sevices;
 using CantinaRoyale_ControlPanel.Shared;
 using Microsoft.AspNetCore.Components.Authorization;

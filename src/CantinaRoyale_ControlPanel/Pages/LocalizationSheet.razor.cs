@@ -88,7 +88,7 @@ namespace CantinaRoyale_ControlPanel.Pages
         /// saving, and compared with the stored source before overwriting.
         /// </summary>
         private string SpreadsheetSourceId { get; set; } = "";
-        private GameData gameData = new GameData();
+        private Common.Data.Entities.GameData gameData = new Common.Data.Entities.GameData();
         /// <summary>
         /// Maps each game-data version to the spreadsheet id its localization was imported from.
         /// Only localization entries are kept.
@@ -209,7 +209,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                             // Filtering and sorting work through this dynamic-LINQ property string
                             // that indexes the row dictionary. A column name containing a double
                             // quote would break the expression.
-                            grid.AddAttribute(63, "Property", "it[\"" + column + "\"].ToString()");
+                            grid.AddAttribute(63, "Property", "it[\"" + column + "\"]");
                             // The cell reads row[column] directly. This relies on every row having
                             // a key for every column, which the loaders ensure by padding.
                             grid.AddAttribute(64, "Template", (RenderFragment<Dictionary<string, string>>)(row => cell => cell.AddContent(65, row[column])));
@@ -546,7 +546,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     var responseBody = await response.Content.ReadAsStringAsync();
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        gameData = JsonConvert.DeserializeObject<GameData>(responseBody);
+                        gameData = JsonConvert.DeserializeObject<Common.Data.Entities.GameData>(responseBody);
                         if (gameData == null)
                         {
                             throw new Exception($"Error while trying to get localization csv. Empty result returned");

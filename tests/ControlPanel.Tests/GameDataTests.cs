@@ -1,0 +1,277 @@
+using Bunit;
+using CantinaRoyale_ControlPanel.Pages;
+using CantinaRoyale_ControlPanel.Shared;
+using Common;
+using Common.Dto.ControPanel.GameData;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Radzen;
+using Radzen.Blazor;
+using GameDataPage = CantinaRoyale_ControlPanel.Pages.GameData;
+
+namespace ControlPanel.Tests;
+
+public class GameDataTests : PageTest
+{
+    public GameDataTests(Backend backend) : base(backend)
+    {
+        SignIn(Everything);
+    }
+
+    private async Task<IRenderedComponent<GameDataPage>> OpenVersion(string version)
+    {
+        var page = Render<GameDataPage>(p => p.Add(c => c.version, version));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Data was modified at", page.Markup));
+        return page;
+    }
+
+    private static async Task Confirm<T>(IRenderedComponent<T> page) where T : IComponent =>
+        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+
+    private static async Task FillDialog<T>(IRenderedComponent<T> page, params string[] values) where T : IComponent
+    {
+        await page.WaitForAssertionAsync(() => Assert.NotEmpty(page.FindAll(".rz-dialog form")));
+        AngleSharp.Dom.IElement Input(int i) => page.FindAll(".rz-dialog form input, .rz-dialog form textarea")[i];
+        for (var i = 0; i < values.Length; i++)
+        {
+            if (Input(i).HasAttribute("blazor:oninput"))
+            {
+                Input(i).Input(values[i]);
+            }
+
+            Input(i).Change(values[i]);
+        }
+
+        page.Find(".rz-dialog form").Submit();
+    }
+
+    private async Task<string> StoredCsv(string version, string key)
+    {
+        using var http = new HttpClient();
+        var response = await http.GetAsync($"{Backend.Url}/gamedata/getcsv?version={version}&key={key}");
+        return response.IsSuccessStatusCode ? Newtonsoft.Json.JsonConvert.DeserializeObject<Common.Data.Entities.GameData>(await response.Content.ReadAsStringAsync())!.Value : null;
+    }
+
+    [Fact]
+    public async Task GameData_ShowsTheVersionsTables_AndSwitchesBetweenThem()
+    {
+        var page = await OpenVersion("1.0.0");
+        Assert.Contains("Game Data v1.0.0", page.Markup);
+        Assert.Contains("sheet-main", page.Markup);
+        Assert.Contains("Sword", page.Markup);
+        Assert.DoesNotContain(">decimal<", page.Markup);
+
+        await Choose(page, page.FindComponent<RadzenDropDown<string>>().Instance, "Weapons");
+        await page.WaitForAssertionAsync(() => Assert.Contains("damage", page.Markup));
+        Assert.Contains("2.5", page.Markup);
+    }
+
+    [Fact]
+    public async Task GameData_EditsAddsAndDeletesRows_ThenSavesTheTable()
+    {
+        var page = await OpenVersion("1.1.0");
+        Click(page, "Add New Element");
+        page.FindAll(".rz-data-row input")[0].Change("3");
+        page.FindAll(".rz-data-row input")[1].Change("Bow");
+        page.FindAll(".rz-data-row input")[2].Change("not a price");
+        Click(page, "check");
+
+        page.FindAll("tr").First(r => r.TextContent.Contains("Shield")).QuerySelectorAll("button")[0].Click();
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Shield", page.Markup));
+
+        Click(page, "Save changes to Items");
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Items saved"));
+        Assert.Equal("id,name,price\nint,string,decimal\n1,Sword,9.5\n3,Bow,", await StoredCsv("1.1.0", "Items"));
+    }
+
+    [Fact]
+    public async Task GameData_AddsATableFromCsv_RefusingAMalformedOne()
+    {
+        var page = await OpenVersion("1.1.0");
+        Click(page, "Add New Table");
+        await FillDialog(page, "Perks", "id,perk\nint\n1,Fast");
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Different amount of columns and data types for them", page.Find(".rz-dialog").TextContent));
+
+        await FillDialog(page, "Perks", "sep=;\nid;perk\nint;string\n1;Fast");
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Save changes to Perks", page.Markup));
+        Assert.Equal("sep=;\nid;perk\nint;string\n1;Fast", await StoredCsv("1.1.0", "Perks"));
+    }
+
+    [Fact]
+    public async Task GameData_CopiesATableUnderAnotherName_ShowsItsCsv_AndDeletesIt()
+    {
+        var page = await OpenVersion("1.0.0");
+        Click(page, "Edit Items");
+        await FillDialog(page, "Goods");
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Save changes to Goods", page.Markup));
+        Assert.Equal(await StoredCsv("1.0.0", "Items"), await StoredCsv("1.0.0", "Goods"));
+
+        Click(page, "Get Csv Raw String");
+        await page.WaitForAssertionAsync(() => Click(page, "Copy csv to clipboard"));
+        var copied = JSInterop.Invocations["navigator.clipboard.writeText"].Single();
+        Assert.StartsWith("id,name,price", (string)copied.Arguments[0]!);
+        Services.GetRequiredService<DialogService>().Close();
+
+        Click(page, "Delete Goods");
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Save changes to Items", page.Markup));
+        Assert.Null(await StoredCsv("1.0.0", "Goods"));
+    }
+
+    [Fact]
+    public async Task GameData_ClonesAVersion_IntoTheNavMenu_AndDeletesIt()
+    {
+        var menu = Render<NavMenu>();
+        var page = await OpenVersion("1.1.0");
+        Click(page, "Clone to new version");
+        await FillDialog(page, "2.0.0");
+        await Confirm(page);
+        await menu.WaitForAssertionAsync(() => Assert.Contains("/gamedata/2.0.0", menu.Markup));
+
+        var clone = await OpenVersion("2.0.0");
+        Click(clone, "Delete version");
+        await Confirm(clone);
+        await menu.WaitForAssertionAsync(() => Assert.DoesNotContain("/gamedata/2.0.0", menu.Markup));
+        Assert.Equal(Services.GetRequiredService<NavigationManager>().BaseUri, Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public async Task GameData_ImportsAVersionFromItsSpreadsheet_AfterShowingTheChanges()
+    {
+        var page = await OpenVersion("1.0.0");
+        Click(page, "Change version from spreadsheet");
+        await FillDialog(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Perks - Create", page.FindAll(".rz-dialog").Last().TextContent));
+        Assert.Contains("Items - Update", page.FindAll(".rz-dialog").Last().TextContent);
+
+        Click(page, "Compare");
+        await page.WaitForAssertionAsync(() => Assert.Contains("9.5", page.FindAll(".rz-dialog").Last().TextContent));
+        Services.GetRequiredService<DialogService>().Close();
+        Services.GetRequiredService<DialogService>().Close();
+
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Version tables updated", page.Markup));
+        Assert.Equal("id,perk\nint,string\n1,Fast", await StoredCsv("1.0.0", "Perks"));
+    }
+
+    [Fact]
+    public void GameData_ChecksTheTable_AndPicksTheRowClassByColumnCount()
+    {
+        var page = Render<GameDataPage>(p => p.Add(c => c.version, "1.0.0"));
+        var check = typeof(GameDataPage).GetMethod("IsTableValid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        string Check(string csv)
+        {
+            dynamic result = check.Invoke(page.Instance, new object[] { new DalveNia.Helpers.KeyValue<string, string>("T", csv) })!;
+            return result.IsError ? result.Message : result.Data.Value;
+        }
+
+        Assert.Equal("Headers contain bad characters", Check("i d,name\nint,string"));
+        Assert.Equal("Cannot convert number to any type", Check("id,name\nnumber,string"));
+        Assert.Equal("Amount of columns differs from headers in line: 1,a,b", Check("id,name\nint,string\n1,a,b"));
+        Assert.Equal("Cannot parse x to type Int", Check("id,name\nint,string\nx,a"));
+        Assert.Equal("id,flag\nint,bool\n1,true", Check("id,flag\r\nint,bool\r\n1,true\r\n,\n"));
+
+        var row = new GameDataDtoWithThreeParameters { Column1 = "1", Column2 = "Bow", Column3 = "2.5" };
+        var header = (ICSVFile)row.GetCSVInstance();
+        Assert.IsType<GameDataDtoWithThreeParameters>(header);
+        Assert.Equal($"1;Bow;2.5{Environment.NewLine};;{Environment.NewLine}", row.ConvertToCsv(new List<ICSVFile> { row, header }, ";").ToString());
+        Assert.Equal(30, typeof(GameDataDtoWithThirtyParameters).GetProperties().Length);
+    }
+
+    [Fact]
+    public async Task Localization_ShowsSortsAndFiltersTheTable()
+    {
+        var page = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0"));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Au revoir", page.Markup));
+
+        var grid = page.FindComponent<RadzenDataGrid<Dictionary<string, string>>>();
+        await page.InvokeAsync(() => grid.Instance.OrderBy("it[\"en\"]"));
+        Assert.Equal("k2", grid.Instance.View.First()["ID"]);
+        var en = grid.Instance.ColumnsCollection.Single(c => c.Title == "en");
+        await page.InvokeAsync(() => { en.SetFilterValue("Hi"); return grid.Instance.Reload(); });
+        Assert.Equal("k1", grid.Instance.View.Single()["ID"]);
+    }
+
+    [Fact]
+    public async Task Localization_LoadsASheetOrTheStore_SavesToAnotherVersion_AndDeletes()
+    {
+        var page = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0"));
+        await page.WaitForAssertionAsync(() => Assert.Contains("Au revoir", page.Markup));
+        Click(page, "Load from sheet");
+        await FillDialog(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Victoire", page.Markup));
+        Click(page, "Load from DB v1.0.0");
+        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Victoire", page.Markup));
+        Click(page, "Load from sheet");
+        await FillDialog(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains("Victoire", page.Markup));
+
+        Click(page, "Load to DB");
+        await FillDialog(page, "1.1.0");
+        await Confirm(page);
+        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Localization saved"));
+        Assert.Equal("ID,en,fr\nstring,string,string\nk1,Hello,Bonjour\nk2,Bye,\nk3,Win,Victoire", await StoredCsv("1.1.0", "Localization"));
+
+        var other = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.1.0"));
+        await other.WaitForAssertionAsync(() => Assert.Contains("Victoire", other.Markup));
+        Click(other, "Delete from DB v1.1.0");
+        await Confirm(other);
+        await other.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Localization does not exist yet"));
+        Assert.Null(await StoredCsv("1.1.0", "Localization"));
+    }
+
+    [Fact]
+    public async Task RedisEventSetups_ShowsAVersionsEventsAndTheirSetups()
+    {
+        var page = Render<RedisEventSetups>();
+        await page.WaitForAssertionAsync(() => Assert.Contains("1.0.0", page.Markup));
+        Assert.DoesNotContain("Is Enabled", page.Markup);
+        Click(page, "show disabled GameData versions");
+        await page.WaitForAssertionAsync(() => Assert.Contains("Is Enabled", page.Markup));
+
+        page.FindAll("tr").First(r => r.TextContent.Contains("1.0.0")).QuerySelector("button")!.Click();
+        await page.WaitForAssertionAsync(() => Assert.Contains("Summer event", page.Markup));
+        page.FindAll("tr").First(r => r.TextContent.Contains("Summer event")).QuerySelector("button")!.Click();
+        await page.WaitForAssertionAsync(() => Assert.Contains("Kills", page.Markup));
+        Assert.Contains("s1", page.Markup);
+    }
+
+    [Fact]
+    public async Task Preview_UpdatesAndSwapsTheBuildUrls_AndOpensTheGame()
+    {
+        var page = Render<Preview>();
+        await page.WaitForAssertionAsync(() => Assert.Contains("Update PREproduction url", page.Markup));
+        var preview = page.FindComponents<RadzenTextBox>().Last();
+        preview.Find("input").Change("not a url");
+        Click(page, "Update PREproduction url");
+        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Invalid preview url"));
+
+        preview.Find("input").Change("http://localhost:5080/builds/next/");
+        Click(page, "Update PREproduction url");
+        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Successfuly update preview url"));
+
+        Click(page, "Go to PREproduction build");
+        Assert.Equal($"{Backend.Url}/game?BuildUrl=http://localhost:5080/builds/next/", JSInterop.Invocations["open"].Last().Arguments[0]);
+
+        Click(page, "Swap PREproduction to production build url");
+        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Successfuly swaped and saved"));
+        var reloaded = Render<Preview>();
+        await reloaded.WaitForAssertionAsync(() => Assert.Equal("http://localhost:5080/builds/next/", reloaded.FindComponents<RadzenTextBox>().First().Instance.Value));
+        Click(reloaded, "Go to production build");
+        Assert.Equal($"{Backend.Url}/game", JSInterop.Invocations["open"].Last().Arguments[0]);
+    }
+
+    [Fact]
+    public void GameDataPages_WithoutTheirFlag_ShowTheNotice()
+    {
+        SignIn(Everything & ~ControlPanelPermission.GameData & ~ControlPanelPermission.Warehouse & ~ControlPanelPermission.ViewUnderConstruction);
+        Assert.Contains("You don't have permission to see this page.", Render<GameDataPage>(p => p.Add(c => c.version, "1.0.0")).Markup);
+        Assert.Contains("You don't have permission to see this page.", Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0")).Markup);
+        Assert.Contains("You don't have permission to see this page.", Render<Preview>().Markup);
+    }
+}
