@@ -27,6 +27,7 @@ public static class StandIn
         app.MapDashboard();
         app.MapUsers();
         app.MapGameData();
+        app.MapLiveOps();
         app.MapFallbackToFile("index.html");
         return app;
     }

@@ -82,7 +82,7 @@ public class GameDataTests : PageTest
 
         Click(page, "Save changes to Items");
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Items saved"));
+        await WaitForMessage(page, "Items saved");
         Assert.Equal("id,name,price\nint,string,decimal\n1,Sword,9.5\n3,Bow,", await StoredCsv("1.1.0", "Items"));
     }
 
@@ -214,14 +214,14 @@ public class GameDataTests : PageTest
         Click(page, "Load to DB");
         await FillDialog(page, "1.1.0");
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Localization saved"));
+        await WaitForMessage(page, "Localization saved");
         Assert.Equal("ID,en,fr\nstring,string,string\nk1,Hello,Bonjour\nk2,Bye,\nk3,Win,Victoire", await StoredCsv("1.1.0", "Localization"));
 
         var other = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.1.0"));
         await other.WaitForAssertionAsync(() => Assert.Contains("Victoire", other.Markup));
         Click(other, "Delete from DB v1.1.0");
         await Confirm(other);
-        await other.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Localization does not exist yet"));
+        await WaitForMessage(other, "Localization does not exist yet");
         Assert.Null(await StoredCsv("1.1.0", "Localization"));
     }
 
@@ -249,17 +249,17 @@ public class GameDataTests : PageTest
         var preview = page.FindComponents<RadzenTextBox>().Last();
         preview.Find("input").Change("not a url");
         Click(page, "Update PREproduction url");
-        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Invalid preview url"));
+        await WaitForMessage(page, "Invalid preview url");
 
         preview.Find("input").Change("http://localhost:5080/builds/next/");
         Click(page, "Update PREproduction url");
-        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Successfuly update preview url"));
+        await WaitForMessage(page, "Successfuly update preview url");
 
         Click(page, "Go to PREproduction build");
         Assert.Equal($"{Backend.Url}/game?BuildUrl=http://localhost:5080/builds/next/", JSInterop.Invocations["open"].Last().Arguments[0]);
 
         Click(page, "Swap PREproduction to production build url");
-        await page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == "Successfuly swaped and saved"));
+        await WaitForMessage(page, "Successfuly swaped and saved");
         var reloaded = Render<Preview>();
         await reloaded.WaitForAssertionAsync(() => Assert.Equal("http://localhost:5080/builds/next/", reloaded.FindComponents<RadzenTextBox>().First().Instance.Value));
         Click(reloaded, "Go to production build");

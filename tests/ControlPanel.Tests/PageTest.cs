@@ -67,8 +67,21 @@ public abstract class PageTest : BunitContext
     protected static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
         page.FindAll("button").Last(b => (b.QuerySelector(".rz-button-text")?.TextContent ?? b.TextContent).Trim() == text).Click();
 
+    /// <summary>
+    /// Waits up to ten seconds for a notification that the text matches: notifications come from
+    /// the message service, not from the page's own markup.
+    /// </summary>
+    protected async Task WaitForMessage<T>(IRenderedComponent<T> page, Func<string, bool> text) where T : IComponent
+    {
+        for (var tries = 100; !Notifications.Any(n => n.Detail != null && text(n.Detail)); tries--)
+        {
+            Assert.True(tries > 0, "No such message; shown: " + string.Join(" | ", Notifications.Select(n => n.Detail)));
+            await Task.Delay(100);
+        }
+    }
+
     protected Task WaitForMessage<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
-        page.WaitForAssertionAsync(() => Assert.Contains(Notifications, n => n.Detail == text));
+        WaitForMessage(page, detail => detail == text);
 
     protected IEnumerable<NotificationMessage> Notifications => Services.GetRequiredService<NotificationService>().Messages;
 }

@@ -34,7 +34,7 @@ public class ShellTests : PageTest
 
         var signedIn = await http.PostAsync("/connect/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
         {
-            ["user"] = "1", ["client_id"] = "control-panel", ["redirect_uri"] = "/cb", ["state"] = "s1", ["nonce"] = "n1",
+            ["user"] = "acc9", ["client_id"] = "control-panel", ["redirect_uri"] = "/cb", ["state"] = "s1", ["nonce"] = "n1",
         }));
         var code = signedIn.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
         var tokens = await http.PostAsync("/connect/token", new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code }));

@@ -56,11 +56,11 @@ namespace CantinaRoyale_ControlPanel.Pages
         [Parameter]
         public string Id { get; set; }
 
-        private ActionMessageResultStrings Messages;
+        private ActionMessageResultStrings Messages = new ActionMessageResultStrings();
 
         private bool IsNewInbox { get; set; } = true;
 
-        private RewardsPoolsAndItems RewardPoolsAndItems { get; set; }
+        private RewardsPoolsAndItems RewardPoolsAndItems { get; set; } = new() { RewardsPools = new(), Items = new() };
 
         private RadzenDataGrid<AccountNickname> AccountsGrid { get; set; }
         private RadzenDataGrid<InboxMessageReward> InboxRewardGrid { get; set; }
@@ -1161,7 +1161,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     card.AddAttribute(20, "class", "col");
                     card.OpenComponent<RadzenButton>(21);
                     card.AddAttribute(22, "Text", "Yes");
-                    card.AddAttribute(23, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { SendMessages(); ds.Close(false); }));
+                    card.AddAttribute(23, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, async () => { await SendMessages(); ds.Close(false); }));
                     card.AddAttribute(24, "Style", "display: inline-block; margin-left: 50%; margin-right: 10px;");
                     card.CloseComponent();
                     card.CloseElement();
@@ -1206,7 +1206,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     card.OpenComponent<RadzenButton>(18);
                     card.AddAttribute(19, "Text", "Yes");
                     // Navigation happens before the dialog closes. Both run from the same click.
-                    card.AddAttribute(20, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { nav.NavigateTo(url:"/inboxes", forceLoad:false, replace:false); ds.Close(false); }));
+                    card.AddAttribute(20, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { nav.NavigateTo(uri:"/inboxes", forceLoad:false, replace:false); ds.Close(false); }));
                     card.AddAttribute(21, "Style", "display: inline-block; margin-left: 50%; margin-right: 10px;");
                     card.CloseComponent();
                     card.CloseElement();

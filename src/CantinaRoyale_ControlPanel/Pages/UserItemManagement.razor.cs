@@ -1,7 +1,7 @@
 #pragma warning disable BL0005
 
 using CantinaRoyale_ControlPanel.Helpers;
-using CantinaRoyale_ControlPanel.Interfaces;
+using DalveNia.Interfaces;
 using CantinaRoyale_ControlPanel.Sevices;
 using CantinaRoyale_ControlPanel.Shared;
 using Common;

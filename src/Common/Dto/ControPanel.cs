@@ -123,3 +123,15 @@ public class GetAccountsGroupedReportedStatBodyDto
     public int? Top { get; set; }
     public List<string> SelectedEnumReportType { get; set; }
 }
+
+/// <summary>
+/// An email to players: its recipients, sender, subject and text.
+/// </summary>
+public class EmailOptions
+{
+    public List<string> ToEmails { get; set; }
+    public string From { get; set; }
+    public string Body { get; set; }
+    public string Subject { get; set; }
+    public string Text { get; set; }
+}

@@ -13,8 +13,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Radzen;
-using DalveNia.Sevices;
-using DalveNia.Shared;
+using CantinaRoyale_ControlPanel.Sevices;
+using CantinaRoyale_ControlPanel.Shared;
+using CantinaRoyale_ControlPanel.Helpers;
 using Common.Data.Entities;
 using DalveNia.Helpers;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -372,7 +373,7 @@ public class Inboxes : ComponentBase
                     top: args.Top,
                     skip: args.Skip,
                     orderby: args.OrderBy,
-                    inlinecount: true);
+                    count: true);
                 // Add the date filter as a parameter to the request
                 if (!string.IsNullOrEmpty(filters.FilterDate))
                 {
@@ -386,7 +387,7 @@ public class Inboxes : ComponentBase
                 var response = await client.SendAsync(requestMessage);
 
                 var result = await response.ReadAsync<ODataServiceResult<InboxMessage>>();
-                // The count comes from the server's inline count (inlinecount: true), not from the
+                // The count comes from the server's inline count (count: true), not from the
                 // number of rows returned, so the pager can show the total across all pages.
                 InboxMessages = result.Value.AsODataEnumerable();
                 InboxMessagesCount = result.Count;
