@@ -28,6 +28,7 @@ public static class StandIn
         app.MapUsers();
         app.MapGameData();
         app.MapLiveOps();
+        app.MapWeb3Servers();
         app.MapFallbackToFile("index.html");
         return app;
     }

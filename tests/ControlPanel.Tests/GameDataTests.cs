@@ -71,7 +71,7 @@ public class GameDataTests : PageTest
     {
         var page = await OpenVersion("1.1.0");
         Click(page, "Add New Element");
-        page.FindAll(".rz-data-row input")[0].Change("3");
+        await page.WaitForAssertionAsync(() => page.FindAll(".rz-data-row input")[0].Change("3"));
         page.FindAll(".rz-data-row input")[1].Change("Bow");
         page.FindAll(".rz-data-row input")[2].Change("not a price");
         Click(page, "check");

@@ -68,17 +68,21 @@ public abstract class PageTest : BunitContext
         page.FindAll("button").Last(b => (b.QuerySelector(".rz-button-text")?.TextContent ?? b.TextContent).Trim() == text).Click();
 
     /// <summary>
-    /// Waits up to ten seconds for a notification that the text matches: notifications come from
-    /// the message service, not from the page's own markup.
+    /// Waits up to ten seconds for the condition, for what shows outside the page's own markup:
+    /// notifications, or the stand-in's data.
     /// </summary>
-    protected async Task WaitForMessage<T>(IRenderedComponent<T> page, Func<string, bool> text) where T : IComponent
+    protected static async Task Until(Func<Task<bool>> condition, Func<string> failure)
     {
-        for (var tries = 100; !Notifications.Any(n => n.Detail != null && text(n.Detail)); tries--)
+        for (var tries = 100; !await condition(); tries--)
         {
-            Assert.True(tries > 0, "No such message; shown: " + string.Join(" | ", Notifications.Select(n => n.Detail)));
+            Assert.True(tries > 0, failure());
             await Task.Delay(100);
         }
     }
+
+    protected Task WaitForMessage<T>(IRenderedComponent<T> page, Func<string, bool> text) where T : IComponent =>
+        Until(() => page.InvokeAsync(() => Notifications.Any(n => n.Detail != null && text(n.Detail))),
+            () => "No such message; shown: " + string.Join(" | ", Notifications.Select(n => n.Detail)));
 
     protected Task WaitForMessage<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
         WaitForMessage(page, detail => detail == text);

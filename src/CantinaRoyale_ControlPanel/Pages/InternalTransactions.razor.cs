@@ -8,7 +8,6 @@ using Radzen;
 using Radzen.Blazor;
 using System.Web;
 using Common;
-using CantinaRoyale_ControlPanel.WebSockets;
 
 
 

@@ -135,3 +135,24 @@ public class EmailOptions
     public string Subject { get; set; }
     public string Text { get; set; }
 }
+
+public class ServerConfigurationToUpdateModel
+{
+    public string BuildId { get; set; }
+    public Common.Orchestration.Models.EnumHostingProvider HostProvider { get; set; }
+    public List<Common.Orchestration.Models.LocationConfiguration> LocationsConfiguration { get; set; }
+}
+
+public class ServerConfigurationToInsertModel
+{
+    public string BuildId { get; set; }
+    public Common.Orchestration.Models.EnumHostingProvider HostProvider { get; set; }
+    public Common.Orchestration.Models.LocationConfiguration LocationConfiguration { get; set; }
+}
+
+public class ServerConfigurationToDeleteModel
+{
+    public string BuildId { get; set; }
+    public Common.Orchestration.Models.EnumHostingProvider HostProvider { get; set; }
+    public string LocationToRemove { get; set; }
+}

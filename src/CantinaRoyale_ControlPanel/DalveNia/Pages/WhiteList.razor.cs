@@ -14,13 +14,14 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using DalveNia.Sevices;
+using CantinaRoyale_ControlPanel.Sevices;
+using CantinaRoyale_ControlPanel.Helpers;
 using Radzen;
 using Newtonsoft.Json;
 using System.Net;
 using DalveNia.Helpers;
 using Common;
-using DalveNia.Shared;
+using CantinaRoyale_ControlPanel.Shared;
 using Radzen.Blazor;
 
 namespace DalveNia.Pages
@@ -286,7 +287,7 @@ namespace DalveNia.Pages
                 dialogBuilder.AddAttribute(4, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
                 {
                     formBuilder.OpenComponent<RadzenLabel>(5);
-                    formBuilder.AddAttribute(6, "Text", BulkInsertErrorMessage);
+                    formBuilder.AddAttribute(6, "Text", CheckEmailsErrorMessage);
                     formBuilder.AddAttribute(7, "style", "text-align:center;font-weight: bold; color:#db1212");
                     formBuilder.CloseComponent();
 
