@@ -95,6 +95,11 @@ public static class LiveOpsRoutes
             Data = accountIds.Distinct().ToDictionary(id => id, id => Account(id)?.Nickname),
         });
 
+        app.MapGet("/useritemmanagement/getallcategories", () => new OperationResult<List<string>> { Data = store.List<string>("itemCategories") });
+        app.MapGet("/useritemmanagement/getuseritemsbycategory", (string accIdOrName, string category) =>
+            Account(accIdOrName) is { } account
+                ? new OperationResult<List<PlayerItemRecord>> { Data = items.Where(i => i.AccountId == account.AccountId && (category == "All" || i.Category == category)).ToList() }
+                : new OperationResult<List<PlayerItemRecord>> { IsError = true, Message = $"Account {accIdOrName} not found" });
         app.MapGet("/useritemmanagement/getallnicknames", () => accounts.Select(a => a.Nickname));
         app.MapGet("/useritemmanagement/getcategoriesitemsnicks", () => new GetCategoriesItemsNicksDto
         {

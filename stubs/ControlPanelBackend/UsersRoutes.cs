@@ -200,18 +200,6 @@ public static class UsersRoutes
 
         app.MapGet("/character/get-manual-audit-info", (DateTime from) => audit.Where(a => a.DateCreated >= from));
 
-        app.MapGet("/useritemmanagement/getallcategories", () => new OperationResult<List<string>> { Data = store.List<string>("itemCategories") });
-        app.MapGet("/useritemmanagement/getuseritemsbycategory", (string accIdOrName, string category) =>
-        {
-            var account = accounts.FirstOrDefault(a => a.AccountId == accIdOrName || a.Nickname == accIdOrName);
-            if (account == null)
-            {
-                return new OperationResult<List<PlayerItemRecord>> { IsError = true, Message = $"Account {accIdOrName} not found" };
-            }
-
-            return new OperationResult<List<PlayerItemRecord>> { Data = items.Where(i => i.AccountId == account.AccountId && (category == "All" || i.Category == category)).ToList() };
-        });
-
         app.MapGet("/game/{version}/Auth/CloneUserCP", (string accountIdFrom, string email, string accountIdTo) =>
         {
             var from = accounts.FirstOrDefault(a => a.AccountId == accountIdFrom);
