@@ -21,16 +21,16 @@ public class GameDataTests : PageTest
     private async Task<IRenderedComponent<GameDataPage>> OpenVersion(string version)
     {
         var page = Render<GameDataPage>(p => p.Add(c => c.version, version));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Data was modified at", page.Markup));
+        await Eventually(page, () => Assert.Contains("Data was modified at", page.Markup));
         return page;
     }
 
     private static async Task Confirm<T>(IRenderedComponent<T> page) where T : IComponent =>
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
 
     private static async Task FillDialog<T>(IRenderedComponent<T> page, params string[] values) where T : IComponent
     {
-        await page.WaitForAssertionAsync(() => Assert.NotEmpty(page.FindAll(".rz-dialog form")));
+        await Eventually(page, () => Assert.NotEmpty(page.FindAll(".rz-dialog form")));
         AngleSharp.Dom.IElement Input(int i) => page.FindAll(".rz-dialog form input, .rz-dialog form textarea")[i];
         for (var i = 0; i < values.Length; i++)
         {
@@ -62,7 +62,7 @@ public class GameDataTests : PageTest
         Assert.DoesNotContain(">decimal<", page.Markup);
 
         await Choose(page, page.FindComponent<RadzenDropDown<string>>().Instance, "Weapons");
-        await page.WaitForAssertionAsync(() => Assert.Contains("damage", page.Markup));
+        await Eventually(page, () => Assert.Contains("damage", page.Markup));
         Assert.Contains("2.5", page.Markup);
     }
 
@@ -71,14 +71,14 @@ public class GameDataTests : PageTest
     {
         var page = await OpenVersion("1.1.0");
         Click(page, "Add New Element");
-        await page.WaitForAssertionAsync(() => page.FindAll(".rz-data-row input")[0].Change("3"));
+        await Eventually(page, () => page.FindAll(".rz-data-row input")[0].Change("3"));
         page.FindAll(".rz-data-row input")[1].Change("Bow");
         page.FindAll(".rz-data-row input")[2].Change("not a price");
         Click(page, "check");
 
         page.FindAll("tr").First(r => r.TextContent.Contains("Shield")).QuerySelectorAll("button")[0].Click();
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Shield", page.Markup));
+        await Eventually(page, () => Assert.DoesNotContain("Shield", page.Markup));
 
         Click(page, "Save changes to Items");
         await Confirm(page);
@@ -93,11 +93,11 @@ public class GameDataTests : PageTest
         Click(page, "Add New Table");
         await FillDialog(page, "Perks", "id,perk\nint\n1,Fast");
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Different amount of columns and data types for them", page.Find(".rz-dialog").TextContent));
+        await Eventually(page, () => Assert.Contains("Different amount of columns and data types for them", page.Find(".rz-dialog").TextContent));
 
         await FillDialog(page, "Perks", "sep=;\nid;perk\nint;string\n1;Fast");
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Save changes to Perks", page.Markup));
+        await Eventually(page, () => Assert.Contains("Save changes to Perks", page.Markup));
         Assert.Equal("sep=;\nid;perk\nint;string\n1;Fast", await StoredCsv("1.1.0", "Perks"));
     }
 
@@ -108,18 +108,18 @@ public class GameDataTests : PageTest
         Click(page, "Edit Items");
         await FillDialog(page, "Goods");
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Save changes to Goods", page.Markup));
+        await Eventually(page, () => Assert.Contains("Save changes to Goods", page.Markup));
         Assert.Equal(await StoredCsv("1.0.0", "Items"), await StoredCsv("1.0.0", "Goods"));
 
         Click(page, "Get Csv Raw String");
-        await page.WaitForAssertionAsync(() => Click(page, "Copy csv to clipboard"));
+        await Eventually(page, () => Click(page, "Copy csv to clipboard"));
         var copied = JSInterop.Invocations["navigator.clipboard.writeText"].Single();
         Assert.StartsWith("id,name,price", (string)copied.Arguments[0]!);
         Services.GetRequiredService<DialogService>().Close();
 
         Click(page, "Delete Goods");
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Save changes to Items", page.Markup));
+        await Eventually(page, () => Assert.Contains("Save changes to Items", page.Markup));
         Assert.Null(await StoredCsv("1.0.0", "Goods"));
     }
 
@@ -131,12 +131,12 @@ public class GameDataTests : PageTest
         Click(page, "Clone to new version");
         await FillDialog(page, "2.0.0");
         await Confirm(page);
-        await menu.WaitForAssertionAsync(() => Assert.Contains("/gamedata/2.0.0", menu.Markup));
+        await Eventually(menu, () => Assert.Contains("/gamedata/2.0.0", menu.Markup));
 
         var clone = await OpenVersion("2.0.0");
         Click(clone, "Delete version");
         await Confirm(clone);
-        await menu.WaitForAssertionAsync(() => Assert.DoesNotContain("/gamedata/2.0.0", menu.Markup));
+        await Eventually(menu, () => Assert.DoesNotContain("/gamedata/2.0.0", menu.Markup));
         Assert.Equal(Services.GetRequiredService<NavigationManager>().BaseUri, Services.GetRequiredService<NavigationManager>().Uri);
     }
 
@@ -146,16 +146,16 @@ public class GameDataTests : PageTest
         var page = await OpenVersion("1.0.0");
         Click(page, "Change version from spreadsheet");
         await FillDialog(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Perks - Create", page.FindAll(".rz-dialog").Last().TextContent));
+        await Eventually(page, () => Assert.Contains("Perks - Create", page.FindAll(".rz-dialog").Last().TextContent));
         Assert.Contains("Items - Update", page.FindAll(".rz-dialog").Last().TextContent);
 
         Click(page, "Compare");
-        await page.WaitForAssertionAsync(() => Assert.Contains("9.5", page.FindAll(".rz-dialog").Last().TextContent));
+        await Eventually(page, () => Assert.Contains("9.5", page.FindAll(".rz-dialog").Last().TextContent));
         Services.GetRequiredService<DialogService>().Close();
         Services.GetRequiredService<DialogService>().Close();
 
         await Confirm(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Version tables updated", page.Markup));
+        await Eventually(page, () => Assert.Contains("Version tables updated", page.Markup));
         Assert.Equal("id,perk\nint,string\n1,Fast", await StoredCsv("1.0.0", "Perks"));
     }
 
@@ -187,7 +187,7 @@ public class GameDataTests : PageTest
     public async Task Localization_ShowsSortsAndFiltersTheTable()
     {
         var page = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0"));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Au revoir", page.Markup));
+        await Eventually(page, () => Assert.Contains("Au revoir", page.Markup));
 
         var grid = page.FindComponent<RadzenDataGrid<Dictionary<string, string>>>();
         await page.InvokeAsync(() => grid.Instance.OrderBy("it[\"en\"]"));
@@ -201,15 +201,15 @@ public class GameDataTests : PageTest
     public async Task Localization_LoadsASheetOrTheStore_SavesToAnotherVersion_AndDeletes()
     {
         var page = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0"));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Au revoir", page.Markup));
+        await Eventually(page, () => Assert.Contains("Au revoir", page.Markup));
         Click(page, "Load from sheet");
         await FillDialog(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Victoire", page.Markup));
+        await Eventually(page, () => Assert.Contains("Victoire", page.Markup));
         Click(page, "Load from DB v1.0.0");
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Victoire", page.Markup));
+        await Eventually(page, () => Assert.DoesNotContain("Victoire", page.Markup));
         Click(page, "Load from sheet");
         await FillDialog(page);
-        await page.WaitForAssertionAsync(() => Assert.Contains("Victoire", page.Markup));
+        await Eventually(page, () => Assert.Contains("Victoire", page.Markup));
 
         Click(page, "Load to DB");
         await FillDialog(page, "1.1.0");
@@ -218,7 +218,7 @@ public class GameDataTests : PageTest
         Assert.Equal("ID,en,fr\nstring,string,string\nk1,Hello,Bonjour\nk2,Bye,\nk3,Win,Victoire", await StoredCsv("1.1.0", "Localization"));
 
         var other = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.1.0"));
-        await other.WaitForAssertionAsync(() => Assert.Contains("Victoire", other.Markup));
+        await Eventually(other, () => Assert.Contains("Victoire", other.Markup));
         Click(other, "Delete from DB v1.1.0");
         await Confirm(other);
         await WaitForMessage(other, "Localization does not exist yet");
@@ -229,15 +229,15 @@ public class GameDataTests : PageTest
     public async Task RedisEventSetups_ShowsAVersionsEventsAndTheirSetups()
     {
         var page = Render<RedisEventSetups>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("1.0.0", page.Markup));
+        await Eventually(page, () => Assert.Contains("1.0.0", page.Markup));
         Assert.DoesNotContain("Is Enabled", page.Markup);
         Click(page, "show disabled GameData versions");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Is Enabled", page.Markup));
+        await Eventually(page, () => Assert.Contains("Is Enabled", page.Markup));
 
         page.FindAll("tr").First(r => r.TextContent.Contains("1.0.0")).QuerySelector("button")!.Click();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Summer event", page.Markup));
+        await Eventually(page, () => Assert.Contains("Summer event", page.Markup));
         page.FindAll("tr").First(r => r.TextContent.Contains("Summer event")).QuerySelector("button")!.Click();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Kills", page.Markup));
+        await Eventually(page, () => Assert.Contains("Kills", page.Markup));
         Assert.Contains("s1", page.Markup);
     }
 
@@ -245,7 +245,7 @@ public class GameDataTests : PageTest
     public async Task Preview_UpdatesAndSwapsTheBuildUrls_AndOpensTheGame()
     {
         var page = Render<Preview>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Update PREproduction url", page.Markup));
+        await Eventually(page, () => Assert.Contains("Update PREproduction url", page.Markup));
         var preview = page.FindComponents<RadzenTextBox>().Last();
         preview.Find("input").Change("not a url");
         Click(page, "Update PREproduction url");
@@ -261,7 +261,7 @@ public class GameDataTests : PageTest
         Click(page, "Swap PREproduction to production build url");
         await WaitForMessage(page, "Successfuly swaped and saved");
         var reloaded = Render<Preview>();
-        await reloaded.WaitForAssertionAsync(() => Assert.Equal("http://localhost:5080/builds/next/", reloaded.FindComponents<RadzenTextBox>().First().Instance.Value));
+        await Eventually(reloaded, () => Assert.Equal("http://localhost:5080/builds/next/", reloaded.FindComponents<RadzenTextBox>().First().Instance.Value));
         Click(reloaded, "Go to production build");
         Assert.Equal($"{Backend.Url}/game", JSInterop.Invocations["open"].Last().Arguments[0]);
     }

@@ -34,7 +34,7 @@ public class LiveOpsTests : PageTest
     public async Task Inboxes_ListsTheMessages_WithTheirStatusRecipientsAndRewards()
     {
         var page = Render<Inboxes>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Ann - acc1", page.Markup));
+        await Eventually(page, () => Assert.Contains("Ann - acc1", page.Markup));
         Assert.Contains("For all accounts", page.Markup);
         Assert.Contains("pool_event", page.Markup);
         Assert.Contains("Admin", page.Markup);
@@ -50,7 +50,7 @@ public class LiveOpsTests : PageTest
                 new FilterDescriptor { Property = "EndDateUTC", FilterValue = new DateTime(2001, 1, 1), FilterOperator = FilterOperator.GreaterThanOrEquals },
             },
         }));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Old news", page.Markup));
+        await Eventually(page, () => Assert.Contains("Old news", page.Markup));
         Assert.Contains(">Ended<", page.Markup);
         Assert.Contains(">Not started<", page.Markup);
         Assert.Contains(">Disabled<", page.Markup);
@@ -66,7 +66,7 @@ public class LiveOpsTests : PageTest
     public async Task Inbox_ValidatesRecipientsAndRewards_ThenSavesANewMessage()
     {
         var page = Render<Inbox>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Add message to all accounts", page.Markup));
+        await Eventually(page, () => Assert.Contains("Add message to all accounts", page.Markup));
         void AddToList(int list) => page.FindAll("button").Where(b => b.TextContent.Contains("to list")).ElementAt(list).Click();
         var boxes = page.FindComponents<RadzenTextBox>();
         await Type(page, boxes[0].Instance, "acc2,acc404");
@@ -76,7 +76,7 @@ public class LiveOpsTests : PageTest
         AddToList(1);
         Click(page, "Validate Accounts");
         await WaitForMessage(page, detail => detail.Contains("Non validated accountIds: acc404;"));
-        await page.WaitForAssertionAsync(() => Assert.Contains("acc1", page.FindComponents<RadzenDataGrid<Common.Dto.Inbox.AccountNickname>>().First().Markup));
+        await Eventually(page, () => Assert.Contains("acc1", page.FindComponents<RadzenDataGrid<Common.Dto.Inbox.AccountNickname>>().First().Markup));
 
         await Type(page, page.FindComponents<RadzenTextBox>().Single(t => t.Instance.Placeholder == "Title...").Instance, "Fresh news");
         var autoCompletes = page.FindComponents<RadzenAutoComplete>();
@@ -95,11 +95,11 @@ public class LiveOpsTests : PageTest
         await Choose(page, dates[0].Instance, DateTime.UtcNow.Date.AddDays(-1));
         await Choose(page, dates[1].Instance, DateTime.UtcNow.Date.AddDays(30));
         Click(page, "Add message to selected accounts");
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
         await WaitForMessage(page, "Saved successfully");
 
         var list = Render<Inboxes>();
-        await list.WaitForAssertionAsync(() => Assert.Contains("Fresh news", list.Markup));
+        await Eventually(list, () => Assert.Contains("Fresh news", list.Markup));
         var saved = list.FindComponent<RadzenDataGrid<InboxMessage>>().Instance.Data.Single(m => m.Title == "Fresh news");
         Assert.Equal(new[] { "acc2", "acc1" }, saved.AccountIds.OrderByDescending(a => a));
         Assert.Equal(new[] { "pool_daily", "gold:5", "gem:7" }, saved.InboxMessageRewards.Select(r => r.RewardPoolId ?? $"{r.ItemId}:{r.Amount}"));
@@ -109,18 +109,18 @@ public class LiveOpsTests : PageTest
     public async Task Inbox_EditsALoadedMessage_OrDiscardsTheChanges()
     {
         var page = Render<Inbox>(p => p.Add(c => c.Id, "1"));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Bob", page.Markup));
+        await Eventually(page, () => Assert.Contains("Bob", page.Markup));
         await Type(page, page.FindComponents<RadzenTextBox>().Single(t => t.Instance.Placeholder == "Title...").Instance, "Welcome back");
         page.FindAll("tr").First(r => r.TextContent.Contains("Bob")).QuerySelector("button")!.Click();
         Click(page, "Edit message");
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
         await WaitForMessage(page, "Saved successfully");
         var stored = await StoredMessage(1);
         Assert.Equal("Welcome back", stored.Title);
         Assert.Equal(new[] { "acc1" }, stored.AccountIds);
 
         Click(page, "Discard");
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
         Assert.EndsWith("/inboxes", Uri);
 
         var wrong = Render<Inbox>(p => p.Add(c => c.Id, "abc"));
@@ -132,9 +132,9 @@ public class LiveOpsTests : PageTest
     {
         SignIn(ControlPanelPermission.SEND_INBOX_MESSAGE_WITHOUT_REWARDS);
         var page = Render<Inbox>(p => p.Add(c => c.Id, "1"));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Ann", page.Markup));
+        await Eventually(page, () => Assert.Contains("Ann", page.Markup));
         Click(page, "Edit message");
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
         await WaitForMessage(page, "No authority for you to change it to enabled message with rewards");
     }
 
@@ -143,7 +143,7 @@ public class LiveOpsTests : PageTest
     {
         SignIn(ControlPanelPermission.SendEmails);
         var page = Render<SendEmailPage>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Send emails", page.Markup));
+        await Eventually(page, () => Assert.Contains("Send emails", page.Markup));
         Click(page, "Send");
         await WaitForMessage(page, "Missing receiver");
 
@@ -160,20 +160,20 @@ public class LiveOpsTests : PageTest
     public async Task ItemManagement_PassesTheTwoFactorGate_ThenListsChangesAndBurnsItems()
     {
         var page = Render<UserItemManagement>();
-        await page.WaitForAssertionAsync(() => Click(page, "Pass 2FA"));
-        await page.WaitForAssertionAsync(() => Assert.NotNull(page.Find(".rz-dialog input")));
+        await Eventually(page, () => Click(page, "Pass 2FA"));
+        await Eventually(page, () => Assert.NotNull(page.Find(".rz-dialog input")));
         page.Find(".rz-dialog input").Change("000000");
         Click(page, "Submit");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Incorrect auth code", page.Find(".rz-dialog").TextContent));
+        await Eventually(page, () => Assert.Contains("Incorrect auth code", page.Find(".rz-dialog").TextContent));
         page.Find(".rz-dialog input").Change("123456");
         Click(page, "Submit");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Get Items", page.Markup));
+        await Eventually(page, () => Assert.Contains("Get Items", page.Markup));
 
         var lookup = page.FindComponents<RadzenAutoComplete>().Last().Instance;
         await Choose(page, lookup, "Ann");
         await Choose(page, page.FindComponents<RadzenDropDown<string>>().Single(d => d.Instance.Placeholder == "Select category...").Instance, "All");
         Click(page, "Get Items");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Golden chest", page.Markup));
+        await Eventually(page, () => Assert.Contains("Golden chest", page.Markup));
 
         await Choose(page, page.FindComponents<RadzenAutoComplete>().First().Instance, "Ann");
         await Choose(page, page.FindComponents<RadzenDropDown<string>>().Single(d => d.Instance.Placeholder == "Select item...").Instance, "gold");
@@ -181,13 +181,13 @@ public class LiveOpsTests : PageTest
         Click(page, "Execute");
         await WaitForMessage(page, "Items amount successfully changed");
         Click(page, "Get Items");
-        await page.WaitForAssertionAsync(() => Assert.Contains("7.5", page.Markup));
+        await Eventually(page, () => Assert.Contains("7.5", page.Markup));
 
         Click(page, "Burn all user items");
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
         await WaitForMessage(page, "Items burned successfully");
         Click(page, "Get Items");
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Golden chest", page.Markup));
+        await Eventually(page, () => Assert.DoesNotContain("Golden chest", page.Markup));
     }
 
     [Fact]

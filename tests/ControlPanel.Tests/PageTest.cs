@@ -80,6 +80,25 @@ public abstract class PageTest : BunitContext
         }
     }
 
+    /// <summary>
+    /// Retries the check on the page's renderer until it passes, for ten seconds at most.
+    /// </summary>
+    protected static async Task Eventually<T>(IRenderedComponent<T> page, Action check) where T : IComponent
+    {
+        for (var tries = 100; ; tries--)
+        {
+            try
+            {
+                await page.InvokeAsync(check);
+                return;
+            }
+            catch (Exception) when (tries > 0)
+            {
+                await Task.Delay(100);
+            }
+        }
+    }
+
     protected Task WaitForMessage<T>(IRenderedComponent<T> page, Func<string, bool> text) where T : IComponent =>
         Until(() => page.InvokeAsync(() => Notifications.Any(n => n.Detail != null && text(n.Detail))),
             () => "No such message; shown: " + string.Join(" | ", Notifications.Select(n => n.Detail)));

@@ -55,7 +55,7 @@ public class ShellTests : PageTest
     }
 
     [Fact]
-    public void Header_ShowsTheSignedInUser_AndLogoutSignsOut()
+    public async Task Header_ShowsTheSignedInUser_AndLogoutSignsOut()
     {
         SignIn(Everything, new Claim("avatar", "/a.png"), new Claim("userName", "admin"));
         var layout = Render<MainLayout>();
@@ -66,7 +66,7 @@ public class ShellTests : PageTest
         Assert.NotNull(layout.Find(".sidebar"));
 
         layout.FindAll("button").Single(b => b.TextContent.Contains("Logout")).Click();
-        layout.WaitForAssertion(() => Assert.EndsWith("/authentication/logout", Services.GetRequiredService<NavigationManager>().Uri));
+        await Eventually(layout, () => Assert.EndsWith("/authentication/logout", Services.GetRequiredService<NavigationManager>().Uri));
     }
 
     [Fact]
@@ -103,17 +103,17 @@ public class ShellTests : PageTest
 
     [Theory]
     [MemberData(nameof(StatsPages))]
-    public void StatsPage_DrawsTheBackendsData_OnlyWithItsFlag(Type page, ControlPanelPermission flag, string series, string denied)
+    public async Task StatsPage_DrawsTheBackendsData_OnlyWithItsFlag(Type page, ControlPanelPermission flag, string series, string denied)
     {
         SignIn(flag);
         var shown = Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
-        shown.WaitForAssertion(() => Assert.Contains("2026-12-07", shown.Markup));
+        await Eventually(shown, () => Assert.Contains("2026-12-07", shown.Markup));
         Assert.Contains(series, shown.Markup);
         Assert.DoesNotContain(denied, shown.Markup);
 
         SignIn(Everything & ~flag);
         var refused = Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
-        refused.WaitForAssertion(() => Assert.Contains(denied, refused.Markup));
+        await Eventually(refused, () => Assert.Contains(denied, refused.Markup));
         Assert.Empty(refused.FindComponents<StatWidget>());
     }
 
@@ -122,7 +122,7 @@ public class ShellTests : PageTest
     {
         SignIn(ControlPanelPermission.UnityConnectionStats);
         var page = Render<UnityConnectionStats>();
-        page.WaitForAssertion(() => Assert.Equal("/dashboard/GetUnityConnectionAndroidStats", page.FindComponent<StatWidget>().Instance.Route));
+        await Eventually(page, () => Assert.Equal("/dashboard/GetUnityConnectionAndroidStats", page.FindComponent<StatWidget>().Instance.Route));
 
         await page.InvokeAsync(() => page.FindComponent<RadzenDropDown<string>>().Instance.Change.InvokeAsync("WebGL"));
 
@@ -146,11 +146,11 @@ public class ShellTests : PageTest
     }
 
     [Fact]
-    public void StatWidget_ShowsABackendErrorAsAMessage()
+    public async Task StatWidget_ShowsABackendErrorAsAMessage()
     {
         var widget = Render<StatWidget>(p => p.Add(c => c.Title, "Ghosts").Add(c => c.Route, "/dashboard/GetGhosts"));
 
-        widget.WaitForAssertion(() => Assert.Contains(Notifications, n => n.Detail == "Error while loading Ghosts"));
+        await WaitForMessage(widget, "Error while loading Ghosts");
     }
 
     [Fact]

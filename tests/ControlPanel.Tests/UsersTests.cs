@@ -20,7 +20,7 @@ public class UsersTests : PageTest
     {
         SignIn(Everything);
         var page = Render<ManageUser>(p => p.Add(c => c.AccountId, accountId));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Nickname: ", page.Markup));
+        await Eventually(page, () => Assert.Contains("Nickname: ", page.Markup));
         return page;
     }
 
@@ -29,7 +29,7 @@ public class UsersTests : PageTest
     {
         SignIn(ControlPanelPermission.UserManagementControl);
         var page = Render<ManageUsers>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("acc3", page.Markup));
+        await Eventually(page, () => Assert.Contains("acc3", page.Markup));
 
         var grid = page.FindComponents<RadzenDataGrid<CantinaRoyale.Data.Entities.PlayerAccount>>().Last();
         await page.InvokeAsync(() => grid.Instance.LoadData.InvokeAsync(new LoadDataArgs
@@ -37,7 +37,7 @@ public class UsersTests : PageTest
             Skip = 0, Top = 25,
             Filters = new[] { new FilterDescriptor { Property = "Nickname", FilterValue = "Bo", FilterOperator = FilterOperator.Contains } },
         }));
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("acc3", grid.Markup));
+        await Eventually(page, () => Assert.DoesNotContain("acc3", grid.Markup));
         Assert.Contains("Bob", grid.Markup);
 
         page.FindAll("button").First(b => b.TextContent.Trim() == "edit").Click();
@@ -51,17 +51,17 @@ public class UsersTests : PageTest
         var page = Render<ManageUsers>();
         page.Find(".rz-panel-titlebar-toggler").Click();
         IRenderedComponent<RadzenDataGrid<Common.Dto.ControPanel.Web3BannedUserDto>> Banned() => page.FindComponent<RadzenDataGrid<Common.Dto.ControPanel.Web3BannedUserDto>>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Dora", Banned().Markup));
+        await Eventually(page, () => Assert.Contains("Dora", Banned().Markup));
 
         Click(page, "Ban users");
         await WaitForMessage(page, "No users to ban");
 
         page.FindComponent<RadzenFormField>().FindComponent<RadzenTextBox>().Find("input").Change("acc2, acc3");
         Click(page, "Ban users");
-        await page.WaitForAssertionAsync(() => Assert.Contains("acc3", Banned().Markup));
+        await Eventually(page, () => Assert.Contains("acc3", Banned().Markup));
 
         Banned().FindAll("tr").Single(r => r.TextContent.Contains("Dora")).QuerySelector("button")!.Click();
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Dora", Banned().Markup));
+        await Eventually(page, () => Assert.DoesNotContain("Dora", Banned().Markup));
     }
 
     [Fact]
@@ -84,10 +84,10 @@ public class UsersTests : PageTest
         var page = await OpenAccount("acc3");
         page.FindComponents<RadzenTextBox>().First(t => t.Instance.Placeholder == "Force nickname change").Find("input").Change("Cyd");
         Click(page, "Change nickname");
-        await page.WaitForAssertionAsync(() => Click(page, "Yes"));
+        await Eventually(page, () => Click(page, "Yes"));
 
         await WaitForMessage(page, "Successfully changed nickname");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Nickname: Cyd", page.Markup));
+        await Eventually(page, () => Assert.Contains("Nickname: Cyd", page.Markup));
     }
 
     [Fact]
@@ -102,21 +102,21 @@ public class UsersTests : PageTest
         await Choose(page, page.FindComponents<RadzenDatePicker<DateTime?>>().First().Instance, null);
         Click(page, "Ban");
         await WaitForMessage(page, "Successfully add ban to user");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Use of cheats", page.Markup));
+        await Eventually(page, () => Assert.Contains("Use of cheats", page.Markup));
 
         Click(page, "Unban");
         await WaitForMessage(page, "Successfully remove ban for user");
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Trim() == "Unban"));
+        await Eventually(page, () => Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Trim() == "Unban"));
     }
 
     [Fact]
     public async Task ManageUser_ShowsReportsCheatsAndAfks()
     {
         var page = await OpenAccount("acc1");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Away from keyboard", page.Markup));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Checked, Emulator, Speed hack", page.Markup));
+        await Eventually(page, () => Assert.Contains("Away from keyboard", page.Markup));
+        await Eventually(page, () => Assert.Contains("Checked, Emulator, Speed hack", page.Markup));
         Assert.DoesNotContain("Installed outside the store", page.Markup);
-        await page.WaitForAssertionAsync(() => Assert.Contains("12/12/2026", page.FindComponent<RadzenDataGrid<Common.Dto.ControPanel.PlayerSessionAfkModel>>().Markup));
+        await Eventually(page, () => Assert.Contains("12/12/2026", page.FindComponent<RadzenDataGrid<Common.Dto.ControPanel.PlayerSessionAfkModel>>().Markup));
     }
 
     [Fact]
@@ -124,7 +124,7 @@ public class UsersTests : PageTest
     {
         var page = await OpenAccount("acc4");
         Click(page, "Create Current Battle Pass");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Update Battle pass", page.Markup));
+        await Eventually(page, () => Assert.Contains("Update Battle pass", page.Markup));
 
         await Choose(page, page.FindComponents<RadzenSelectBar<int>>().First(s => s.Instance.Size == ButtonSize.Small).Instance, 2);
         Click(page, "Update Battle pass");
@@ -144,7 +144,7 @@ public class UsersTests : PageTest
         page.FindComponents<RadzenTextBox>().Last().Find("input").Change("new@player.com");
         Click(page, "Clone");
 
-        await page.WaitForAssertionAsync(() => Assert.Matches("/manageUsers/acc-[0-9a-f]+$", Services.GetRequiredService<NavigationManager>().Uri));
+        await Eventually(page, () => Assert.Matches("/manageUsers/acc-[0-9a-f]+$", Services.GetRequiredService<NavigationManager>().Uri));
     }
 
     [Fact]
@@ -161,7 +161,7 @@ public class UsersTests : PageTest
         await WaitForMessage(page, "Successfully executed message");
 
         Click(page, "Skins");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Blue skin", page.Markup));
+        await Eventually(page, () => Assert.Contains("Blue skin", page.Markup));
     }
 
     [Fact]
@@ -170,14 +170,14 @@ public class UsersTests : PageTest
         SignIn(ControlPanelPermission.IndividualCharactersAndNftsList);
         var page = Render<ManualAudit>();
         await Choose(page, page.FindComponent<RadzenDatePicker<DateTime?>>().Instance, new DateTime(2026, 12, 13));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Wear reset", page.Markup));
+        await Eventually(page, () => Assert.Contains("Wear reset", page.Markup));
         Assert.DoesNotContain("Level set", page.Markup);
 
         await Choose(page, page.FindComponent<RadzenDatePicker<DateTime?>>().Instance, new DateTime(2026, 1, 1));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Level set", page.Markup));
+        await Eventually(page, () => Assert.Contains("Level set", page.Markup));
         var grid = page.FindComponent<RadzenDataGrid<Common.Dto.ControPanel.ManualAudit.ManualAuditDto>>();
         await page.InvokeAsync(() => grid.Instance.ExpandRow(grid.Instance.Data.First(d => d.Description == "Level set")));
-        await page.WaitForAssertionAsync(() => Assert.Contains("Speed", page.Markup));
+        await Eventually(page, () => Assert.Contains("Speed", page.Markup));
         Assert.DoesNotContain("Armor", page.Markup);
     }
 
@@ -186,15 +186,15 @@ public class UsersTests : PageTest
     {
         SignIn(ControlPanelPermission.ViewEvilUsers);
         var page = Render<EvilUsers>();
-        await page.WaitForAssertionAsync(() => Click(page, "All Time"));
+        await Eventually(page, () => Click(page, "All Time"));
         string Cheaters() => page.FindComponents<RadzenDataGrid<Common.Dto.ControPanel.EvilUserPagePlayerModel>>()[1].Markup;
-        await page.WaitForAssertionAsync(() => Assert.Contains("acc3", Cheaters()));
+        await Eventually(page, () => Assert.Contains("acc3", Cheaters()));
         Assert.Contains("/manageUsers/acc1", page.Markup);
 
         var cheatFilter = page.FindComponents<RadzenDropDown<IEnumerable<int>>>().First();
         await Choose(page, cheatFilter.Instance, new[] { Array.IndexOf(Enum.GetValues<CheatFlagsEnum>(), CheatFlagsEnum.SpeedHack) });
         page.FindAll("button").First(b => b.TextContent.Contains("Apply")).Click();
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("acc3", Cheaters()));
+        await Eventually(page, () => Assert.DoesNotContain("acc3", Cheaters()));
         Assert.Contains("Ann", Cheaters());
 
         var dates = page.FindComponents<RadzenDatePicker<DateTime?>>();

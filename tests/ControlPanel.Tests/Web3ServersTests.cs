@@ -27,33 +27,33 @@ public class Web3ServersTests : PageTest
     public async Task Balances_FiltersAndPagesFromTheQuery()
     {
         var page = Render<Balances>();
-        await page.WaitForAssertionAsync(() => Assert.Equal(5, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Count));
+        await Eventually(page, () => Assert.Equal(5, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Count));
         await Choose(page, page.FindComponent<RadzenAutoComplete>().Instance, "acc1,acc2");
         await Type(page, "Collections", "HERO-1a2b3c");
         Click(page, "Filter balances");
-        await page.WaitForAssertionAsync(() => Assert.Equal(2, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Count));
+        await Eventually(page, () => Assert.Equal(2, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Count));
 
         await Type(page, "From", "1");
         Click(page, "Filter balances");
-        await page.WaitForAssertionAsync(() => Assert.Equal(3, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Data.Single().Id));
+        await Eventually(page, () => Assert.Equal(3, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Data.Single().Id));
 
         var grid = page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance;
         await page.InvokeAsync(() => grid.LoadData.InvokeAsync(new Radzen.LoadDataArgs { Skip = 0, Top = 1 }));
-        await page.WaitForAssertionAsync(() => Assert.Equal(1, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Data.Single().Id));
+        await Eventually(page, () => Assert.Equal(1, page.FindComponent<RadzenDataGrid<BalanceDto>>().Instance.Data.Single().Id));
     }
 
     [Fact]
     public async Task InternalTransactions_FiltersByUserAndHash_ShowingWhenEachWasSent()
     {
         var page = Render<InternalTransactions>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Tournament prize", page.Markup));
+        await Eventually(page, () => Assert.Contains("Tournament prize", page.Markup));
         var grid = page.FindComponent<RadzenDataGrid<Common.Dto.Transactions.InternalTransactionsDto>>();
         Assert.Contains(new DateTime(2026, 12, 11, 10, 5, 0).ToString(), grid.Markup);
 
         await Choose(page, page.FindComponents<RadzenTextBox>().First().Instance, "acc1");
         await Choose(page, page.FindComponents<RadzenTextBox>().ElementAt(2).Instance, "0xabc1");
         Click(page, "Filter transactions");
-        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("Refund", page.Markup));
+        await Eventually(page, () => Assert.DoesNotContain("Refund", page.Markup));
         Assert.Contains("Daily reward", page.Markup);
     }
 
@@ -61,18 +61,18 @@ public class Web3ServersTests : PageTest
     public async Task Tokens_SendsTickedNftsAndTokenAmounts_AndTheSentNftsLeaveTheWallet()
     {
         var page = Render<Tokens>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("GEM-9a8b7c", page.Markup));
-        await page.WaitForAssertionAsync(() => Assert.Contains("HERO-1a2b3c-02", page.Markup));
+        await Eventually(page, () => Assert.Contains("GEM-9a8b7c", page.Markup));
+        await Eventually(page, () => Assert.Contains("HERO-1a2b3c-02", page.Markup));
         page.FindAll("tr").First(r => r.TextContent.Contains("HERO-1a2b3c-02")).QuerySelector("input[type=checkbox]")!.Change(true);
-        await page.WaitForAssertionAsync(() => page.FindAll("tr").First(r => r.TextContent.Contains("GEM-9a8b7c")).QuerySelector("input")!.Change("5"));
+        await Eventually(page, () => page.FindAll("tr").First(r => r.TextContent.Contains("GEM-9a8b7c")).QuerySelector("input")!.Change("5"));
         await Type(page, "Receiver", "erd1receiver");
         Click(page, "Send or mint NFTs");
 
-        await page.WaitForAssertionAsync(() => Assert.Contains("Transaction successful!", page.Markup));
+        await Eventually(page, () => Assert.Contains("Transaction successful!", page.Markup));
         Assert.Contains($"{Configuration["Domains:Multiversx"]}/transactions/", page.Markup);
 
         var reloaded = Render<Tokens>();
-        await reloaded.WaitForAssertionAsync(() => Assert.Contains("HERO-1a2b3c-03", reloaded.Markup));
+        await Eventually(reloaded, () => Assert.Contains("HERO-1a2b3c-03", reloaded.Markup));
         Assert.DoesNotContain("HERO-1a2b3c-02", reloaded.Markup);
         Assert.Contains("45", reloaded.FindAll("tr").First(r => r.TextContent.Contains("GEM-9a8b7c")).TextContent);
     }
@@ -81,37 +81,37 @@ public class Web3ServersTests : PageTest
     public async Task WhiteList_AddsRemovesBulkInsertsAndChecksEmails()
     {
         var page = Render<WhiteList>();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Count: 2", page.Markup));
+        await Eventually(page, () => Assert.Contains("Count: 2", page.Markup));
         Click(page, "Add");
         await WaitForMessage(page, "Email is required");
 
         await Choose(page, page.FindComponent<RadzenTextBox>().Instance, "cid@example.com");
         Click(page, "Add");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Count: 3", page.Markup));
+        await Eventually(page, () => Assert.Contains("Count: 3", page.Markup));
         Click(page, "Remove");
-        await page.WaitForAssertionAsync(() => Assert.Contains("Count: 2", page.Markup));
+        await Eventually(page, () => Assert.Contains("Count: 2", page.Markup));
 
         Click(page, "Bulk Insert Emails");
-        await page.WaitForAssertionAsync(() => page.Find(".rz-dialog textarea").Change("dora@example.com, eve@example.com"));
+        await Eventually(page, () => page.Find(".rz-dialog textarea").Change("dora@example.com, eve@example.com"));
         page.Find(".rz-dialog form").Submit();
-        await page.WaitForAssertionAsync(() => Assert.Contains("Count: 4", page.Markup));
+        await Eventually(page, () => Assert.Contains("Count: 4", page.Markup));
 
         Click(page, "Check Emails");
-        await page.WaitForAssertionAsync(() => page.Find(".rz-dialog textarea").Change("ann@example.com,zed@example.com"));
+        await Eventually(page, () => page.Find(".rz-dialog textarea").Change("ann@example.com,zed@example.com"));
         page.Find(".rz-dialog form").Submit();
-        await page.WaitForAssertionAsync(() => Assert.Contains("zed@example.com", page.Find(".rz-dialog").TextContent));
+        await Eventually(page, () => Assert.Contains("zed@example.com", page.Find(".rz-dialog").TextContent));
         Assert.DoesNotContain("ann@example.com", page.Find(".rz-dialog").TextContent.Replace("ann@example.com,zed", ""));
 
         page.Find(".rz-dialog textarea").Change("ann@example.com");
         page.Find(".rz-dialog form").Submit();
-        await page.WaitForAssertionAsync(() => Assert.Contains("All emails are whitelisted", page.Find(".rz-dialog").TextContent));
+        await Eventually(page, () => Assert.Contains("All emails are whitelisted", page.Find(".rz-dialog").TextContent));
     }
 
     [Fact]
     public async Task ServersConfiguration_ShowsEachBuild_AndAddsEditsAndDeletesLocations()
     {
         var page = Render<StandbyServersConfiguration>();
-        await page.WaitForAssertionAsync(() => Assert.Equal(2, page.FindComponents<RadzenDataGrid<LocationConfiguration>>().Count));
+        await Eventually(page, () => Assert.Equal(2, page.FindComponents<RadzenDataGrid<LocationConfiguration>>().Count));
         LocationConfiguration Row(string build, string location) =>
             page.FindComponents<RadzenDataGrid<LocationConfiguration>>()[build == "build-1" ? 0 : 1].Instance.Data.SingleOrDefault(l => l.Location == location);
         var europe = Row("build-1", "europe");
@@ -129,20 +129,24 @@ public class Web3ServersTests : PageTest
             page.FindComponents<RadzenDataGrid<LocationConfiguration>>()[0].FindAll("tr").First(r => r.TextContent.Contains(location)).QuerySelector("button")!.Click();
 
         page.FindAll("button").First(b => b.TextContent.Contains("Add New Location")).Click();
+        await Eventually(page, () => page.FindComponent<RadzenDropDown<string>>());
         await Choose(page, page.FindComponent<RadzenDropDown<string>>().Instance, "oceania");
+        await Eventually(page, () => page.FindComponent<RadzenNumeric<int>>());
         await Choose(page, page.FindComponent<RadzenNumeric<int>>().Instance, 3);
         Click(page, "check");
         await Until(async () => (await Stored()).GetValueOrDefault("oceania") == 3, () => "oceania was not inserted");
         Click(page, "Refresh");
-        await page.WaitForAssertionAsync(() => Assert.Equal(3, Row("build-1", "oceania")?.TargetStandbyCount));
+        await Eventually(page, () => Assert.Equal(3, Row("build-1", "oceania")?.TargetStandbyCount));
 
         Edit("north-america");
+        await Eventually(page, () => page.FindComponent<RadzenNumeric<int>>());
         await Choose(page, page.FindComponent<RadzenNumeric<int>>().Instance, 9);
         Click(page, "close");
         Click(page, "Refresh");
-        await page.WaitForAssertionAsync(() => Assert.Equal(1, Row("build-1", "north-america").TargetStandbyCount));
+        await Eventually(page, () => Assert.Equal(1, Row("build-1", "north-america").TargetStandbyCount));
 
         Edit("north-america");
+        await Eventually(page, () => page.FindComponent<RadzenNumeric<int>>());
         await Choose(page, page.FindComponent<RadzenNumeric<int>>().Instance, 4);
         Click(page, "check");
         await Until(async () => (await Stored())["north-america"] == 4, () => "north-america was not updated");
@@ -151,7 +155,7 @@ public class Web3ServersTests : PageTest
         await Until(async () => !(await Stored()).ContainsKey("oceania"), () => "oceania was not deleted");
 
         var reloaded = Render<StandbyServersConfiguration>();
-        await reloaded.WaitForAssertionAsync(() => Assert.Equal(2, reloaded.FindComponents<RadzenDataGrid<LocationConfiguration>>().Count));
+        await Eventually(reloaded, () => Assert.Equal(2, reloaded.FindComponents<RadzenDataGrid<LocationConfiguration>>().Count));
         var build1 = reloaded.FindComponents<RadzenDataGrid<LocationConfiguration>>()[0].Instance.Data.ToList();
         Assert.Equal(4, build1.Single(l => l.Location == "north-america").TargetStandbyCount);
         Assert.DoesNotContain(build1, l => l.Location == "oceania");
