@@ -138,20 +138,20 @@ public class Web3ServersTests : PageTest
         Click(page, "Refresh");
         await Eventually(page, () => Assert.Equal(3, Row("build-1", "oceania")?.TargetStandbyCount));
 
-        Edit("north-america");
+        await Eventually(page, () => Edit("north-america"));
         await Eventually(page, () => page.FindComponent<RadzenNumeric<int>>());
         await Choose(page, page.FindComponent<RadzenNumeric<int>>().Instance, 9);
         Click(page, "close");
         Click(page, "Refresh");
         await Eventually(page, () => Assert.Equal(1, Row("build-1", "north-america").TargetStandbyCount));
 
-        Edit("north-america");
+        await Eventually(page, () => Edit("north-america"));
         await Eventually(page, () => page.FindComponent<RadzenNumeric<int>>());
         await Choose(page, page.FindComponent<RadzenNumeric<int>>().Instance, 4);
         Click(page, "check");
         await Until(async () => (await Stored())["north-america"] == 4, () => "north-america was not updated");
-        Edit("oceania");
-        Click(page, "delete");
+        await Eventually(page, () => Edit("oceania"));
+        await Eventually(page, () => Click(page, "delete"));
         await Until(async () => !(await Stored()).ContainsKey("oceania"), () => "oceania was not deleted");
 
         var reloaded = Render<StandbyServersConfiguration>();
