@@ -64,6 +64,9 @@ public static class LiveOpsRoutes
             }
 
             message.AccountIds ??= Array.Empty<string>();
+            // The picked dates come without a zone mark; they are UTC, as their names say.
+            message.FromDateUTC = DateTime.SpecifyKind(message.FromDateUTC, DateTimeKind.Utc);
+            message.EndDateUTC = DateTime.SpecifyKind(message.EndDateUTC, DateTimeKind.Utc);
             message.CreatedBy = stored?.CreatedBy ?? Caller(request);
             message.LastModifiedBy = Caller(request);
             message.LastModifiedUTC = DateTime.UtcNow;

@@ -1,10 +1,12 @@
 // Stand-in for the sign-in service: OpenID Connect discovery, authorize (a form that lists the
 // users of the settings), token, userinfo and end-session. It checks no password and signs no
-// token; the tokens carry sub, userName, avatar, role and permissions.
+// token; the tokens carry sub, userName, avatar, role and permissions. A cookie keeps who signed
+// in on this browser until end-session.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Primitives;
 
 namespace ControlPanelBackend;
 
@@ -40,10 +42,13 @@ public static class SignIn
 
         app.MapGet("/connect/authorize", (HttpRequest request) =>
         {
-            // It keeps no sign-in session, so a silent sign-in always needs the form.
+            // A silent sign-in gets a code for the user of the sign-in cookie, or needs the form.
             if (request.Query["prompt"] == "none")
             {
-                return Results.Redirect($"{request.Query["redirect_uri"]}?error=login_required&state={Uri.EscapeDataString(request.Query["state"])}");
+                var user = users.FirstOrDefault(u => u.Sub == request.Cookies[Cookie]);
+                return user == null
+                    ? Results.Redirect($"{request.Query["redirect_uri"]}?error=login_required&state={Uri.EscapeDataString(request.Query["state"])}")
+                    : Grant(user, request.Query);
             }
 
             var hidden = string.Concat(request.Query.Select(q =>
@@ -55,12 +60,11 @@ public static class SignIn
                 "text/html");
         });
 
-        app.MapPost("/connect/authorize", async (HttpRequest request) =>
+        app.MapPost("/connect/authorize", async (HttpRequest request, HttpResponse response) =>
         {
             var form = await request.ReadFormAsync();
-            var code = Guid.NewGuid().ToString("N");
-            codes[code] = (users.First(u => u.Sub == form["user"]), form["nonce"], form["client_id"]);
-            return Results.Redirect($"{form["redirect_uri"]}?code={code}&state={Uri.EscapeDataString(form["state"])}");
+            response.Cookies.Append(Cookie, form["user"], new CookieOptions { HttpOnly = true, Path = "/connect" });
+            return Grant(users.First(u => u.Sub == form["user"]), form);
         });
 
         app.MapPost("/connect/token", async (HttpRequest request) =>
@@ -90,8 +94,21 @@ public static class SignIn
             return Results.Json(Claims(user));
         });
 
-        app.MapGet("/connect/endsession", (string post_logout_redirect_uri, string state) =>
-            Results.Redirect($"{post_logout_redirect_uri}?state={Uri.EscapeDataString(state ?? "")}"));
+        app.MapGet("/connect/endsession", (HttpResponse response, string post_logout_redirect_uri, string state) =>
+        {
+            response.Cookies.Delete(Cookie, new CookieOptions { Path = "/connect" });
+            return Results.Redirect($"{post_logout_redirect_uri}?state={Uri.EscapeDataString(state ?? "")}");
+        });
+    }
+
+    private const string Cookie = "signin";
+
+    private static IResult Grant(User user, IEnumerable<KeyValuePair<string, StringValues>> request)
+    {
+        var values = request.ToDictionary(v => v.Key, v => v.Value.ToString());
+        var code = Guid.NewGuid().ToString("N");
+        codes[code] = (user, values.GetValueOrDefault("nonce"), values.GetValueOrDefault("client_id"));
+        return Results.Redirect($"{values["redirect_uri"]}?code={code}&state={Uri.EscapeDataString(values["state"])}");
     }
 
     private static string Issuer(HttpRequest request) => $"{request.Scheme}://{request.Host}";

@@ -23,13 +23,16 @@ public static class StandIn
         var app = builder.Build();
         app.UseBlazorFrameworkFiles();
         app.UseStaticFiles();
+        // Routing runs after the files, so that the fallback below takes only what no file answers.
+        app.UseRouting();
         app.MapSignIn();
         app.MapDashboard();
         app.MapUsers();
         app.MapGameData();
         app.MapLiveOps();
         app.MapWeb3Servers();
-        app.MapFallbackToFile("index.html");
+        // Every path, also one whose last part holds a dot (/gamedata/1.0.0), is a page of the app.
+        app.MapFallbackToFile("{*path}", "index.html");
         return app;
     }
 }

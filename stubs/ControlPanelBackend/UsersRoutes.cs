@@ -1,5 +1,6 @@
 // Stand-in for the backend, identity and game-server routes of the player pages: accounts, their
 // characters, weapons, bans, reports, cheats, AFK sessions, battle passes, items, clones and audit.
+using System.Linq.Dynamic.Core;
 using System.Text.Json;
 using CantinaRoyale.Data.Entities;
 using Common;
@@ -8,6 +9,7 @@ using Common.Dto.ControPanel;
 using Common.Dto.ControPanel.ManualAudit;
 using Common.Dto.GameData;
 using Microsoft.AspNetCore.Mvc;
+using Radzen;
 using VerkoSdk;
 using VerkoSdk.ApiModels.GameEconomy;
 using VerkoSdk.VerkoClient;
@@ -175,28 +177,37 @@ public static class UsersRoutes
             return Results.Ok();
         });
 
-        app.MapGet("/playersession/get-acc-afk-stat", (string accountId, int skip, int top) =>
+        app.MapGet("/playersession/get-acc-afk-stat", (string accountId, string filter, string orderBy, int skip, int top) =>
         {
-            var days = afk.Where(s => s.AccountId == accountId).GroupBy(s => s.Date.Date)
-                .Select(g => new PlayerSessionAfkModel { Date = g.Key, Count = g.Count() }).OrderByDescending(d => d.Date).ToList();
+            var days = Query(afk.Where(s => s.AccountId == accountId).GroupBy(s => s.Date.Date)
+                .Select(g => new PlayerSessionAfkModel { Date = g.Key, Count = g.Count() }).OrderByDescending(d => d.Date), filter, orderBy);
             return new GetAccountAfkStatResponse { DataToShow = days.Skip(skip).Take(top).ToList(), CountOfAllData = days.Count };
         });
 
-        EvilUserPageStatResponse Grouped(IEnumerable<string> accountIds, int? skip, int? top)
+        // The grids' own filter and orderBy text (Radzen's expressions) is applied before the count
+        // and the paging, with the parser that Radzen carries.
+        List<T> Query<T>(IEnumerable<T> rows, string filter, string orderBy)
         {
-            var rows = accountIds.GroupBy(id => id).Select(g => new EvilUserPagePlayerModel { AccountId = g.Key, Nickname = Nickname(g.Key), Count = g.Count() })
-                .OrderByDescending(r => r.Count).ToList();
+            var query = rows.AsQueryable();
+            query = string.IsNullOrEmpty(filter) ? query : query.Where(filter);
+            return (string.IsNullOrEmpty(orderBy) ? query : query.OrderBy(orderBy)).ToList();
+        }
+
+        EvilUserPageStatResponse Grouped(IEnumerable<string> accountIds, string filter, string orderBy, int? skip, int? top)
+        {
+            var rows = Query(accountIds.GroupBy(id => id).Select(g => new EvilUserPagePlayerModel { AccountId = g.Key, Nickname = Nickname(g.Key), Count = g.Count() })
+                .OrderByDescending(r => r.Count), filter, orderBy);
             return new EvilUserPageStatResponse { DataToShow = rows.Skip(skip ?? 0).Take(top ?? rows.Count).ToList(), CountOfAllData = rows.Count };
         }
 
-        app.MapGet("/playersession/get-accounts-grouped-afk-stat", (DateTime dateFrom, DateTime dateTo, int? skip, int? top) =>
-            Grouped(afk.Where(s => s.Date >= dateFrom && s.Date < dateTo).Select(s => s.AccountId), skip, top));
+        app.MapGet("/playersession/get-accounts-grouped-afk-stat", (DateTime dateFrom, DateTime dateTo, string filter, string orderBy, int? skip, int? top) =>
+            Grouped(afk.Where(s => s.Date >= dateFrom && s.Date < dateTo).Select(s => s.AccountId), filter, orderBy, skip, top));
         app.MapPost("/homescreenimpression/get-accounts-grouped-cheat-stat", (GetAccountsGroupedCheatStatBodyDto body) =>
             Grouped(impressions.Where(i => i.UtcDate >= body.DateFrom && i.UtcDate < body.DateTo && i.CheatFlags > 1
-                && (body.SelectedIncludingCheatFlags == null || (i.CheatFlags & (long)body.SelectedIncludingCheatFlags) != 0)).Select(i => i.AccountId), body.Skip, body.Top));
+                && (body.SelectedIncludingCheatFlags == null || (i.CheatFlags & (long)body.SelectedIncludingCheatFlags) != 0)).Select(i => i.AccountId), body.Filter, body.OrderBy, body.Skip, body.Top));
         app.MapPost("/accountreported/get-accounts-grouped-reported-stat", (GetAccountsGroupedReportedStatBodyDto body) =>
             Grouped(reports.Where(r => r.ReportTime >= body.DateFrom && r.ReportTime < body.DateTo
-                && (body.SelectedEnumReportType.Count == 0 || body.SelectedEnumReportType.Contains(r.AccountReportedReason.NameId))).Select(r => r.AccountId), body.Skip, body.Top));
+                && (body.SelectedEnumReportType.Count == 0 || body.SelectedEnumReportType.Contains(r.AccountReportedReason.NameId))).Select(r => r.AccountId), body.Filter, body.OrderBy, body.Skip, body.Top));
 
         app.MapGet("/character/get-manual-audit-info", (DateTime from) => audit.Where(a => a.DateCreated >= from));
 
