@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Radzen;
 using Radzen.Blazor;
+using System.Net.Http.Json;
 using GameDataPage = CantinaRoyale_ControlPanel.Pages.GameData;
 
 namespace ControlPanel.Tests;
@@ -143,6 +144,12 @@ public class GameDataTests : PageTest
     [Fact]
     public async Task GameData_ImportsAVersionFromItsSpreadsheet_AfterShowingTheChanges()
     {
+        using (var http = new HttpClient())
+        {
+            var items = new KeyValuePair<string, string>("Items", "id,name,price\nint,string,decimal\n1,Sword,9.5\n7,Dup,1\n7,Dup,1\n2,Shield,4");
+            (await http.PostAsJsonAsync($"{Backend.Url}/gamedata/setcsv?version=1.0.0", items)).EnsureSuccessStatusCode();
+        }
+
         var page = await OpenVersion("1.0.0");
         Click(page, "Change version from spreadsheet");
         await FillDialog(page);
@@ -151,6 +158,7 @@ public class GameDataTests : PageTest
 
         Click(page, "Compare");
         await Eventually(page, () => Assert.Contains("9.5", page.FindAll(".rz-dialog").Last().TextContent));
+        Assert.Equal(2, page.FindAll(".rz-dialog").Last().QuerySelectorAll("tr").Count(r => r.TextContent.Contains("7,Dup,1")));
         Services.GetRequiredService<DialogService>().Close();
         Services.GetRequiredService<DialogService>().Close();
 

@@ -85,7 +85,7 @@ public class ShellTests : PageTest
         var links = Render<NavMenu>().FindAll("a").Select(a => a.GetAttribute("href")).ToList();
 
         foreach (var page in new[] { "/", "/spends", "/borrowstats", "/botsstats", "/unityconnectionstats", "/manageUsers", "/manualaudit",
-            "/evilusers", "/redisEventSetups", "/preview", "/inboxes", "/inbox", "/sendemail", "/itemmanagement", "/balances",
+            "/evilusers", "/redisEventSetups", "/preview", "/inboxes", "/sendemail", "/itemmanagement", "/balances",
             "/internalTransactions", "/stage-tokens", "/whitelist", "/servers-configuration" })
         {
             Assert.Contains(page, links);

@@ -116,6 +116,7 @@ public class UsersTests : PageTest
         await Eventually(page, () => Assert.Contains("Away from keyboard", page.Markup));
         await Eventually(page, () => Assert.Contains("Checked, Emulator, Speed hack", page.Markup));
         Assert.DoesNotContain("Installed outside the store", page.Markup);
+        Assert.DoesNotContain(page.FindComponent<RadzenDataGrid<Common.Data.Entities.GameContext.HomeScreenImpression>>().FindAll("td"), c => c.TextContent.Trim() == "Checked");
         await Eventually(page, () => Assert.Contains("12/12/2026", page.FindComponent<RadzenDataGrid<Common.Dto.ControPanel.PlayerSessionAfkModel>>().Markup));
     }
 

@@ -69,7 +69,7 @@ public class Web3ServersTests : PageTest
         Click(page, "Send or mint NFTs");
 
         await Eventually(page, () => Assert.Contains("Transaction successful!", page.Markup));
-        Assert.Contains($"{Configuration["Domains:Multiversx"]}/transactions/", page.Markup);
+        Assert.StartsWith($"{Configuration["Domains:Multiversx"]}/transactions/", page.FindAll("a").Single(a => a.TextContent == "Click here").GetAttribute("href"));
 
         var reloaded = Render<Tokens>();
         await Eventually(reloaded, () => Assert.Contains("HERO-1a2b3c-03", reloaded.Markup));
@@ -142,7 +142,6 @@ public class Web3ServersTests : PageTest
         await Eventually(page, () => page.FindComponent<RadzenNumeric<int>>());
         await Choose(page, page.FindComponent<RadzenNumeric<int>>().Instance, 9);
         Click(page, "close");
-        Click(page, "Refresh");
         await Eventually(page, () => Assert.Equal(1, Row("build-1", "north-america").TargetStandbyCount));
 
         await Eventually(page, () => Edit("north-america"));

@@ -1240,7 +1240,9 @@ namespace CantinaRoyale_ControlPanel.Pages
             {
                 builder.OpenElement(0, "div");
                 builder.OpenComponent<RadzenDataGrid<DiffPiece>>(1);
-                builder.AddAttribute(2, "Data", diff.Lines);
+                // The grid keys its rows by item and DiffPiece compares by value, so each line is
+                // copied into a row that only equals itself: equal deleted lines stay distinct.
+                builder.AddAttribute(2, "Data", diff.Lines.Select(l => new DiffRow { Type = l.Type, Position = l.Position, Text = l.Text }).ToList());
                 builder.AddAttribute(3, "PageSize", 1000);
                 builder.AddAttribute(4, "GridLines", DataGridGridLines.Vertical);
                 builder.AddAttribute(5, "Density", Density.Compact);
@@ -1382,6 +1384,12 @@ namespace CantinaRoyale_ControlPanel.Pages
         /// and 2, and new side columns by title "New" or OrderIndex 3 and 4. Renaming a title or
         /// changing an OrderIndex breaks the colouring.
         /// </summary>
+        private class DiffRow : DiffPiece
+        {
+            public override bool Equals(object obj) => ReferenceEquals(this, obj);
+            public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+        }
+
         void CellRender(DataGridCellRenderEventArgs<DiffPlex.DiffBuilder.Model.DiffPiece> args)
         {
             if(args.Column.Title == "Old")

@@ -163,8 +163,7 @@ partial class ManageUser
             // Narrows the grid to flagged impressions: CheatFlags must be above 1 and not exactly
             // 17, and only android rows count. Whatever the user filters on is combined with these
             // rules.
-            args.AddOrReplaceFilter(new FilterDescriptor() { FilterOperator = FilterOperator.GreaterThan, FilterValue = 1, Property = "CheatFlags" });
-            args.AddOrReplaceFilter(new FilterDescriptor() { FilterOperator = FilterOperator.NotEquals, FilterValue = 17, Property = "CheatFlags" });
+            args.AddOrReplaceFilter(new FilterDescriptor() { FilterOperator = FilterOperator.GreaterThan, FilterValue = 1, SecondFilterOperator = FilterOperator.NotEquals, SecondFilterValue = 17, LogicalFilterOperator = LogicalFilterOperator.And, Property = "CheatFlags" });
 
             args.AddOrReplaceFilter(new FilterDescriptor() { FilterOperator = FilterOperator.Equals, FilterValue = "android", Property = "Platform" });
 

@@ -386,7 +386,8 @@ public class Tokens : ComponentBase
         var dialogOptionsBase = new AlertOptions() { OkButtonText = "Close" };
         // Forces black text in the alert body.
         dialogOptionsBase.Style = "color:black";
-        await DialogService.Alert(msg, title, dialogOptionsBase);
+        // The message is given as markup, so that the success link renders as a link.
+        await DialogService.Alert(builder => builder.AddMarkupContent(0, msg), title, dialogOptionsBase);
     }
 
     /// <summary>
