@@ -1379,17 +1379,17 @@ namespace CantinaRoyale_ControlPanel.Pages
                 Left = "5vw"
             });
         }
-        /// <summary>
-        /// Cells are coloured by column. Old side columns are found by title "Old" or OrderIndex 1
-        /// and 2, and new side columns by title "New" or OrderIndex 3 and 4. Renaming a title or
-        /// changing an OrderIndex breaks the colouring.
-        /// </summary>
         private class DiffRow : DiffPiece
         {
             public override bool Equals(object obj) => ReferenceEquals(this, obj);
             public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         }
 
+        /// <summary>
+        /// Cells are coloured by column. Old side columns are found by title "Old" or OrderIndex 1
+        /// and 2, and new side columns by title "New" or OrderIndex 3 and 4. Renaming a title or
+        /// changing an OrderIndex breaks the colouring.
+        /// </summary>
         void CellRender(DataGridCellRenderEventArgs<DiffPlex.DiffBuilder.Model.DiffPiece> args)
         {
             if(args.Column.Title == "Old")
