@@ -65,6 +65,10 @@ public class GameDataTests : PageTest
         await Choose(page, page.FindComponent<RadzenDropDown<string>>().Instance, "Weapons");
         await Eventually(page, () => Assert.Contains("damage", page.Markup));
         Assert.Contains("2.5", page.Markup);
+
+        page.Render(p => p.Add(c => c.version, "1.1.0"));
+        await Eventually(page, () => Assert.Contains("No source information about this version", page.Markup));
+        Assert.DoesNotContain("Weapons", (IEnumerable<string>)page.FindComponent<RadzenDropDown<string>>().Instance.Data);
     }
 
     [Fact]
@@ -72,14 +76,18 @@ public class GameDataTests : PageTest
     {
         var page = await OpenVersion("1.1.0");
         Click(page, "Add New Element");
+        await Eventually(page, () => Click(page, "close"));
+        Click(page, "Add New Element");
         await Eventually(page, () => page.FindAll(".rz-data-row input")[0].Change("3"));
         page.FindAll(".rz-data-row input")[1].Change("Bow");
         page.FindAll(".rz-data-row input")[2].Change("not a price");
         Click(page, "check");
 
-        page.FindAll("tr").First(r => r.TextContent.Contains("Shield")).QuerySelectorAll("button")[0].Click();
+        page.FindAll("tr").First(r => r.TextContent.Contains("Shield")).QuerySelectorAll("button")[1].Click();
+        await Eventually(page, () => page.FindAll("tr").First(r => r.QuerySelector("input") != null).QuerySelector("button")!.Click());
         await Confirm(page);
         await Eventually(page, () => Assert.DoesNotContain("Shield", page.Markup));
+        Assert.False(page.FindAll("button").Last(b => b.TextContent.Contains("Add New Element")).HasAttribute("disabled"));
 
         Click(page, "Save changes to Items");
         await Confirm(page);
@@ -183,6 +191,8 @@ public class GameDataTests : PageTest
         Assert.Equal("Amount of columns differs from headers in line: 1,a,b", Check("id,name\nint,string\n1,a,b"));
         Assert.Equal("Cannot parse x to type Int", Check("id,name\nint,string\nx,a"));
         Assert.Equal("id,flag\nint,bool\n1,true", Check("id,flag\r\nint,bool\r\n1,true\r\n,\n"));
+        Assert.Equal("id,price\nint,decimal\n1,-1.5", Check("id,price\nint,decimal\n1,-1.5"));
+        Assert.Equal("Tables can have at most 30 columns", Check(string.Join(",", Enumerable.Range(0, 31).Select(i => "c" + i)) + "\n" + string.Join(",", Enumerable.Repeat("int", 31))));
 
         var row = new GameDataDtoWithThreeParameters { Column1 = "1", Column2 = "Bow", Column3 = "2.5" };
         var header = (ICSVFile)row.GetCSVInstance();
@@ -203,13 +213,23 @@ public class GameDataTests : PageTest
         var en = grid.Instance.ColumnsCollection.Single(c => c.Title == "en");
         await page.InvokeAsync(() => { en.SetFilterValue("Hi"); return grid.Instance.Reload(); });
         Assert.Equal("k1", grid.Instance.View.Single()["ID"]);
+
+        page.Render(p => p.Add(c => c.version, "1.1.0"));
+        await WaitForMessage(page, "Localization does not exist yet");
+        Assert.DoesNotContain("Au revoir", page.Markup);
     }
 
     [Fact]
     public async Task Localization_LoadsASheetOrTheStore_SavesToAnotherVersion_AndDeletes()
     {
+        Backend.App.Services.GetRequiredService<ControlPanelBackend.Store>().Get<Dictionary<string, List<List<string>>>>("localizationSheets")["sheet-long-row"] =
+            new() { new() { "ID", "de" }, new() { "k1", "Hallo", "extra" } };
         var page = Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0"));
         await Eventually(page, () => Assert.Contains("Au revoir", page.Markup));
+        Click(page, "Load from sheet");
+        await FillDialog(page, "sheet-long-row");
+        await WaitForMessage(page, m => m.Contains("out of range"));
+        Assert.Contains("Au revoir", page.Markup);
         Click(page, "Load from sheet");
         await FillDialog(page);
         await Eventually(page, () => Assert.Contains("Victoire", page.Markup));
@@ -247,6 +267,11 @@ public class GameDataTests : PageTest
         page.FindAll("tr").First(r => r.TextContent.Contains("Summer event")).QuerySelector("button")!.Click();
         await Eventually(page, () => Assert.Contains("Kills", page.Markup));
         Assert.Contains("s1", page.Markup);
+
+        BackendDown();
+        var failed = Render<RedisEventSetups>();
+        await WaitForMessage(failed, m => m.Contains("refused"));
+        Assert.Contains("show disabled GameData versions", failed.Markup);
     }
 
     [Fact]
@@ -264,8 +289,15 @@ public class GameDataTests : PageTest
         await WaitForMessage(page, "Successfuly update preview url");
 
         Click(page, "Go to PREproduction build");
-        Assert.Equal($"{Backend.Url}/game?BuildUrl=http://localhost:5080/builds/next/", JSInterop.Invocations["open"].Last().Arguments[0]);
+        Assert.Equal($"{Backend.Url}/game?BuildUrl=http%3A%2F%2Flocalhost%3A5080%2Fbuilds%2Fnext%2F", JSInterop.Invocations["open"].Last().Arguments[0]);
 
+        BackendDown();
+        Click(page, "Swap PREproduction to production build url");
+        await WaitForMessage(page, m => m.Contains("refused"));
+        Assert.Equal("http://localhost:5080/builds/next/", page.FindComponents<RadzenTextBox>().Last().Instance.Value);
+        Assert.DoesNotContain(Notifications, n => n.Detail == "Successfuly swaped and saved");
+
+        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
         Click(page, "Swap PREproduction to production build url");
         await WaitForMessage(page, "Successfuly swaped and saved");
         var reloaded = Render<Preview>();
@@ -275,11 +307,16 @@ public class GameDataTests : PageTest
     }
 
     [Fact]
-    public void GameDataPages_WithoutTheirFlag_ShowTheNotice()
+    public async Task GameDataPages_WithoutTheirFlag_ShowTheNotice()
     {
         SignIn(Everything & ~ControlPanelPermission.GameData & ~ControlPanelPermission.Warehouse & ~ControlPanelPermission.ViewUnderConstruction);
         Assert.Contains("You don't have permission to see this page.", Render<GameDataPage>(p => p.Add(c => c.version, "1.0.0")).Markup);
         Assert.Contains("You don't have permission to see this page.", Render<LocalizationSheet>(p => p.Add(c => c.version, "1.0.0")).Markup);
         Assert.Contains("You don't have permission to see this page.", Render<Preview>().Markup);
+
+        SignIn(Everything & ~ControlPanelPermission.ReadClubs);
+        var setups = Render<RedisEventSetups>();
+        await Eventually(setups, () => Assert.DoesNotContain("Loading...", setups.Markup));
+        Assert.DoesNotContain("Game Data", setups.Markup);
     }
 }

@@ -45,6 +45,11 @@ public abstract class PageTest : BunitContext
         Auth = AddAuthorization();
     }
 
+    /// <summary>
+    /// Points the pages at a closed port, as if the backend were down.
+    /// </summary>
+    protected void BackendDown() => Configuration["Domains:Control_Panel_Backend_Url"] = "http://127.0.0.1:1";
+
     protected void SignIn(ControlPanelPermission permissions, params Claim[] claims)
     {
         Auth.SetAuthorized("admin");

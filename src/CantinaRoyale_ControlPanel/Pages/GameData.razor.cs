@@ -49,14 +49,14 @@ namespace CantinaRoyale_ControlPanel.Pages
             {
                 // This reloads when the route parameter changes to another version on the same
                 // component instance. It does not reload on the first assignment, because the
-                // lifecycle runs OnInitializedAsync then. The reload is not awaited and reads
-                // _version before the new value is stored below, so it starts with the previous
-                // version.
-                if (_version != null)
+                // lifecycle runs OnInitializedAsync then. The new value is stored first, so the
+                // reload reads the new version's tables.
+                var previousVersion = _version;
+                _version = value;
+                if (previousVersion != null)
                 {
                     OnInitializedAsync();
                 }
-                _version = value;
             }
         }
 
@@ -393,6 +393,7 @@ namespace CantinaRoyale_ControlPanel.Pages
         }
 
         ICSVFile? subElemToEdit;
+        ICSVFile? insertedRow;
         private async Task SaveRow(ICSVFile elem)
         {
             // The clone takes the original row's place in CsvData. The grid is then told to leave
@@ -407,6 +408,11 @@ namespace CantinaRoyale_ControlPanel.Pages
         private void CancelEdit(ICSVFile elem)
         {
             subElemToEdit = null;
+            // A new row that is cancelled before its first save leaves CsvData again.
+            if (elem == insertedRow)
+            {
+                CsvData.Remove(elem);
+            }
             DataGrid.CancelEditRow(elem);
         }
 
@@ -419,6 +425,10 @@ namespace CantinaRoyale_ControlPanel.Pages
             {
                 if (CsvData.Remove(elem) == true)
                 {
+                    if (DataGrid.IsRowInEditMode(elem))
+                    {
+                        CancelEdit(elem);
+                    }
                     await DataGrid.Reload();
                 }
             }
@@ -451,6 +461,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             // The new row is an empty instance of the same record class as the header row, so its
             // columns match the table.
             subElemToEdit = CsvData.First().GetCSVInstance();
+            insertedRow = subElemToEdit;
 
             // The row is added to CsvData before the grid inserts it. Both EditRow and SaveRow
             // then find it in the list.
@@ -882,6 +893,14 @@ namespace CantinaRoyale_ControlPanel.Pages
                 succes.IsError = true;
                 return succes;
             }
+            // Rows are read into record classes of at most 30 columns, so wider tables could not be
+            // loaded.
+            if (rows[0].Split(delimeter).Length > 30)
+            {
+                succes.Message = "Tables can have at most 30 columns";
+                succes.IsError = true;
+                return succes;
+            }
             List<GameDataTypes> dataTypes = new List<GameDataTypes>();
             var dataTypesResult = rows.ElementAt(1).Split(delimeter);
             for (int i = 0; i < dataTypesResult.Length; i++)
@@ -921,9 +940,9 @@ namespace CantinaRoyale_ControlPanel.Pages
                                 isParsed = int.TryParse(columns[i], out int resInt);
                                 break;
                             case GameDataTypes.Decimal:
-                                // Decimals accept only digits and '.'. A leading sign is not
-                                // allowed, so "-1.5" fails.
-                                isParsed = decimal.TryParse(columns[i], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal resDecimal);
+                                // Decimals accept digits, '.' and a leading sign, so "-1.5"
+                                // passes.
+                                isParsed = decimal.TryParse(columns[i], NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out decimal resDecimal);
                                 break;
                             case GameDataTypes.DateTime:
                                 // Dates are parsed with the current culture, unlike decimals.
@@ -1529,9 +1548,18 @@ namespace CantinaRoyale_ControlPanel.Pages
                         isDataLoading = false;
                     }
                     await GetKeys();
-                    // This loads the first remaining table and throws if the version has no tables
-                    // left.
-                    await GetCsvByKey(DataCsvKeys.First());
+                    // This loads the first remaining table. With no table left, the page goes back
+                    // to its placeholder record.
+                    if (DataCsvKeys.Count > 0)
+                    {
+                        await GetCsvByKey(DataCsvKeys.First());
+                    }
+                    else
+                    {
+                        CurrentCsvKey = "";
+                        HeaderTypes = new Dictionary<string, Type> { { "", typeof(string) } };
+                        CsvData = new List<ICSVFile> { new GameDataDtoWithOneParameter() };
+                    }
                     isDataLoading = false;
                 }
                 catch (Exception ex)
@@ -1586,13 +1614,15 @@ namespace CantinaRoyale_ControlPanel.Pages
                         {
                             logger.LogWarning("[WARNING] /gamedata/{ver}. Error while trying to delete version {key}", version, version);
                             Messages.NegativeMessage = "Error while trying to delete version " + version;
+                            isDataLoading = false;
+                            return;
                         }
                         this.StateHasChanged();
                         isDataLoading = false;
                     }
                     UpdaterService.UpdateVersions();
-                    // The page leaves the deleted version even when the delete fails. Any negative
-                    // message is set just before the navigation.
+                    // The page leaves the version only once it is deleted. A failed delete returns
+                    // above and keeps its message on this page.
                     NavigationManager.NavigateTo($"/", false);
                     isDataLoading = false;
                 }

@@ -43,7 +43,9 @@ namespace CantinaRoyale_ControlPanel.Pages
             }
             set
             {
-                if(_version != null)
+                var previousVersion = _version;
+                _version = value;
+                if(previousVersion != null)
                 {
                     data = new List<Dictionary<string, string>>();
                     columns = new List<string>();
@@ -51,7 +53,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                     // the background and repaints through StateHasChanged when it finishes.
                     OnInitializedAsync();
                 }
-                _version = value;
             }
         }
         [Inject]
@@ -491,9 +492,9 @@ namespace CantinaRoyale_ControlPanel.Pages
                     // The sheet arrives as a list of rows of cells. The first row holds the column
                     // names, and there is no type row here, unlike the DB format.
                     List<List<string>> d2 = JsonConvert.DeserializeObject<List<List<string>>>(responseBody);
-                    columns = d2.First();
-                    // This projection is not materialized with ToList, so it runs again each time
-                    // the grid enumerates data, and always rebuilds the same dictionaries.
+                    // The rows are built here with ToList, inside the try, and the columns are set
+                    // only after them, so a row that does not fit the header leaves the grid as
+                    // it was and shows the error.
                     data = d2
                         .Skip(1)
                         .Select(x =>
@@ -501,17 +502,18 @@ namespace CantinaRoyale_ControlPanel.Pages
                             var a1 = new Dictionary<string, string>();
                             for (int i = 0; i < x.Count; i++)
                             {
-                                a1.Add(columns[i], x[i]);
+                                a1.Add(d2[0][i], x[i]);
                             }
                             // Sheet rows drop trailing empty cells, so short rows are padded with
                             // "". For example, with columns ID,en,fr, the row ["k1","Hi"] becomes
                             // {ID:k1, en:Hi, fr:""}.
-                            for (int i = x.Count; i < columns.Count; i++)
+                            for (int i = x.Count; i < d2[0].Count; i++)
                             {
-                                a1.Add(columns[i], "");
+                                a1.Add(d2[0][i], "");
                             }
                             return a1;
-                        });
+                        }).ToList();
+                    columns = d2.First();
 
                     // The source id is recorded only after a successful parse. A failed import
                     // keeps the previous source and data.
@@ -696,9 +698,10 @@ namespace CantinaRoyale_ControlPanel.Pages
                     sb.AppendLine(line);
                 }
 
-                // Double quotes become single quotes, and the final newline from AppendLine is
-                // trimmed, so the split below sees no empty last line.
-                var pair = new KeyValuePair<string, string>("Localization", sb.ToString().Replace('"', '\'').TrimEnd('\n'));
+                // AppendLine's line ends become '\n' whatever the host's newline is, double quotes
+                // become single quotes, and the final newline is trimmed, so the split below sees
+                // no empty last line.
+                var pair = new KeyValuePair<string, string>("Localization", sb.ToString().Replace(Environment.NewLine, "\n").Replace('"', '\'').TrimEnd('\n'));
 
                 // Every line after the first must split into exactly rowLength fields. A cell
                 // holding the delimiter or a line break makes it fail, and the first such line is

@@ -379,10 +379,14 @@ namespace CantinaRoyale_ControlPanel.Pages
                 }
 
                 // UpdateWebGlSettings catches its own errors and only sets NegativeMessage, so a
-                // failed save does not throw here; the success message below then overwrites
-                // nothing but is shown alongside the error, and the swapped URLs stay swapped
-                // locally even when the backend rejected them.
+                // failed save does not throw here. It is undone locally instead, and its error is
+                // shown alone.
                 await UpdateWebGlSettings();
+                if (Messages.CheckAreThereAnyErrors())
+                {
+                    (CurrentWebGlSettings.BuildUrl, CurrentWebGlSettings.PreviewBuildUrl) = (CurrentWebGlSettings.PreviewBuildUrl, CurrentWebGlSettings.BuildUrl);
+                    return;
+                }
 
                 // Runs after UpdateWebGlSettings has already set its own PositiveMessage, so this
                 // text replaces it on a successful swap.
@@ -404,11 +408,11 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // A missing key gives null here; the fallback below then opens an empty URL.
                 string gameUrl = Configuration.GetSection("Domains").GetValue<string>("Game_Server_Url");
 
-                // Any non-empty BuildUrl is appended raw, without escaping, as the BuildUrl query
-                // value; when settings never loaded, the bare game URL is opened instead.
+                // Any non-empty BuildUrl is escaped into the BuildUrl query value; when settings
+                // never loaded, the bare game URL is opened instead.
                 if (CurrentWebGlSettings != null && !(string.IsNullOrEmpty(BuildUrl)))
                 {
-                    var startingUrl = gameUrl + "?BuildUrl=" + BuildUrl;
+                    var startingUrl = gameUrl + "?BuildUrl=" + Uri.EscapeDataString(BuildUrl);
                     // Calls window.open with target _blank, so the build opens in a new tab,
                     // subject to the browser's popup rules.
                     await JSRuntime.InvokeVoidAsync("open", startingUrl, "_blank");

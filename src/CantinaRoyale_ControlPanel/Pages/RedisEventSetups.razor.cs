@@ -50,7 +50,7 @@ namespace CantinaRoyale_ControlPanel.Pages
 
         private bool IsDataLoading { get; set; }
 
-        Dictionary<string, bool> EventVersions { get; set; }
+        Dictionary<string, bool> EventVersions { get; set; } = new Dictionary<string, bool>();
 
         Dictionary<string, List<KeyValuePair<string, RedisEventSetupValue>>> Events { get; set; } = new Dictionary<string, List<KeyValuePair<string, RedisEventSetupValue>>>();
 
@@ -318,9 +318,10 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // Versions must load before the flag is cleared, because the versions grid reads
                 // EventVersions.Count.
                 await GetEventVersionsData();
-
-                IsInitialDataLoading = false;
             }
+
+            // Cleared with or without the flag, so a user without it sees the heading only.
+            IsInitialDataLoading = false;
             
             // This forces a render with the final loading state and data after the awaits.
             this.StateHasChanged();
