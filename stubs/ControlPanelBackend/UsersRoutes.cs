@@ -79,7 +79,7 @@ public static class UsersRoutes
         app.MapGet("/playeraccount/unban-web3-user", (string userId) => web3Bans.RemoveAll(b => b.UserId == userId));
         app.MapPost("/playeraccount/ban-web3-users", ([FromBody] string[] userIds) =>
         {
-            var banned = userIds.Select(id => new Web3BannedUserDto(id.Trim(), Nickname(id.Trim()), DateTime.UtcNow)).ToList();
+            var banned = userIds.Select(id => new Web3BannedUserDto(id, Nickname(id), DateTime.UtcNow)).ToList();
             web3Bans.AddRange(banned);
             return banned;
         });

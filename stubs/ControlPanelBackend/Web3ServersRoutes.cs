@@ -86,11 +86,11 @@ public static class Web3ServersRoutes
         });
         app.MapPost("/gameadmin/add-emails-to-whitelist", (List<WhitelistEntry> entries) =>
         {
-            whitelist.AddRange(entries.Select(e => e.Email.Trim()).Distinct().Where(e => !whitelist.Contains(e)).ToList());
+            whitelist.AddRange(entries.Select(e => e.Email).Distinct().Where(e => !whitelist.Contains(e)).ToList());
             return whitelist.Count.ToString();
         });
         app.MapPost("/gameadmin/get-not-whitelisted-emails", (List<WhitelistEntry> entries) =>
-            string.Join(", ", entries.Select(e => e.Email.Trim()).Where(e => !whitelist.Contains(e))));
+            string.Join(", ", entries.Select(e => e.Email).Where(e => !whitelist.Contains(e))));
 
         Dictionary<string, int> Config(string buildId) =>
             standbyConfig.TryGetValue(buildId, out var locations) ? locations : standbyConfig[buildId] = new();

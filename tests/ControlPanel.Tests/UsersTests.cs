@@ -142,10 +142,16 @@ public class UsersTests : PageTest
         await Choose(page, page.FindComponents<RadzenSelectBar<int>>().First(s => s.Instance.Size != ButtonSize.Small).Instance, 2);
         var template = page.FindComponents<RadzenDropDown<string>>().First(d => d.Instance.TextProperty == "Key").Instance;
         await page.InvokeAsync(() => template.Change.InvokeAsync(new KeyValuePair<string, string>("Starter account", "acc-template-1")));
-        page.FindComponents<RadzenTextBox>().Last().Find("input").Change("new@player.com");
+        page.FindComponents<RadzenTextBox>().Last().Find("input").Change("new+1@player.com");
+        var gameServer = Configuration["Domains:Game_Server_Url"];
+        Configuration["Domains:Game_Server_Url"] = "http://127.0.0.1:1";
         Click(page, "Clone");
+        await WaitForMessage(page, m => m.Contains("refused"));
 
+        Configuration["Domains:Game_Server_Url"] = gameServer;
+        Click(page, "Clone");
         await Eventually(page, () => Assert.Matches("/manageUsers/acc-[0-9a-f]+$", Services.GetRequiredService<NavigationManager>().Uri));
+        Assert.Contains("Nickname: new+1@player.com", (await OpenAccount(new Uri(Services.GetRequiredService<NavigationManager>().Uri).Segments.Last())).Markup);
     }
 
     [Fact]
@@ -180,6 +186,9 @@ public class UsersTests : PageTest
         await page.InvokeAsync(() => grid.Instance.ExpandRow(grid.Instance.Data.First(d => d.Description == "Level set")));
         await Eventually(page, () => Assert.Contains("Speed", page.Markup));
         Assert.DoesNotContain("Armor", page.Markup);
+
+        await Choose(page, page.FindComponent<RadzenDatePicker<DateTime?>>().Instance, null);
+        await Eventually(page, () => Assert.Contains("Level set", page.Markup));
     }
 
     [Fact]

@@ -74,8 +74,8 @@ namespace CantinaRoyale_ControlPanel.Pages
                     Messages.ClearResultMsgs();
                     if (string.IsNullOrEmpty(AccountId))
                     {
-                        // This is caught by the handler below, which only logs it. The page is
-                        // left loading with no message shown.
+                        // This is caught by the handler below, which logs it and shows its
+                        // message. The page is left loading.
                         throw new Exception("Account Id is missing");
                     }
 
@@ -95,9 +95,10 @@ namespace CantinaRoyale_ControlPanel.Pages
             }
             catch (Exception ex)
             {
-                // Only the message is logged, not the stack trace. Nothing is shown to the user
-                // from this path.
+                // Only the message is logged, not the stack trace. The message is shown to the
+                // user too.
                 logger.LogError($"[ERROR] /manageUsers/{AccountId} err: {ex.Message}");
+                Messages.NegativeMessage = ex.Message;
             }
         }
 
@@ -329,9 +330,9 @@ namespace CantinaRoyale_ControlPanel.Pages
                     return;
                 }
             }
-            // The email is URL-encoded and written back into CloneToEmail. The bound field
-            // therefore holds the encoded form from now on.
-            CloneToEmail = HttpUtility.UrlEncode(CloneToEmail);
+            // The email is URL-encoded for the query only. The bound field keeps what was typed,
+            // so a retry encodes it once again, not twice.
+            var cloneToEmail = HttpUtility.UrlEncode(CloneToEmail);
             if (this.CloningType == 0)
             {
                 this.CloneFromAccountId = this.AccountId;
@@ -355,7 +356,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     // accountIdTo is filled only when no email is given. In that case the data is
                     // cloned into the account shown on this page; otherwise the email selects the
                     // target.
-                    var url = $"{serverUrl}/{version}/Auth/CloneUserCP?accountIdFrom={CloneFromAccountId}&email={CloneToEmail}&accountIdTo={(string.IsNullOrEmpty(CloneToEmail) ? AccountId : "")}";
+                    var url = $"{serverUrl}/{version}/Auth/CloneUserCP?accountIdFrom={CloneFromAccountId}&email={cloneToEmail}&accountIdTo={(string.IsNullOrEmpty(CloneToEmail) ? AccountId : "")}";
                     var response = await cli.GetAsync(url);
                     var result = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode)
@@ -414,8 +415,8 @@ namespace CantinaRoyale_ControlPanel.Pages
                 {
                     throw new Exception("Current Ban Reason is missing");
                 }
-                // This compares the picked value against UtcNow as it stands, before the UTC
-                // conversion below.
+                // The picked value is a UTC time, as the check against UtcNow here and its marking
+                // as UTC below both take it.
                 if (CurrentBanReasonEndTimeUtc != null && CurrentBanReasonEndTimeUtc <= DateTime.UtcNow)
                 {
                     throw new Exception("Time picked for ban is incorrect");
@@ -429,7 +430,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     ReasonId = this.CurrentBanReason.Id,
                     CreatedAt = DateTime.UtcNow,
                     FreeText = this.CurrentBanReasonComments,
-                    EndAt = this.CurrentBanReasonEndTimeUtc == null ? null : this.CurrentBanReasonEndTimeUtc.Value.ToUniversalTime()
+                    EndAt = this.CurrentBanReasonEndTimeUtc == null ? null : DateTime.SpecifyKind(this.CurrentBanReasonEndTimeUtc.Value, DateTimeKind.Utc)
                 };
 
                 using (var cli = new HttpClient())
@@ -475,7 +476,7 @@ namespace CantinaRoyale_ControlPanel.Pages
 
         /// <summary>
         /// Runs the "Weapons" script on the server for this account. weaponsScriptData is
-        /// serialized to JSON and placed straight into the query string.
+        /// serialized to JSON and escaped into the query string.
         /// </summary>
         private async Task SendWeaponsScript()
         {
@@ -490,7 +491,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                 {
                     cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
 
-                    var response = await cli.GetAsync($"{serverUrl}/playeraccount/scriptexecute?accountId={this.AccountId}&scriptName=Weapons&scriptData={JsonConvert.SerializeObject(weaponsScriptData)}");
+                    var response = await cli.GetAsync($"{serverUrl}/playeraccount/scriptexecute?accountId={this.AccountId}&scriptName=Weapons&scriptData={Uri.EscapeDataString(JsonConvert.SerializeObject(weaponsScriptData))}");
                     var result = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode)
                     {

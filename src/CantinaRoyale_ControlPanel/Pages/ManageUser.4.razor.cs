@@ -118,11 +118,14 @@ partial class ManageUser
             AccountReportedDataLt = result.Value.AsODataEnumerable();
 
             AccountReportedDataLtCount = result.Count;
-            // An empty result hides the grid entirely. This method never sets Style back to "", so
-            // once hidden the grid stays hidden even if a later load returns rows.
+            // An empty result hides the grid entirely, and a later load with rows shows it again.
             if (AccountReportedDataLtCount == 0)
             {
                 AccountReportedDataGrid.Style = "display: none;";
+            }
+            else
+            {
+                AccountReportedDataGrid.Style = null;
             }
 
             IsDataLoading = false;
@@ -188,6 +191,10 @@ partial class ManageUser
             if (HomeScreenImpressionDataLtCount == 0)
             {
                 HomeScreenImpressionDataGrid.Style = "display: none;";
+            }
+            else
+            {
+                HomeScreenImpressionDataGrid.Style = null;
             }
             IsDataLoading = false;
 

@@ -171,9 +171,8 @@ namespace CantinaRoyale_ControlPanel.Pages
         {
             try
             {
-                // Only an empty box is rejected. A value like "a, b" is split on commas with no
-                // trimming, so " b" is posted with its leading space, and "a,,b" posts an empty
-                // entry.
+                // Only an empty box is rejected. A value like "a, b," is split on commas, each part
+                // trimmed and empty parts dropped, so ["a","b"] is posted.
                 if (string.IsNullOrEmpty(Web3UsersToBan))
                 {
                     // This message is set before the return and is not cleared, because
@@ -191,7 +190,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     var url = $"{serverUrl}/playeraccount/ban-web3-users";
                     // The backend receives the pieces as a JSON array of strings, e.g. "a,b" posts
                     // ["a","b"].
-                    var usersList = Web3UsersToBan.Split(',').ToList();
+                    var usersList = Web3UsersToBan.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                     var response = await cli.PostAsJsonAsync(url, usersList);
 
                     var stringContent = await response.Content.ReadAsStringAsync();

@@ -80,10 +80,10 @@ public class ManualAudit : ComponentBase
         builder.OpenComponent<RadzenDatePicker<DateTime?>>(9);
         builder.AddAttribute(10, "Value", DateFrom);
         // Each date change triggers a new server query. The grid then shows only entries from the
-        // new start date onwards.
+        // new start date onwards. A cleared or unreadable date keeps the previous one.
         builder.AddAttribute(11, "Change", EventCallback.Factory.Create<DateTime?>(this, async args =>
         {
-            DateFrom = args.Value;
+            DateFrom = args ?? DateFrom;
             await LoadData();
         }));
         builder.AddAttribute(12, "Name", "RadzenDatePickerChangeEvent");
@@ -281,6 +281,7 @@ public class ManualAudit : ComponentBase
         {
             // Old messages are cleared first, so a previous error does not show next to a
             // successful reload.
+            IsDataLoading = true;
             Messages.ClearResultMsgs();
             await FetchAuditData();
 
@@ -317,6 +318,10 @@ public class ManualAudit : ComponentBase
             // logged and passed to ResultMessageComponent as the negative message.
             logger.LogError("[ERROR] /character/get-manual-audit-info err: " + ex.Message);
             Messages.NegativeMessage = ex.Message;
+        }
+        finally
+        {
+            IsDataLoading = false;
         }
     }
 }
