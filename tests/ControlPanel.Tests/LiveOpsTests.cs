@@ -87,13 +87,28 @@ public class LiveOpsTests : PageTest
         await Type(page, page.FindComponents<RadzenTextBox>().Last().Instance, "5");
         AddToList(3);
         await WaitForMessage(page, "Items and amounts differ: 2 items, 1 amounts");
-        await Choose(page, page.FindComponents<RadzenAutoComplete>()[1].Instance, "gold,gem");
-        await Type(page, page.FindComponents<RadzenTextBox>().Last().Instance, "5,7");
+        await Choose(page, page.FindComponents<RadzenAutoComplete>()[1].Instance, "gem,gold");
+        await Type(page, page.FindComponents<RadzenTextBox>().Last().Instance, "7,5");
         AddToList(3);
 
         var dates = page.FindComponents<RadzenDatePicker<DateTime>>();
         await Choose(page, dates[0].Instance, DateTime.UtcNow.Date.AddDays(-1));
         await Choose(page, dates[1].Instance, DateTime.UtcNow.Date.AddDays(30));
+        var accounts = Backend.App.Services.GetRequiredService<ControlPanelBackend.Store>().List<ControlPanelBackend.AccountRecord>("accounts");
+        accounts.Add(null);
+        try
+        {
+            Click(page, "Add message to selected accounts");
+            await Eventually(page, () => Click(page, "Yes"));
+            await WaitForMessage(page, detail => detail.StartsWith("Error while trying to get accountIds and nicknames"));
+            await Eventually(page, () => Assert.Empty(page.FindAll(".rz-dialog")));
+        }
+        finally
+        {
+            accounts.Remove(null);
+        }
+
+        Assert.DoesNotContain(Notifications, n => n.Detail == "Saved successfully");
         Click(page, "Add message to selected accounts");
         await Eventually(page, () => Click(page, "Yes"));
         await WaitForMessage(page, "Saved successfully");
@@ -188,6 +203,21 @@ public class LiveOpsTests : PageTest
         await WaitForMessage(page, "Items burned successfully");
         Click(page, "Get Items");
         await Eventually(page, () => Assert.DoesNotContain("Golden chest", page.Markup));
+
+        await Choose(page, page.FindComponents<RadzenDropDown<string>>().Single(d => d.Instance.Placeholder == "Select item...").Instance, null);
+        await Choose(page, page.FindComponents<RadzenDropDown<string>>().Single(d => d.Instance.Placeholder == "Select category...").Instance, null);
+        Assert.True(page.FindComponents<RadzenButton>().Single(b => b.Instance.Text == "Execute").Instance.Disabled);
+        Assert.True(page.FindComponents<RadzenButton>().Single(b => b.Instance.Text == "Get Items").Instance.Disabled);
+
+        // A stand-in route that answers 404 with no body, whatever the page adds to the address.
+        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url + "/gamedata/getcsv?version=none&key=";
+        var failed = Render<UserItemManagement>();
+        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
+        await Eventually(failed, () => Click(failed, "Pass 2FA"));
+        await Eventually(failed, () => Assert.NotNull(failed.Find(".rz-dialog input")));
+        await Choose(failed, failed.FindComponents<RadzenTextBox>().Single(t => t.Instance.Placeholder == "Put code here...").Instance, "123456");
+        Click(failed, "Submit");
+        await Eventually(failed, () => Assert.False(failed.FindComponents<RadzenDropDown<string>>().Single(d => d.Instance.Placeholder == "Select item...").Instance.Disabled));
     }
 
     [Fact]

@@ -651,10 +651,11 @@ namespace CantinaRoyale_ControlPanel.Pages
                 {
                     IsNewInbox = false;
                     // A non-numeric Id sets an error message and stops here without loading
-                    // anything.
+                    // anything, with the inputs enabled again.
                     if (!int.TryParse(Id, out var id))
                     {
                         Messages.NegativeMessage = $"Failed to parse {Id} to int";
+                        IsDataLoading = false;
                         return;
                     }
                     await GetInboxMessage(id);
@@ -917,6 +918,11 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // accounts the server confirms end up in AccountIds, so entries it does not
                 // recognise are dropped.
                 var validated = await GetAccountNicknames(new() { AccountIds = AccountsToSend.Select(x => x.AccountId).ToList(), Nicknames = AccountsToSend.Select(x => x.Nickname).ToList() });
+                // A failed check of selected recipients leaves its message and sends nothing.
+                if (!Message.ForAllUsers && Messages.CheckAreThereAnyErrors())
+                {
+                    return;
+                }
                 // This overwrites the AccountIds assigned above with the server-validated ids.
                 Message.AccountIds = validated.Select(x => x.AccountId).ToArray();
 
@@ -1059,7 +1065,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                 return;
             }
             // Matches come from the loaded item list, so they follow that list's order rather than
-            // the input order.
+            // the input order. Each one takes the amount typed at its own place in the input.
             var itemInfos = RewardPoolsAndItems.Items.Where(x => its.Contains(x)).ToList();
             if (itemInfos.Count != its.Length)
             {
@@ -1077,7 +1083,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             }
             for (int i = 0; i < itemInfos.Count; i++)
             {
-                var reward = new InboxMessageReward { ItemId = itemInfos[i], Amount = numAmounts[i] };
+                var reward = new InboxMessageReward { ItemId = itemInfos[i], Amount = numAmounts[Array.IndexOf(its, itemInfos[i])] };
                 await InboxRewardGrid.InsertRow(reward);
                 Message.InboxMessageRewards.Add(reward);
             }

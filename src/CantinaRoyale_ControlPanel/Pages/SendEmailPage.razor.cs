@@ -169,7 +169,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             fieldset.OpenElement(19, "div");
             fieldset.AddAttribute(20, "class", "col align-items-center d-flex");
             fieldset.OpenComponent<RadzenLabel>(21);
-            fieldset.AddAttribute(22, "Text", "Cc:");
+            fieldset.AddAttribute(22, "Text", "From:");
             fieldset.CloseComponent();
             fieldset.CloseElement();
             fieldset.OpenElement(23, "div");
@@ -177,7 +177,6 @@ namespace CantinaRoyale_ControlPanel.Pages
             fieldset.OpenComponent<RadzenTextBox>(25);
             fieldset.AddAttribute(26, "Disabled", IsDataLoading);
             fieldset.AddAttribute(27, "style", "width: 100%;");
-            // The row is labelled "Cc:" but edits EmailOptionsObj.From.
             fieldset.AddAttribute(28, "Name", "Cc");
             fieldset.AddAttribute(29, "Value", EmailOptionsObj.From);
             fieldset.AddAttribute(30, "ValueChanged", EventCallback.Factory.Create<string>(this, value => EmailOptionsObj.From = value));

@@ -296,9 +296,9 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(22, "Class", "w-100");
             builder.AddAttribute(23, "Placeholder", "Select item...");
             builder.AddAttribute(24, "Data", allItems);
-            // The selection is stored as text. Clearing the dropdown does not reset
-            // ChangeItemsItemName through this handler.
-            builder.AddAttribute(25, "Change", EventCallback.Factory.Create<object>(this, args => ChangeItemsItemName = args.ToString()));
+            // The selection is stored as text. Clearing the dropdown resets ChangeItemsItemName to
+            // null.
+            builder.AddAttribute(25, "Change", EventCallback.Factory.Create<object>(this, args => ChangeItemsItemName = args?.ToString()));
             builder.CloseComponent();
             builder.OpenComponent<RadzenRequiredValidator>(26);
             // Refers to a component named ItemName, and the dropdown above is given no Name.
@@ -405,7 +405,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(24, "Data", allCategories);
             // Same text-based selection as the item dropdown. The Get Items button stays disabled
             // until a category is chosen.
-            builder.AddAttribute(25, "Change", EventCallback.Factory.Create<object>(this, args => GetItemsCategory = args.ToString()));
+            builder.AddAttribute(25, "Change", EventCallback.Factory.Create<object>(this, args => GetItemsCategory = args?.ToString()));
             builder.CloseComponent();
             builder.CloseElement();
 
@@ -737,6 +737,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                         }
                         else
                         {
+                            IsDataLoading = false;
                             return;
                         }
                     }
@@ -820,9 +821,9 @@ namespace CantinaRoyale_ControlPanel.Pages
                 using (var cli = new HttpClient())
                 {
                     cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    // The decimal goes in through string interpolation, unescaped, while the
-                    // account and item are trimmed and escaped.
-                    var response = await cli.GetAsync($"{gameServerUrl}/useritemmanagement/changeitemsquantity?accIdOrName={Uri.EscapeDataString(accIdOrName.Trim())}&itemName={Uri.EscapeDataString(item.Trim())}&quantity={quantity}");
+                    // The decimal goes in with the invariant '.' whatever the user's culture, while
+                    // the account and item are trimmed and escaped.
+                    var response = await cli.GetAsync($"{gameServerUrl}/useritemmanagement/changeitemsquantity?accIdOrName={Uri.EscapeDataString(accIdOrName.Trim())}&itemName={Uri.EscapeDataString(item.Trim())}&quantity={quantity.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                     var serverResult = await response.Content.ReadAsStringAsync();
 
                     if (response.StatusCode == HttpStatusCode.OK)
