@@ -242,6 +242,13 @@ public class UsersTests : PageTest
         Assert.Equal("(UtcDate gt 2026-01-02T03:04:05.000Z)", text.FilterDate);
         Assert.Null(Array.Empty<FilterDescriptor>().ToODataFilterString(grid).FilterWithoutDate);
 
+        var insensitive = new RadzenDataGrid<Common.Data.Entities.GameContext.HomeScreenImpression> { FilterCaseSensitivity = FilterCaseSensitivity.CaseInsensitive };
+        Assert.Equal("(contains(tolower(Platform), tolower('An'))) and (tolower(Version) eq tolower('V1'))", new[]
+        {
+            new FilterDescriptor { Property = "Platform", FilterValue = "An", FilterOperator = FilterOperator.Contains },
+            new FilterDescriptor { Property = "Version", FilterValue = "V1", FilterOperator = FilterOperator.Equals },
+        }.ToODataFilterString(insensitive).FilterWithoutDate);
+
         var args = new LoadDataArgs { Filters = filters };
         args.AddOrReplaceFilter(new FilterDescriptor { Property = "CheatFlags", FilterValue = 1, FilterOperator = FilterOperator.GreaterThan });
         Assert.Single(args.Filters, f => f.Property == "CheatFlags" && f.FilterOperator == FilterOperator.GreaterThan);

@@ -75,6 +75,18 @@ public class Web3ServersTests : PageTest
         await Eventually(reloaded, () => Assert.Contains("HERO-1a2b3c-03", reloaded.Markup));
         Assert.DoesNotContain("HERO-1a2b3c-02", reloaded.Markup);
         Assert.Contains("45", reloaded.FindAll("tr").First(r => r.TextContent.Contains("GEM-9a8b7c")).TextContent);
+
+        await Type(reloaded, "Receiver", "erd1receiver");
+        BackendDown();
+        Click(reloaded, "Send or mint NFTs");
+        await Eventually(reloaded, () => Assert.Contains("Something went wrong. Try again later", reloaded.Markup));
+
+        var unloaded = Render<Tokens>();
+        await WaitForMessage(unloaded, m => m.Contains("refused"));
+        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
+        await Type(unloaded, "Receiver", "erd1receiver");
+        Click(unloaded, "Send or mint NFTs");
+        await Eventually(unloaded, () => Assert.Contains("Something went wrong. Try again later", unloaded.Markup));
     }
 
     [Fact]
@@ -102,7 +114,7 @@ public class Web3ServersTests : PageTest
         await Eventually(page, () => Assert.Contains("zed@example.com", page.Find(".rz-dialog").TextContent));
         Assert.DoesNotContain("ann@example.com", page.Find(".rz-dialog").TextContent.Replace("ann@example.com,zed", ""));
 
-        page.Find(".rz-dialog textarea").Change("ann@example.com");
+        page.Find(".rz-dialog textarea").Change("eve@example.com, ann@example.com");
         page.Find(".rz-dialog form").Submit();
         await Eventually(page, () => Assert.Contains("All emails are whitelisted", page.Find(".rz-dialog").TextContent));
     }

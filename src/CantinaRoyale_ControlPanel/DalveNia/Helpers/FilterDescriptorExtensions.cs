@@ -85,7 +85,8 @@ public static class FilterDescriptorExtensions
                     }
                 }
 
-                // Doubles single quotes so the value stays one quoted OData string literal.
+                // Doubles single quotes so the value stays one quoted OData string literal. A
+                // case-insensitive grid lower-cases both the column and the value.
                 strValue = strValue.Replace("'", "''");
 
                 switch (filterOperator)
@@ -93,27 +94,27 @@ public static class FilterDescriptorExtensions
                     case FilterOperator.Contains:
                         if (dataGrid.FilterCaseSensitivity != FilterCaseSensitivity.CaseInsensitive)
                             return $"contains({property}, '{strValue}')";
-                        return $"contains({property}, tolower('{strValue}'))";
+                        return $"contains(tolower({property}), tolower('{strValue}'))";
                     case FilterOperator.DoesNotContain:
                         if (dataGrid.FilterCaseSensitivity != FilterCaseSensitivity.CaseInsensitive)
                             return $"not(contains({property}, '{strValue}'))";
-                        return $"not(contains({property}, tolower('{strValue}')))";
+                        return $"not(contains(tolower({property}), tolower('{strValue}')))";
                     case FilterOperator.StartsWith:
                         if (dataGrid.FilterCaseSensitivity != FilterCaseSensitivity.CaseInsensitive)
                             return $"startswith({property}, '{strValue}')";
-                        return $"startswith({property}, tolower('{strValue}'))";
+                        return $"startswith(tolower({property}), tolower('{strValue}'))";
                     case FilterOperator.EndsWith:
                         if (dataGrid.FilterCaseSensitivity != FilterCaseSensitivity.CaseInsensitive)
                             return $"endswith({property}, '{strValue}')";
-                        return $"endswith({property}, tolower('{strValue}'))";
+                        return $"endswith(tolower({property}), tolower('{strValue}'))";
                     case FilterOperator.Equals:
                         if (dataGrid.FilterCaseSensitivity != FilterCaseSensitivity.CaseInsensitive)
                             return $"{property} eq '{strValue}'";
-                        return $"{property} eq tolower('{strValue}')";
+                        return $"tolower({property}) eq tolower('{strValue}')";
                     case FilterOperator.NotEquals:
                         if (dataGrid.FilterCaseSensitivity != FilterCaseSensitivity.CaseInsensitive)
                             return $"{property} ne '{strValue}'";
-                        return $"{property} ne tolower('{strValue}')";
+                        return $"tolower({property}) ne tolower('{strValue}')";
                 }
 
                 break;

@@ -140,6 +140,7 @@ public partial class EvilUsers : ComponentBase
         catch (Exception e)
         {
             logger.LogError("[ERROR] /evilusers err: " + e.Message);
+            Messages.NegativeMessage = e.Message;
         }
     }
 

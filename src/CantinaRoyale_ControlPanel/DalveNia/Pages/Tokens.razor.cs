@@ -319,16 +319,16 @@ public class Tokens : ComponentBase
     private async Task SendNFTs()
     {
         // The list is a field reused across clicks. Clearing it first keeps a second send from
-        // repeating the items of the first.
+        // repeating the items of the first. A grid that has not loaded adds nothing.
         selectedTokens.Clear();
-        selectedTokens.AddRange(nfts.Where(t => t.IsSelected).Select(t => new TokenDto() 
+        selectedTokens.AddRange((nfts ?? new List<NFT>()).Where(t => t.IsSelected).Select(t => new TokenDto() 
         {
             Token = t.Collection,
             Type = "nft",
             Nonce = t.Nonce
         }));
 
-        selectedTokens.AddRange(tokens.Where(t => t.Amount != 0).Select(t => new TokenDto()
+        selectedTokens.AddRange((tokens ?? new List<FTokens>()).Where(t => t.Amount != 0).Select(t => new TokenDto()
         {
             Token = t.Identifier,
             Type = "ft",
@@ -345,38 +345,47 @@ public class Tokens : ComponentBase
         var serverUrl = Configuration.GetSection(sectionName).GetValue<string>("Control_Panel_Backend_Url");
 
        
-        var getToken = await TokenService.ReadIdToken();
-
-        using (var httpClient = new HttpClient())
+        try
         {
-            // Each request builds its own HttpClient and sends the ID token from TokenService as a
-            // bearer token.
-            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", getToken);
-            var content = new StringContent(JsonConvert.SerializeObject(postData),
-                System.Text.Encoding.UTF8, "application/json");
-            // Plain string joining keeps any path already in serverUrl. The two loaders instead
-            // join with Uri and a rooted path, which replaces that path.
-            HttpResponseMessage response = await httpClient.PostAsync($"{serverUrl}/Tokens/send-tokens", content);
-            var raspuns = await response.Content.ReadAsStringAsync();
-            var result = await response.ReadAsync<SendTokenResultDto>();
+            var getToken = await TokenService.ReadIdToken();
 
-            // A send counts as successful only when the status code is a success and the backend
-            // also returned a non-empty transaction hash. Anything else gets the same generic
-            // error dialog.
-            if (response.IsSuccessStatusCode && !result.hash.IsNullOrEmpty())
+            using (var httpClient = new HttpClient())
             {
-                var explorerUrl = $"{dynamicValue}/transactions/{result.hash}";
-                // The message is HTML with a link that opens the explorer's transaction page in a
-                // new tab, e.g. domain + "/transactions/" + hash.
-                var transactionLink = $"Transaction successful! <a href='{explorerUrl}' target='_blank'>Click here</a> to view the transaction on the explorer.";
+                // Each request builds its own HttpClient and sends the ID token from TokenService as a
+                // bearer token.
+                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", getToken);
+                var content = new StringContent(JsonConvert.SerializeObject(postData),
+                    System.Text.Encoding.UTF8, "application/json");
+                // Plain string joining keeps any path already in serverUrl. The two loaders instead
+                // join with Uri and a rooted path, which replaces that path.
+                HttpResponseMessage response = await httpClient.PostAsync($"{serverUrl}/Tokens/send-tokens", content);
+                var raspuns = await response.Content.ReadAsStringAsync();
+                var result = await response.ReadAsync<SendTokenResultDto>();
+
+                // A send counts as successful only when the status code is a success and the backend
+                // also returned a non-empty transaction hash. Anything else gets the same generic
+                // error dialog.
+                if (response.IsSuccessStatusCode && !result.hash.IsNullOrEmpty())
+                {
+                    var explorerUrl = $"{dynamicValue}/transactions/{result.hash}";
+                    // The message is HTML with a link that opens the explorer's transaction page in a
+                    // new tab, e.g. domain + "/transactions/" + hash.
+                    var transactionLink = $"Transaction successful! <a href='{explorerUrl}' target='_blank'>Click here</a> to view the transaction on the explorer.";
 
 
-                await ShowModal("Success", transactionLink);
-            } 
-            else
-            {
-                await ShowModal("Error", "Something went wrong. Try again later");
+                    await ShowModal("Success", transactionLink);
+                } 
+                else
+                {
+                    await ShowModal("Error", "Something went wrong. Try again later");
+                }
             }
+        }
+        catch (Exception ex)
+        {
+            // An unreachable backend or an unreadable answer gets the same error dialog.
+            logger.LogError("[ERROR] /Tokens/send-tokens err: " + ex.Message);
+            await ShowModal("Error", "Something went wrong. Try again later");
         }
 
     }

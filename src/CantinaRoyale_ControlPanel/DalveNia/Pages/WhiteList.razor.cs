@@ -360,7 +360,7 @@ namespace DalveNia.Pages
                 using var cli = new HttpClient();
 
                 var stringContent = new StringContent(
-                    JsonConvert.SerializeObject(emails.Value.Split(',').Select(x => new { Email = x }).ToList()),
+                    JsonConvert.SerializeObject(emails.Value.Split(',', StringSplitOptions.TrimEntries).Select(x => new { Email = x }).ToList()),
                     Encoding.UTF8
                     );
 
@@ -420,9 +420,9 @@ namespace DalveNia.Pages
                 using var cli = new HttpClient();
 
                 // Same splitting as the bulk insert, so the check and the insert see the list in
-                // the same form.
+                // the same form, each address trimmed.
                 var stringContent = new StringContent(
-                    JsonConvert.SerializeObject(emails.Value.Split(',').Select(x => new { Email = x }).ToList()),
+                    JsonConvert.SerializeObject(emails.Value.Split(',', StringSplitOptions.TrimEntries).Select(x => new { Email = x }).ToList()),
                     Encoding.UTF8
                     );
 
