@@ -297,7 +297,7 @@ public class GameDataTests : PageTest
         Assert.Equal("http://localhost:5080/builds/next/", page.FindComponents<RadzenTextBox>().Last().Instance.Value);
         Assert.DoesNotContain(Notifications, n => n.Detail == "Successfuly swaped and saved");
 
-        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
+        BackendUp();
         Click(page, "Swap PREproduction to production build url");
         await WaitForMessage(page, "Successfuly swaped and saved");
         var reloaded = Render<Preview>();

@@ -212,7 +212,7 @@ public class LiveOpsTests : PageTest
         // A stand-in route that answers 404 with no body, whatever the page adds to the address.
         Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url + "/gamedata/getcsv?version=none&key=";
         var failed = Render<UserItemManagement>();
-        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
+        BackendUp();
         await Eventually(failed, () => Click(failed, "Pass 2FA"));
         await Eventually(failed, () => Assert.NotNull(failed.Find(".rz-dialog input")));
         await Choose(failed, failed.FindComponents<RadzenTextBox>().Single(t => t.Instance.Placeholder == "Put code here...").Instance, "123456");

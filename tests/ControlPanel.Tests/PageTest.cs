@@ -46,9 +46,11 @@ public abstract class PageTest : BunitContext
     }
 
     /// <summary>
-    /// Points the pages at a closed port, as if the backend were down.
+    /// Points the pages at a closed port, as if the backend were down, or back at the stand-in.
     /// </summary>
     protected void BackendDown() => Configuration["Domains:Control_Panel_Backend_Url"] = "http://127.0.0.1:1";
+
+    protected void BackendUp() => Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
 
     protected void SignIn(ControlPanelPermission permissions, params Claim[] claims)
     {

@@ -83,7 +83,7 @@ public class Web3ServersTests : PageTest
 
         var unloaded = Render<Tokens>();
         await WaitForMessage(unloaded, m => m.Contains("refused"));
-        Configuration["Domains:Control_Panel_Backend_Url"] = Backend.Url;
+        BackendUp();
         await Type(unloaded, "Receiver", "erd1receiver");
         Click(unloaded, "Send or mint NFTs");
         await Eventually(unloaded, () => Assert.Contains("Something went wrong. Try again later", unloaded.Markup));

@@ -279,9 +279,9 @@ public class ManualAudit : ComponentBase
     {
         try
         {
+            IsDataLoading = true;
             // Old messages are cleared first, so a previous error does not show next to a
             // successful reload.
-            IsDataLoading = true;
             Messages.ClearResultMsgs();
             await FetchAuditData();
 
