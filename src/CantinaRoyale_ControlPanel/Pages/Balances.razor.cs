@@ -128,9 +128,9 @@ namespace CantinaRoyale_ControlPanel.Pages
 
                 // The leading slash makes the path relative to the host root, dropping any path on
                 // the configured backend URL.
-                var builder = new Uri(new Uri(serverUrl), $"/Balances/get-all-balances?{query.ToString()}");
+                var uri = new Uri(new Uri(serverUrl), $"/Balances/get-all-balances?{query.ToString()}");
 
-                var request = new HttpRequestMessage(HttpMethod.Get, builder);
+                var request = new HttpRequestMessage(HttpMethod.Get, uri);
 
                 var res = await (await httpClient.SendAsync(request)).ReadAsync<BalancesResponseDto>();
 

@@ -1026,11 +1026,11 @@ namespace CantinaRoyale_ControlPanel.Pages
         }
 
         /// <summary>
-        /// This imports every table from a spreadsheet page into obj.version. Each table is checked
+        /// This imports every table from a spreadsheet page into model.version. Each table is checked
         /// first. If the version already exists, a per-table diff is shown, then the user confirms
         /// before anything is written.
         /// </summary>
-        private async Task UpdateVersionFromSpreadsheet(RewriteVersion obj)
+        private async Task UpdateVersionFromSpreadsheet(RewriteVersion model)
         {
             try
             {
@@ -1041,7 +1041,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                 using (var cli = new HttpClient())
                 {
                     cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    var result = await cli.GetAsync($"{serverUrl}/gamedata/GetAllVersionSpreadsheets?pageName={obj.pageName}&spreadsheetId={obj.spreadsheetId}");
+                    var result = await cli.GetAsync($"{serverUrl}/gamedata/GetAllVersionSpreadsheets?pageName={model.pageName}&spreadsheetId={model.spreadsheetId}");
                     var resultContent = await result.Content.ReadAsStringAsync();
                     if (result.StatusCode != System.Net.HttpStatusCode.OK)
                     {
@@ -1074,12 +1074,12 @@ namespace CantinaRoyale_ControlPanel.Pages
 
                     // Only versions with a recorded spreadsheet get the comparison step. Other
                     // versions go straight to the confirm.
-                    if (currentSpreadsheets.TryGetValue(obj.version, out var spreadsheetId) )
+                    if (currentSpreadsheets.TryGetValue(model.version, out var spreadsheetId) )
                     {
                         using (var cli2 = new HttpClient())
                         {
                             cli2.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                            var dto = new CreateOrUpdateVersionTablesDto { Version = obj.version, Source = obj.spreadsheetId, Tables = tablesToChange };
+                            var dto = new CreateOrUpdateVersionTablesDto { Version = model.version, Source = model.spreadsheetId, Tables = tablesToChange };
                             var content = new StringContent(JsonConvert.SerializeObject(dto), Encoding.UTF8);
                             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                             // This asks the backend what would change, using the same payload as
@@ -1096,7 +1096,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                                 CsvDialogNegativeResultMsg = "Failed to access the backend: " + result2Content;
                                 return;
                             }
-                            var JsonRes = JsonConvert.DeserializeObject<List<CompGameDataTables>>(result2Content);
+                            var comparisons = JsonConvert.DeserializeObject<List<CompGameDataTables>>(result2Content);
 
                             // This preview dialog is awaited, so the confirm below appears only
                             // after it is closed.
@@ -1106,7 +1106,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                                 builder.AddMarkupContent(1, "<div><span style=\"color:red\">This version already exists, proceeding will rewrite existing data</span></div>");
                                 // The warning also appears when the new source id differs from the
                                 // spreadsheet this version was imported from.
-                                if (spreadsheetId != obj.spreadsheetId)
+                                if (spreadsheetId != model.spreadsheetId)
                                 {
                                     builder.OpenElement(2, "div");
                                     builder.OpenElement(3, "span");
@@ -1118,7 +1118,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                                 }
                                 builder.OpenElement(7, "div");
                                 builder.AddMarkupContent(8, "<div><span>Tables update statuses:</span></div>");
-                                foreach (var data in JsonRes)
+                                foreach (var data in comparisons)
                                 {
                                     var color = data.State switch
                                     {
@@ -1175,7 +1175,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                         using (var cli1 = new HttpClient())
                         {
                             cli1.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                            var dto = new CreateOrUpdateVersionTablesDto { Version = obj.version, Source = obj.spreadsheetId, Tables = tablesToChange };
+                            var dto = new CreateOrUpdateVersionTablesDto { Version = model.version, Source = model.spreadsheetId, Tables = tablesToChange };
                             var content = new StringContent(JsonConvert.SerializeObject(dto), Encoding.UTF8);
                             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                             var result2 = await cli1.PostAsync(serverUrl + "/gamedata/CreateOrUpdateVersionTables", content);
@@ -1190,13 +1190,13 @@ namespace CantinaRoyale_ControlPanel.Pages
                                 CsvDialogNegativeResultMsg = "Failed to access the backend: " + result2Content;
                                 return;
                             }
-                            var JsonRes = JsonConvert.DeserializeObject<Dictionary<string, EnumCrudState>>(result2Content);
-                            Messages.PositiveMessage = $"Version {obj.version} updated";
+                            var updatedTables = JsonConvert.DeserializeObject<Dictionary<string, EnumCrudState>>(result2Content);
+                            Messages.PositiveMessage = $"Version {model.version} updated";
                             await DialogService.OpenAsync("Version tables updated", ds => builder =>
                             {
                                 builder.OpenElement(0, "div");
                                 builder.AddMarkupContent(1, "\n                        Updated tables:\n");
-                                foreach (var data in JsonRes)
+                                foreach (var data in updatedTables)
                                 {
                                     var color = data.Value switch
                                     {
@@ -1231,7 +1231,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                         }
                         // The page is reloaded only when it shows the version that was just
                         // rewritten. The version list is refreshed in every case.
-                        if(version == obj.version)
+                        if(version == model.version)
                         {
                             await GetKeys();
                             CurrentCsvKey = DataCsvKeys.FirstOrDefault();

@@ -312,17 +312,17 @@ namespace CantinaRoyale_ControlPanel.Pages
         /// </summary>
         private async Task LoadLocalizationsFromSheetDialog()
         {
-            IDHaFC spreadsheetId = new IDHaFC() { Value = string.IsNullOrEmpty(gameData.CurrentSpreadsheetId) ? "YOUR_SPREADSHEET_ID" : gameData.CurrentSpreadsheetId };
+            DialogInput spreadsheetId = new DialogInput() { Value = string.IsNullOrEmpty(gameData.CurrentSpreadsheetId) ? "YOUR_SPREADSHEET_ID" : gameData.CurrentSpreadsheetId };
             object d = await DialogService.OpenAsync(
                 "Enter spreadsheet id to load localization from",
                 ds => dialog =>
                 {
                     dialog.OpenElement(0, "div");
-                    dialog.OpenComponent<RadzenTemplateForm<IDHaFC>>(1);
+                    dialog.OpenComponent<RadzenTemplateForm<DialogInput>>(1);
                     dialog.AddAttribute(2, "Data", spreadsheetId);
                     // Submitting the form calls LoadLocalizationsFromSheet, which closes this
                     // dialog through LocalizationDialogClosable.
-                    dialog.AddAttribute(3, "Submit", EventCallback.Factory.Create<IDHaFC>(this, LoadLocalizationsFromSheet));
+                    dialog.AddAttribute(3, "Submit", EventCallback.Factory.Create<DialogInput>(this, LoadLocalizationsFromSheet));
                     dialog.AddAttribute(4, "ChildContent", (RenderFragment<EditContext>)(context => form =>
                     {
                         form.AddMarkupContent(5, "<b>Enter Spreadsheet Id:</b>");
@@ -362,15 +362,15 @@ namespace CantinaRoyale_ControlPanel.Pages
         /// </summary>
         private async Task LoadLocalizationsToDBVersionDialog()
         {
-            IDHaFC vers = new IDHaFC() { Value = version };
+            DialogInput vers = new DialogInput() { Value = version };
             object d = await DialogService.OpenAsync(
                 "Enter GameData version to load localization to",
                 ds => dialog =>
                 {
                     dialog.OpenElement(0, "div");
-                    dialog.OpenComponent<RadzenTemplateForm<IDHaFC>>(1);
+                    dialog.OpenComponent<RadzenTemplateForm<DialogInput>>(1);
                     dialog.AddAttribute(2, "Data", vers);
-                    dialog.AddAttribute(3, "Submit", EventCallback.Factory.Create<IDHaFC>(this, LoadIntoDB));
+                    dialog.AddAttribute(3, "Submit", EventCallback.Factory.Create<DialogInput>(this, LoadIntoDB));
                     dialog.AddAttribute(4, "ChildContent", (RenderFragment<EditContext>)(context => form =>
                     {
                         form.AddMarkupContent(5, "<b>Enter version:</b>");
@@ -455,7 +455,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                 IsDataLoading = false;
             }
         }
-        private async Task LoadLocalizationsFromSheet(IDHaFC spreadsheetId)
+        private async Task LoadLocalizationsFromSheet(DialogInput spreadsheetId)
         {
             try
             {
@@ -491,29 +491,29 @@ namespace CantinaRoyale_ControlPanel.Pages
 
                     // The sheet arrives as a list of rows of cells. The first row holds the column
                     // names, and there is no type row here, unlike the DB format.
-                    List<List<string>> d2 = JsonConvert.DeserializeObject<List<List<string>>>(responseBody);
+                    List<List<string>> sheetRows = JsonConvert.DeserializeObject<List<List<string>>>(responseBody);
                     // The rows are built here with ToList, inside the try, and the columns are set
                     // only after them, so a row that does not fit the header leaves the grid as
                     // it was and shows the error.
-                    data = d2
+                    data = sheetRows
                         .Skip(1)
                         .Select(x =>
                         {
-                            var a1 = new Dictionary<string, string>();
+                            var row = new Dictionary<string, string>();
                             for (int i = 0; i < x.Count; i++)
                             {
-                                a1.Add(d2[0][i], x[i]);
+                                row.Add(sheetRows[0][i], x[i]);
                             }
                             // Sheet rows drop trailing empty cells, so short rows are padded with
                             // "". For example, with columns ID,en,fr, the row ["k1","Hi"] becomes
                             // {ID:k1, en:Hi, fr:""}.
-                            for (int i = x.Count; i < d2[0].Count; i++)
+                            for (int i = x.Count; i < sheetRows[0].Count; i++)
                             {
-                                a1.Add(d2[0][i], "");
+                                row.Add(sheetRows[0][i], "");
                             }
-                            return a1;
+                            return row;
                         }).ToList();
-                    columns = d2.First();
+                    columns = sheetRows.First();
 
                     // The source id is recorded only after a successful parse. A failed import
                     // keeps the previous source and data.
@@ -576,19 +576,19 @@ namespace CantinaRoyale_ControlPanel.Pages
                         // starts at row 2.
                         data = rows[2..].Select(x =>
                         {
-                            var a1 = new Dictionary<string, string>();
-                            var index = x.Split(Delimeter).ToArray();
-                            for (int i = 0; i < index.Length; i++)
+                            var row = new Dictionary<string, string>();
+                            var cells = x.Split(Delimeter).ToArray();
+                            for (int i = 0; i < cells.Length; i++)
                             {
-                                a1.Add(columns[i], index[i]);
+                                row.Add(columns[i], cells[i]);
                             }
                             // Stored rows can be shorter than the header. They are padded with ""
                             // so every column key exists for the grid.
-                            for (int i = index.Length; i < columns.Count; i++)
+                            for (int i = cells.Length; i < columns.Count; i++)
                             {
-                                a1.Add(columns[i], "");
+                                row.Add(columns[i], "");
                             }
-                            return a1;
+                            return row;
                         }).ToList();
 
                         // A table with no recorded source leaves the source as "", which is what
@@ -622,7 +622,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             }
         }
 
-        async Task LoadIntoDB(IDHaFC vers)
+        async Task LoadIntoDB(DialogInput vers)
         {
             try
             {
@@ -665,10 +665,10 @@ namespace CantinaRoyale_ControlPanel.Pages
 
                 // Every row must have an "ID" key. The first ID that occurs more than once stops
                 // the save.
-                var Empty = data.GroupBy(x => x["ID"]).FirstOrDefault(x => x.Count() > 1);
-                if (Empty != null)
+                var duplicate = data.GroupBy(x => x["ID"]).FirstOrDefault(x => x.Count() > 1);
+                if (duplicate != null)
                 {
-                    throw new Exception("Found a dublicate: " + Empty.First()["ID"]);
+                    throw new Exception("Found a dublicate: " + duplicate.First()["ID"]);
                 }
                 var sb = new StringBuilder();
                 // "sep=" is written only for a non-comma delimiter, which matches how the loader
@@ -723,11 +723,11 @@ namespace CantinaRoyale_ControlPanel.Pages
                 using (HttpClient cli = new HttpClient())
                 {
                     cli.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
-                    HttpContent q = new StringContent(JsonConvert.SerializeObject(pair), Encoding.UTF8);
-                    q.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                    HttpContent content = new StringContent(JsonConvert.SerializeObject(pair), Encoding.UTF8);
+                    content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                     // The source id travels in the query string, so the server can record which
                     // spreadsheet this version came from.
-                    var response = await cli.PostAsync($"{serverUrl}/gamedata/setcsvwithsource?version={vers.Value}&source={SpreadsheetSourceId}", q);
+                    var response = await cli.PostAsync($"{serverUrl}/gamedata/setcsvwithsource?version={vers.Value}&source={SpreadsheetSourceId}", content);
                     var responseBody = await response.Content.ReadAsStringAsync();
                     // The body is parsed before checking the status, because error replies also
                     // carry a NegativeMessage.
@@ -762,7 +762,7 @@ namespace CantinaRoyale_ControlPanel.Pages
         /// This is a mutable holder for one text value. The form and the text box binding share the
         /// same instance, so edits reach the submit handler.
         /// </summary>
-        public class IDHaFC
+        public class DialogInput
         {
             public string Value { get; set; }
         }

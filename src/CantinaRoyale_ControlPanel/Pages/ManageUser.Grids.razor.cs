@@ -280,8 +280,7 @@ partial class ManageUser
 
         if (newBanReason != null)
         {
-            var test = BanReasons.FirstOrDefault(x => x.Name == newBanReason.ToString());
-            CurrentBanReason = test;
+            CurrentBanReason = BanReasons.FirstOrDefault(x => x.Name == newBanReason.ToString());
         }
         else
         {
@@ -441,8 +440,8 @@ partial class ManageUser
             cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
 
-            var request = await cli.GetAsync($"{gameServerUrl}/useritemmanagement/getuseritemsbycategory?accIdOrName={AccountId}&category={category.Trim()}");
-            var content = await request.Content.ReadAsStringAsync();
+            var response = await cli.GetAsync($"{gameServerUrl}/useritemmanagement/getuseritemsbycategory?accIdOrName={AccountId}&category={category.Trim()}");
+            var content = await response.Content.ReadAsStringAsync();
             var datas = JsonConvert.DeserializeObject<VerkoSdk.OperationResult<List<PlayerItem>>>(content);
             // SelectedCategory only changes together with UserItems, so the highlighted category
             // always matches the items on screen.
@@ -488,8 +487,8 @@ partial class ManageUser
             using var cli = new HttpClient();
             cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-            var request = await cli.GetAsync($"{gameServerUrl + "/useritemmanagement/getallcategories"}");
-            var content = await request.Content.ReadAsStringAsync();
+            var response = await cli.GetAsync($"{gameServerUrl + "/useritemmanagement/getallcategories"}");
+            var content = await response.Content.ReadAsStringAsync();
             var datas = JsonConvert.DeserializeObject<VerkoSdk.OperationResult<List<string>>>(content);
             if (!datas.IsError)
             {

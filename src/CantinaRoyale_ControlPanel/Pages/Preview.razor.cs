@@ -241,13 +241,11 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // Read on every call; a missing key gives null, and the request URL then starts
                 // with the path alone.
                 string? serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
-                string UserId = await TokenService.ReadIdToken();
+                string token = await TokenService.ReadIdToken();
 
                 using (var cli = new HttpClient())
                 {
-                    // Despite the name, the value read from TokenService is sent as the bearer
-                    // token.
-                    cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", UserId);
+                    cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     var response = await cli.GetAsync(serverUrl + "/gameadmin/get-current-webgl-settings");
                     string responseContent = await response.Content.ReadAsStringAsync();
 
@@ -313,7 +311,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                 Messages.ClearResultMsgs();
 
                 string? serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
-                string UserId = await TokenService.ReadIdToken();
+                string token = await TokenService.ReadIdToken();
 
                 using (var cli = new HttpClient())
                 {
@@ -322,7 +320,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     // GetCurrentWebGlSettings.
                     HttpContent content = new StringContent(JsonSerializer.Serialize(CurrentWebGlSettings), Encoding.UTF8);
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", UserId);
+                    cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     var response = await cli.PostAsync(serverUrl + "/gameadmin/update-webgl-settings", content);
                     string responseContent = await response.Content.ReadAsStringAsync();
 

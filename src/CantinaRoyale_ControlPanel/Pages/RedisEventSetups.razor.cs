@@ -335,14 +335,14 @@ namespace CantinaRoyale_ControlPanel.Pages
                 Messages.ClearResultMsgs();
                 // The backend base URL comes from the Domains section under
                 // Control_Panel_Backend_Url, and both requests use it.
-                var backEndConfig = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
+                var serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
                 var token = await TokenService.ReadIdToken();
 
                 using var cli = new HttpClient();
                 // Each request sends the user's ID token as a bearer token, read fresh for every
                 // call.
                 cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                var resp = await cli.GetAsync($"{backEndConfig}/redis/get-event-versions-data");
+                var resp = await cli.GetAsync($"{serverUrl}/redis/get-event-versions-data");
 
                 var respJson = await resp.Content.ReadAsStringAsync();
                 // The body is parsed whatever the HTTP status. Errors show up either as IsError
@@ -385,12 +385,12 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // show loading only while a request is running.
                 IsDataLoading = true;
                 Messages.ClearResultMsgs();
-                var backEndConfig = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
+                var serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
                 var token = await TokenService.ReadIdToken();
 
                 using var cli = new HttpClient();
                 cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                var resp = await cli.GetAsync($"{backEndConfig}/redis/get-events-data?version={version}");
+                var resp = await cli.GetAsync($"{serverUrl}/redis/get-events-data?version={version}");
 
                 var respJson = await resp.Content.ReadAsStringAsync();
                 var json_result = JsonConvert.DeserializeObject<OperationResult<IEnumerable<KeyValuePair<string, string>>>>(respJson);

@@ -295,16 +295,16 @@ namespace CantinaRoyale_ControlPanel.Pages
 
                     // The body is read for both outcomes. On failure it becomes the error text
                     // shown to the user.
-                    var send = await response.Content.ReadAsStringAsync();
+                    var result = await response.Content.ReadAsStringAsync();
 
                     if(!response.IsSuccessStatusCode)
                     {
                         
                             // A non-empty error body is surfaced as is. An empty body falls back
                             // to a generic message.
-                            if(!String.IsNullOrEmpty(send))
+                            if(!String.IsNullOrEmpty(result))
                             {
-                                throw new Exception(send);
+                                throw new Exception(result);
                             }
                             else
                             {

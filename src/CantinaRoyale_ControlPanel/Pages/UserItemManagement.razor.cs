@@ -711,18 +711,18 @@ namespace CantinaRoyale_ControlPanel.Pages
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         // Success
-                        GetCategoriesItemsNicksDto cattegories = JsonConvert.DeserializeObject<GetCategoriesItemsNicksDto>(serverResult);
+                        GetCategoriesItemsNicksDto categoriesItemsNicks = JsonConvert.DeserializeObject<GetCategoriesItemsNicksDto>(serverResult);
 
                         // Adds an "All" choice to the category dropdown. It matches the default
                         // category of GetUserItemsByCategory.
-                        cattegories.Categories.Add("All");
+                        categoriesItemsNicks.Categories.Add("All");
 
-                        allCategories = cattegories.Categories;
-                        allItems = cattegories.Items;
+                        allCategories = categoriesItemsNicks.Categories;
+                        allItems = categoriesItemsNicks.Items;
                         // The names are wrapped so the autocomplete can read them through
                         // TextProperty "Nickname". The Select is lazy and runs each time the list
                         // is enumerated.
-                        allNicknames = cattegories.Nicknames
+                        allNicknames = categoriesItemsNicks.Nicknames
                             .Select(x => new NicknameGameStats() { Nickname = x });
 
                         IsDataLoading = false;

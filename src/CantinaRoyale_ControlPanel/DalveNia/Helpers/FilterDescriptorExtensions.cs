@@ -50,7 +50,7 @@ public static class FilterDescriptorExtensions
         // A null value converts to a null string, which only the null and empty operator branches
         // can handle.
         var strValue = (string)Convert.ChangeType(value, typeof(string));
-        var typeName = GetTypeOfValue<T>(column.Property).Key;
+        var type = GetTypeOfValue<T>(column.Property).Key;
 
         switch (filterOperator)
         {
@@ -61,14 +61,14 @@ public static class FilterDescriptorExtensions
                 return $"{property} ne null";
         }
 
-        if (typeName.IsEnum)
+        if (type.IsEnum)
         {
             // Enum filters send the member name, quoted, rather than the underlying number.
-            var enumValue = Enum.ToObject(typeName, value);
+            var enumValue = Enum.ToObject(type, value);
             return $"{property} {ODataFilterOperators[filterOperator]} '{enumValue}'";
         }
 
-        switch (typeName.Name)
+        switch (type.Name)
         {
             case nameof(String):
                 if (string.IsNullOrEmpty(strValue))
@@ -271,8 +271,8 @@ public static class FilterDescriptorExtensions
     /// </summary>
     public static void AddFilterIfNotExists(this LoadDataArgs args, FilterDescriptor filter)
     {
-        var exists = args.Filters.All(x => x.Property != filter.Property);
-        if (!exists) return;
+        var missing = args.Filters.All(x => x.Property != filter.Property);
+        if (!missing) return;
         var filterList = args.Filters.ToList();
         filterList.Add(filter);
         args.Filters = filterList;

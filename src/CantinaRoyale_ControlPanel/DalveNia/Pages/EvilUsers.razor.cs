@@ -483,11 +483,11 @@ public partial class EvilUsers : ComponentBase
             {
                 foreach (var i in SelectedReportMultiselectData)
                 {
-                    var cheatFlag = ReportMultiselectData.Where(x => x.Id == i).FirstOrDefault();
+                    var reportType = ReportMultiselectData.Where(x => x.Id == i).FirstOrDefault();
                     
-                    if (cheatFlag is not null)
+                    if (reportType is not null)
                     {
-                        selectedIncludingReportType.Add(cheatFlag.GameDataReasonId);
+                        selectedIncludingReportType.Add(reportType.GameDataReasonId);
                     }
                 }
             }

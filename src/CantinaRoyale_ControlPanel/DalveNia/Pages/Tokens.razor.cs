@@ -196,9 +196,9 @@ public class Tokens : ComponentBase
         {
             cell.OpenComponent<RadzenLink>(58);
             // The link is the configured explorer domain plus "/nfts/" plus the identifier, e.g.
-            // domain + "/nfts/ABC-1a2b-01". dynamicValue is only set once ViewTokens is granted,
+            // domain + "/nfts/ABC-1a2b-01". explorerDomain is only set once ViewTokens is granted,
             // and it stays null until OnInitializedAsync has read it.
-            cell.AddAttribute(59, "Path", dynamicValue + "/nfts/" + nft.Identifier);
+            cell.AddAttribute(59, "Path", explorerDomain + "/nfts/" + nft.Identifier);
             cell.AddAttribute(60, "Text", "URL");
             cell.CloseComponent();
         }));
@@ -288,7 +288,7 @@ public class Tokens : ComponentBase
         {
             Messages.ClearResultMsgs();
            
-            dynamicValue = Configuration.GetSection("Domains").GetValue<string>("Multiversx");
+            explorerDomain = Configuration.GetSection("Domains").GetValue<string>("Multiversx");
         }
 
         // Needed because the permission result arrives after an await, and the gated markup
@@ -308,7 +308,7 @@ public class Tokens : ComponentBase
         }
     }
 
-    private string dynamicValue;
+    private string explorerDomain;
     List<NFT> selectedItems = new List<NFT>();
     List<TokenDto> selectedTokens = new List<TokenDto>();
     /// <summary>
@@ -367,7 +367,7 @@ public class Tokens : ComponentBase
                 // error dialog.
                 if (response.IsSuccessStatusCode && !result.hash.IsNullOrEmpty())
                 {
-                    var explorerUrl = $"{dynamicValue}/transactions/{result.hash}";
+                    var explorerUrl = $"{explorerDomain}/transactions/{result.hash}";
                     // The message is HTML with a link that opens the explorer's transaction page in a
                     // new tab, e.g. domain + "/transactions/" + hash.
                     var transactionLink = $"Transaction successful! <a href='{explorerUrl}' target='_blank'>Click here</a> to view the transaction on the explorer.";
