@@ -54,8 +54,7 @@ public class BotsStats : ComponentBase
         {
             content.OpenElement(6, "div");
             content.OpenComponent<DynamicStatWidget>(7);
-            // Cast to nullable ChartType so the attribute value matches a ChartType? parameter.
-            content.AddAttribute(8, "Chart", (ChartType?)ChartType.Line);
+            content.AddAttribute(8, "Chart", ChartType.Line);
             content.AddAttribute(9, "TitleForRadzenValueAxis", "Sessions Count");
             content.AddAttribute(10, "Title", "Sessions With Bots");
             content.AddAttribute(11, "Route", "/dashboard/GetBotsStats");

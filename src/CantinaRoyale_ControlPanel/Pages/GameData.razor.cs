@@ -738,7 +738,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // through oninput, since the text box has no Value binding.
                 builder.AddAttribute(2, "Data", version);
                 // The submit handler does not take the form data. It reads newVersion instead.
-                builder.AddAttribute(3, "Submit", EventCallback.Factory.Create<string>(this, new Func<Task>(AddNewGameDataVersion)));
+                builder.AddAttribute(3, "Submit", EventCallback.Factory.Create<string>(this, AddNewGameDataVersion));
                 builder.AddAttribute(4, "ChildContent", (RenderFragment<EditContext>)(context => form =>
                 {
                     form.OpenComponent<RadzenTextBox>(5);

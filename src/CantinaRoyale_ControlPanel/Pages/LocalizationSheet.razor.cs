@@ -336,7 +336,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                         form.CloseComponent();
                         form.OpenComponent<RadzenLengthValidator>(13);
                         // A minimum length of 1 rejects an empty id before any request is sent.
-                        form.AddAttribute(14, "Min", (int?)1);
+                        form.AddAttribute(14, "Min", 1);
                         form.AddAttribute(15, "Component", "SpreadsheetId");
                         form.AddAttribute(16, "Text", "Spreadsheet Id is required");
                         form.AddAttribute(17, "Popup", true);
@@ -383,7 +383,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                         form.AddAttribute(12, "ValueExpression", (Expression<Func<string>>)(() => vers.Value));
                         form.CloseComponent();
                         form.OpenComponent<RadzenLengthValidator>(13);
-                        form.AddAttribute(14, "Min", (int?)1);
+                        form.AddAttribute(14, "Min", 1);
                         form.AddAttribute(15, "Component", "Version");
                         form.AddAttribute(16, "Text", "Version is required");
                         form.AddAttribute(17, "Popup", true);

@@ -196,7 +196,7 @@ public class ManualAudit : ComponentBase
         builder.AddAttribute(81, "AllowColumnResize", true);
         // ChangedData must be a JSON object. Enumerating the parsed object yields its properties,
         // so each row of this grid is one changed key.
-        builder.AddAttribute(82, "Data", (IEnumerable<JToken>)JToken.Parse(dto.ChangedData));
+        builder.AddAttribute(82, "Data", JToken.Parse(dto.ChangedData));
         builder.AddAttribute(83, "Columns", (RenderFragment)(columns =>
         {
             columns.OpenComponent<RadzenDataGridColumn<JToken>>(84);

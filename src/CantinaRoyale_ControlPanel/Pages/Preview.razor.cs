@@ -121,7 +121,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(27, "Value", CurrentWebGlSettings.BuildUrl);
             // The textbox is disabled, so this callback is not triggered by typing; production
             // changes only through Swap.
-            builder.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<string>(this, (Action<string>)(value => CurrentWebGlSettings.BuildUrl = value)));
+            builder.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<string>(this, value => CurrentWebGlSettings.BuildUrl = value));
             builder.AddAttribute(29, "ValueExpression", (Expression<Func<string>>)(() => CurrentWebGlSettings.BuildUrl));
             builder.CloseComponent();
             builder.CloseElement();
@@ -142,7 +142,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(40, "Placeholder", CurrentWebGlSettings.PreviewBuildUrl);
             builder.AddAttribute(41, "style", "width: 100%;");
             builder.AddAttribute(42, "Value", CurrentWebGlSettings.PreviewBuildUrl);
-            builder.AddAttribute(43, "ValueChanged", EventCallback.Factory.Create<string>(this, (Action<string>)(value => CurrentWebGlSettings.PreviewBuildUrl = value)));
+            builder.AddAttribute(43, "ValueChanged", EventCallback.Factory.Create<string>(this, value => CurrentWebGlSettings.PreviewBuildUrl = value));
             builder.AddAttribute(44, "ValueExpression", (Expression<Func<string>>)(() => CurrentWebGlSettings.PreviewBuildUrl));
             builder.CloseComponent();
             builder.CloseElement();
@@ -157,7 +157,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.OpenComponent<RadzenButton>(50);
             builder.AddAttribute(51, "Disabled", IsDataLoading);
             builder.AddAttribute(52, "ButtonType", ButtonType.Button);
-            builder.AddAttribute(53, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<Task>)UpdateWebGlSettings));
+            builder.AddAttribute(53, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, UpdateWebGlSettings));
             builder.AddAttribute(54, "Text", "Update PREproduction url");
             builder.AddAttribute(55, "ButtonStyle", ButtonStyle.Primary);
             builder.CloseComponent();
@@ -174,7 +174,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(62, "Disabled", IsDataLoading);
             builder.AddAttribute(63, "ButtonType", ButtonType.Button);
             // Passes the value at click time, so an edited but unsaved preview URL is opened too.
-            builder.AddAttribute(64, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<MouseEventArgs, Task>)(args => GoToBuild(CurrentWebGlSettings.PreviewBuildUrl))));
+            builder.AddAttribute(64, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, args => GoToBuild(CurrentWebGlSettings.PreviewBuildUrl)));
             builder.AddAttribute(65, "Text", "Go to PREproduction build");
             builder.AddAttribute(66, "ButtonStyle", ButtonStyle.Success);
             builder.AddAttribute(67, "class", "mb-4");
@@ -186,7 +186,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(72, "ButtonType", ButtonType.Button);
             // An empty string makes GoToBuild open the bare game URL without a BuildUrl query,
             // which is how the production build is reached.
-            builder.AddAttribute(73, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<MouseEventArgs, Task>)(args => GoToBuild(""))));
+            builder.AddAttribute(73, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, args => GoToBuild("")));
             builder.AddAttribute(74, "Text", "Go to production build");
             builder.AddAttribute(75, "ButtonStyle", ButtonStyle.Success);
             builder.AddAttribute(76, "class", "mb-4");
@@ -203,7 +203,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.OpenComponent<RadzenButton>(82);
             builder.AddAttribute(83, "Disabled", IsDataLoading);
             builder.AddAttribute(84, "ButtonType", ButtonType.Button);
-            builder.AddAttribute(85, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<Task>)Swap));
+            builder.AddAttribute(85, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, Swap));
             builder.AddAttribute(86, "Text", "Swap PREproduction to production build url");
             builder.AddAttribute(87, "ButtonStyle", ButtonStyle.Danger);
             builder.CloseComponent();

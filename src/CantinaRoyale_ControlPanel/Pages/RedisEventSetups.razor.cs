@@ -127,7 +127,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(18, "IsLoading", IsDataLoading);
             // Count and Data come from the same dictionary, so paging covers every version.
             builder.AddAttribute(19, "Count", EventVersions.Count);
-            builder.AddAttribute(20, "Data", (IEnumerable<KeyValuePair<string, bool>>)EventVersions);
+            builder.AddAttribute(20, "Data", EventVersions);
             builder.AddAttribute(21, "PageSize", 10);
             builder.AddAttribute(22, "FilterMode", FilterMode.SimpleWithMenu);
             builder.AddAttribute(23, "AllowColumnResize", true);
@@ -140,10 +140,10 @@ namespace CantinaRoyale_ControlPanel.Pages
                 // The button text tracks the toggle: "show disabled GameData versions" while it is
                 // off, "hide ..." while it is on.
                 header.AddAttribute(29, "Text", (showDisabledGameDatas ? "hide " : "show ") + "disabled GameData versions");
-                header.AddAttribute(30, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(() =>
+                header.AddAttribute(30, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                 {
                     showDisabledGameDatas = !showDisabledGameDatas;
-                })));
+                }));
                 header.CloseComponent();
             }));
             builder.AddAttribute(31, "Columns", (RenderFragment)(columns =>
@@ -170,7 +170,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     {
                         cell.OpenComponent<RadzenIcon>(44);
                         cell.AddAttribute(45, "Icon", "done");
-                        cell.AddAttribute(46, "IconStyle", (IconStyle?)IconStyle.Success);
+                        cell.AddAttribute(46, "IconStyle", IconStyle.Success);
                         cell.AddAttribute(47, "Class", "m-1");
                         cell.CloseComponent();
                     }
@@ -198,7 +198,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.OpenComponent<RadzenDataGrid<KeyValuePair<string, RedisEventSetupValue>>>(56);
             builder.AddAttribute(57, "IsLoading", IsDataLoading);
             builder.AddAttribute(58, "Count", SelectedEvents.Count);
-            builder.AddAttribute(59, "Data", (IEnumerable<KeyValuePair<string, RedisEventSetupValue>>)SelectedEvents);
+            builder.AddAttribute(59, "Data", SelectedEvents);
             // With a page size of 1000, a single version's events normally fit on one page.
             builder.AddAttribute(60, "PageSize", 1000);
             builder.AddAttribute(61, "AllowColumnResize", true);
@@ -290,7 +290,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(129, "AllowColumnResize", true);
             builder.AddAttribute(130, "PageSize", 1000);
             // With no event selected this is null, and the setups grid gets no data.
-            builder.AddAttribute(131, "Data", (IEnumerable<Common.Dto.GameData.EventCalendar.Setup>)SelectedEvent?.EventSetups);
+            builder.AddAttribute(131, "Data", SelectedEvent?.EventSetups);
             builder.AddAttribute(132, "Columns", (RenderFragment)(columns =>
             {
                 columns.OpenComponent<RadzenDataGridColumn<Common.Dto.GameData.EventCalendar.Setup>>(133);

@@ -277,8 +277,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(8, "Data", allNicknames);
             builder.AddAttribute(9, "TextProperty", "Nickname");
             builder.AddAttribute(10, "FilterCaseSensitivity", FilterCaseSensitivity.CaseInsensitive);
-            // Passed as object to match the parameter type of the non-generic autocomplete.
-            builder.AddAttribute(11, "Value", (object)ChangeItemsAccIdOrName);
+            builder.AddAttribute(11, "Value", ChangeItemsAccIdOrName);
             builder.AddAttribute(12, "ValueChanged", EventCallback.Factory.Create<string>(this, value => ChangeItemsAccIdOrName = value));
             builder.AddAttribute(13, "ValueExpression", (Expression<Func<string>>)(() => ChangeItemsAccIdOrName));
             builder.CloseComponent();
@@ -385,7 +384,7 @@ namespace CantinaRoyale_ControlPanel.Pages
             builder.AddAttribute(8, "Data", allNicknames);
             builder.AddAttribute(9, "TextProperty", "Nickname");
             builder.AddAttribute(10, "FilterCaseSensitivity", FilterCaseSensitivity.CaseInsensitive);
-            builder.AddAttribute(11, "Value", (object)GetItemsAccIdOrName);
+            builder.AddAttribute(11, "Value", GetItemsAccIdOrName);
             builder.AddAttribute(12, "ValueChanged", EventCallback.Factory.Create<string>(this, value => GetItemsAccIdOrName = value));
             builder.AddAttribute(13, "ValueExpression", (Expression<Func<string>>)(() => GetItemsAccIdOrName));
             builder.CloseComponent();

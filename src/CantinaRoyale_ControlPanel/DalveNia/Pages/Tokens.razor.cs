@@ -156,8 +156,8 @@ public class Tokens : ComponentBase
             cell.OpenElement(28, "input");
             cell.AddAttribute(29, "type", "checkbox");
             cell.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => HandleSelection(nft)));
-            cell.AddAttribute(31, "checked", BindConverter.FormatValue(nft.IsSelected, (CultureInfo)null));
-            cell.AddAttribute(32, "onchange", EventCallback.Factory.CreateBinder(this, (bool value) => nft.IsSelected = value, nft.IsSelected, (CultureInfo)null));
+            cell.AddAttribute(31, "checked", BindConverter.FormatValue(nft.IsSelected, null));
+            cell.AddAttribute(32, "onchange", EventCallback.Factory.CreateBinder(this, (bool value) => nft.IsSelected = value, nft.IsSelected, null));
             // Tells the renderer that the browser itself changes "checked". Diffing then compares
             // against the bound value instead of skipping an attribute it thinks is unchanged.
             cell.SetUpdatesAttributeName("checked");

@@ -49,7 +49,7 @@ public class UnityConnectionStats : ComponentBase
                 content.AddAttribute(12, "Data", statNames);
                 // statNames comes from the enum's names, so First() is "Android" and matches the
                 // initial selectedStatWidget; reordering the enum changes this default.
-                content.AddAttribute(13, "SelectedItem", (object)statNames.First());
+                content.AddAttribute(13, "SelectedItem", statNames.First());
                 content.AddAttribute(14, "SelectedItemsText", statNames.First());
                 content.AddAttribute(15, "Change", EventCallback.Factory.Create<object>(this, OnChange));
                 content.CloseComponent();

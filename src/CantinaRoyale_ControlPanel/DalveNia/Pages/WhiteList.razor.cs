@@ -250,7 +250,7 @@ namespace DalveNia.Pages
                     formBuilder.CloseComponent();
 
                     formBuilder.OpenComponent<RadzenLengthValidator>(16);
-                    formBuilder.AddAttribute(17, "Min", (int?)1);
+                    formBuilder.AddAttribute(17, "Min", 1);
                     formBuilder.AddAttribute(18, "Component", "Emails");
                     formBuilder.AddAttribute(19, "Text", "Emails are required");
                     formBuilder.AddAttribute(20, "Popup", true);
@@ -302,7 +302,7 @@ namespace DalveNia.Pages
                     formBuilder.CloseComponent();
 
                     formBuilder.OpenComponent<RadzenLengthValidator>(16);
-                    formBuilder.AddAttribute(17, "Min", (int?)1);
+                    formBuilder.AddAttribute(17, "Min", 1);
                     formBuilder.AddAttribute(18, "Component", "Emails");
                     formBuilder.AddAttribute(19, "Text", "Emails are required");
                     formBuilder.AddAttribute(20, "Popup", true);
