@@ -1036,7 +1036,6 @@ namespace CantinaRoyale_ControlPanel.Pages
             {
                 await ClearResultMsgs();
                 var serverUrl = Configuration.GetValue<string>("Domains:Control_Panel_Backend_Url");
-                var clientId = Configuration.GetValue<string>("control_panel_clientId");
                 var token = await TokenService.ReadIdToken();
                 using (var cli = new HttpClient())
                 {
@@ -1251,11 +1250,10 @@ namespace CantinaRoyale_ControlPanel.Pages
 
         private async Task CompareTables(CompGameDataTables data)
         {
-            var dialogName = data.Key;
             // The diff is line-based, ignoring whitespace and respecting case. Each line piece
             // becomes one grid row.
             var diff = InlineDiffBuilder.Diff(data.Old, data.New, true, false);
-            await DialogService.OpenAsync(dialogName + " comparison", ds => builder =>
+            await DialogService.OpenAsync(data.Key + " comparison", ds => builder =>
             {
                 builder.OpenElement(0, "div");
                 builder.OpenComponent<RadzenDataGrid<DiffPiece>>(1);

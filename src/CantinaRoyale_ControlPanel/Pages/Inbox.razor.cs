@@ -804,8 +804,7 @@ namespace CantinaRoyale_ControlPanel.Pages
                     // nicknames, so ids the backend no longer matches do not appear in the grid.
                     if (Message.AccountIds != null && Message.AccountIds.Length > 0)
                     {
-                        var validated = await GetAccountNicknames(new() { AccountIds = Message.AccountIds.ToList() });
-                        AccountsToSend = validated;
+                        AccountsToSend = await GetAccountNicknames(new() { AccountIds = Message.AccountIds.ToList() });
                     }
                     // The template toggles are inferred from which id fields are filled, so a
                     // loaded message opens in the mode it was saved in.

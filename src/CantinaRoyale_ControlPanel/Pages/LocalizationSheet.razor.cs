@@ -313,7 +313,9 @@ namespace CantinaRoyale_ControlPanel.Pages
         private async Task LoadLocalizationsFromSheetDialog()
         {
             DialogInput spreadsheetId = new DialogInput() { Value = string.IsNullOrEmpty(gameData.CurrentSpreadsheetId) ? "YOUR_SPREADSHEET_ID" : gameData.CurrentSpreadsheetId };
-            object d = await DialogService.OpenAsync(
+            // The dialog reference is stored as returned by OpenAsync, for the submit handler to
+            // close it.
+            LocalizationDialogClosable = await DialogService.OpenAsync(
                 "Enter spreadsheet id to load localization from",
                 ds => dialog =>
                 {
@@ -351,9 +353,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                     dialog.CloseComponent();
                     dialog.CloseElement();
                 }, new DialogOptions() { CloseDialogOnOverlayClick = true });
-            // The dialog reference is stored as returned by OpenAsync, for the submit handler to
-            // close it.
-            LocalizationDialogClosable = d;
         }
 
         /// <summary>
@@ -363,7 +362,7 @@ namespace CantinaRoyale_ControlPanel.Pages
         private async Task LoadLocalizationsToDBVersionDialog()
         {
             DialogInput vers = new DialogInput() { Value = version };
-            object d = await DialogService.OpenAsync(
+            LocalizationDialogClosable = await DialogService.OpenAsync(
                 "Enter GameData version to load localization to",
                 ds => dialog =>
                 {
@@ -398,7 +397,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                     dialog.CloseComponent();
                     dialog.CloseElement();
                 }, new DialogOptions() { CloseDialogOnOverlayClick = true });
-            LocalizationDialogClosable = d;
         }
 
 
@@ -471,7 +469,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                 {
                     cli.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
 
-                    var url = new Uri(serverUrl);
                     var response = await cli.GetAsync($"{serverUrl}/gameData/getLocalizations?spreadsheetId={spreadsheetId.Value}");
                     var responseBody = await response.Content.ReadAsStringAsync();
 

@@ -436,7 +436,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                 using (var cli = new HttpClient())
                 {
                     cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
-                    var uri = new Uri(serverUrl);
                     // The body is the serialized AccountBan, sent as UTF-8 JSON.
                     var contentForPost = new StringContent(JsonConvert.SerializeObject(accountBan), Encoding.UTF8);
                     contentForPost.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -679,7 +678,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                 using (var cli = new HttpClient())
                 {
                     cli.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
-                    var uri = new Uri(serverUrl);
                     var contentForPost = new StringContent(JsonConvert.SerializeObject(accountBan), Encoding.UTF8);
                     contentForPost.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                     var response = await cli.PostAsync(serverUrl + "/playeraccount/unban", contentForPost);

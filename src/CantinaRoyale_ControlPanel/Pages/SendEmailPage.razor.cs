@@ -281,8 +281,6 @@ namespace CantinaRoyale_ControlPanel.Pages
                     // Set the access token in the request header
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
 
-                    var url = new Uri(serverUrl);
-
                     // The body is the whole EmailOptions object as JSON. The content type is set
                     // explicitly on the next line.
                     var content = new StringContent(JsonConvert.SerializeObject(EmailOptionsObj), System.Text.Encoding.UTF8);

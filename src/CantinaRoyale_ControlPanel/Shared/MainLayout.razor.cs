@@ -176,8 +176,7 @@ namespace CantinaRoyale_ControlPanel.Shared
         {
             get
             {
-                var environment = configuration.GetValue<string>("environment");
-                return environment;
+                return configuration.GetValue<string>("environment");
             }
         }
     }

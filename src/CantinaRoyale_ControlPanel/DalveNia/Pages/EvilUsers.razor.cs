@@ -293,8 +293,6 @@ public partial class EvilUsers : ComponentBase
             using var httpCLient = new HttpClient();
             httpCLient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             
-            Uri baseUri = new Uri(serverUrl);
-
             // The dates are formatted as held, with a literal Z appended. Filter and orderBy are
             // escaped because they carry grid expressions. Skip and top come from grid paging:
             // with PageSize 10, page 3 sends skip=20&top=10.
@@ -399,8 +397,6 @@ public partial class EvilUsers : ComponentBase
             using var httpCLient = new HttpClient();
             httpCLient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             
-            Uri baseUri = new Uri(serverUrl);
-
             // The cheat and report queries send dates in a JSON body, not in the query string as
             // the AFK request does.
             var bodyJsonDto = new GetAccountsGroupedCheatStatBodyDto()
@@ -500,7 +496,6 @@ public partial class EvilUsers : ComponentBase
             using var httpCLient = new HttpClient();
             httpCLient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             
-            Uri baseUri = new Uri(serverUrl);
             var bodyJsonDto = new GetAccountsGroupedReportedStatBodyDto()
             {
                 DateFrom = CurrentDateFrom.Value,
@@ -568,8 +563,6 @@ public partial class EvilUsers : ComponentBase
             
             using var httpCLient = new HttpClient();
             httpCLient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            
-            Uri baseUri = new Uri(serverUrl);
             
             var url = $"{serverUrl}/utils/get-reports-type-localization";
 

@@ -341,8 +341,7 @@ public class Tokens : ComponentBase
             DestinationAddress = NFTsReceiver
         };
 
-        string sectionName = "Domains";
-        var serverUrl = Configuration.GetSection(sectionName).GetValue<string>("Control_Panel_Backend_Url");
+        var serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
 
        
         try
@@ -359,7 +358,6 @@ public class Tokens : ComponentBase
                 // Plain string joining keeps any path already in serverUrl. The two loaders instead
                 // join with Uri and a rooted path, which replaces that path.
                 HttpResponseMessage response = await httpClient.PostAsync($"{serverUrl}/Tokens/send-tokens", content);
-                var raspuns = await response.Content.ReadAsStringAsync();
                 var result = await response.ReadAsync<SendTokenResultDto>();
 
                 // A send counts as successful only when the status code is a success and the backend
@@ -413,8 +411,7 @@ public class Tokens : ComponentBase
             // load clears any error shown by the other, and an error from either load shows above
             // both grids.
             Messages.ClearResultMsgs();
-            string sectionName = "Domains";
-            var serverUrl = Configuration.GetSection(sectionName).GetValue<string>("Control_Panel_Backend_Url");
+            var serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
 
 
             var getToken = await TokenService.ReadIdToken();
@@ -461,8 +458,7 @@ public class Tokens : ComponentBase
             // This flag drives only the token grid's spinner. The send card does not read it.
             IsTokenDataLoading = true;
             Messages.ClearResultMsgs();
-            string sectionName = "Domains";
-            var serverUrl = Configuration.GetSection(sectionName).GetValue<string>("Control_Panel_Backend_Url");
+            var serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
 
             var getToken = await TokenService.ReadIdToken();
 
@@ -482,8 +478,7 @@ public class Tokens : ComponentBase
                 var getresp = await cli.SendAsync(getReq);
                 
 
-                IEnumerable<FTokens> fTokens = (await getresp.ReadAsync<IEnumerable<FTokens>>());
-                tokens = fTokens;
+                tokens = (await getresp.ReadAsync<IEnumerable<FTokens>>());
                 tokenCount = 100;
 
             }

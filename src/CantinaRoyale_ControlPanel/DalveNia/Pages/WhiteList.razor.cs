@@ -352,7 +352,6 @@ namespace DalveNia.Pages
                 await ClearWhiteListResultMsgs();
 
                 string serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
-                string gameServerClientId = Configuration.GetValue<string>("control_panel_clientId");
                 var accessToken = await TokenService.ReadIdToken();
 
                 // The client is created and disposed for each call, with the token set on its
@@ -414,7 +413,6 @@ namespace DalveNia.Pages
                 await ClearWhiteListResultMsgs();
 
                 string serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
-                string gameServerClientId = Configuration.GetValue<string>("control_panel_clientId");
                 var accessToken = await TokenService.ReadIdToken();
 
                 using var cli = new HttpClient();
@@ -477,7 +475,6 @@ namespace DalveNia.Pages
                 await ClearWhiteListResultMsgs();
 
                 string serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
-                string gameServerClientId = Configuration.GetValue<string>("control_panel_clientId");
                 var accessToken = await TokenService.ReadIdToken();
 
                 using var cli = new HttpClient();
@@ -530,7 +527,6 @@ namespace DalveNia.Pages
                 await ClearWhiteListResultMsgs();
 
                 string serverUrl = Configuration.GetSection("Domains").GetValue<string>("Control_Panel_Backend_Url");
-                string gameServerClientId = Configuration.GetValue<string>("control_panel_clientId");
                 var accessToken = await TokenService.ReadIdToken();
 
                 using var cli = new HttpClient();
