@@ -195,7 +195,7 @@ public class GameDataTests : PageTest
         Assert.Equal("Tables can have at most 30 columns", Check(string.Join(",", Enumerable.Range(0, 31).Select(i => "c" + i)) + "\n" + string.Join(",", Enumerable.Repeat("int", 31))));
 
         var row = new GameDataDtoWithThreeParameters { Column1 = "1", Column2 = "Bow", Column3 = "2.5" };
-        var header = (ICSVFile)row.GetCSVInstance();
+        var header = row.GetCSVInstance();
         Assert.IsType<GameDataDtoWithThreeParameters>(header);
         Assert.Equal($"1;Bow;2.5{Environment.NewLine};;{Environment.NewLine}", row.ConvertToCsv(new List<ICSVFile> { row, header }, ";").ToString());
         Assert.Equal(30, typeof(GameDataDtoWithThirtyParameters).GetProperties().Length);

@@ -48,7 +48,7 @@ public class ShellTests : PageTest
             .CreateUserAsync(account, new RemoteAuthenticationUserOptions { RoleClaim = "role", NameClaim = "userName", AuthenticationType = "oidc" });
         Assert.True(user.IsInRole("GameDev"));
         Assert.Equal("admin", user.FindFirst("userName")!.Value);
-        Assert.Equal("33554431", user.FindFirst("permissions")!.Value);
+        Assert.Equal(((long)Everything).ToString(), user.FindFirst("permissions")!.Value);
 
         var used = await http.PostAsync("/connect/token", new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code }));
         Assert.Equal(HttpStatusCode.BadRequest, used.StatusCode);
