@@ -71,7 +71,7 @@ partial class ManageUser
             var afkStat = JsonConvert.DeserializeObject<GetAccountAfkStatResponse>(result.Data);
             AfkPlayerSessionDataLt = afkStat.DataToShow;
             AfkPlayerSessionDataLtCount = afkStat.CountOfAllData;
-            // A zero total hides the grid. Like the report grid, it is never shown again by this
+            // A zero total hides the grid. Unlike the report grid, it is never shown again by this
             // method.
             if (AfkPlayerSessionDataLtCount == 0)
             {
@@ -215,8 +215,8 @@ partial class ManageUser
         }
     }
     /// <summary>
-    /// Loads the account's bans. Unlike the other loaders, it sets Style in both directions, so the
-    /// grid reappears when bans exist again.
+    /// Loads the account's bans. Like the report, cheat and history loaders, it sets Style in both
+    /// directions, so the grid reappears when bans exist again.
     /// </summary>
     private async Task GetAccountBansById(LoadDataArgs args)
     {
